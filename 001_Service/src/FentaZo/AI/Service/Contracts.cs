@@ -1,0 +1,44 @@
+using System.ComponentModel.DataAnnotations;
+using FentaZo.AI.Contracts;
+
+namespace FentaZo.AI.Service;
+
+/// <summary>
+/// Values are numbered explicitly, so adding or reordering members keeps existing ones unchanged.
+/// </summary>
+internal enum ChatIntent
+{
+    General = 0,
+    HelpProcess = 1,
+    DbInsight = 2
+}
+
+internal interface IClock
+{
+    DateTimeOffset UtcNow { get; }
+}
+
+internal interface IReadOnlyDbQueryService
+{
+    Task<DbInsightResult?> TryHandleAsync(
+        string prompt,
+        string tenantDbPath,
+        string fallbackPeriod,
+        CancellationToken ct);
+}
+
+internal interface IGroqClient
+{
+    string ModelName { get; }
+
+    /// <summary>
+    /// Returns the text plus the raw response JSON; Usage may be null.
+    /// </summary>
+    Task<(string PrimaryText, string RawJson, LlmUsage? Usage)> GetChatTextAsync(
+        string prompt,
+        CancellationToken ct);
+
+    Task<(string Json, string RawJson, LlmUsage? Usage)> GetProjectionJsonAsync(
+        string prompt,
+        CancellationToken ct);
+}
