@@ -81,7 +81,7 @@ namespace FENTAZO_Desktop
                             // still drawn.
                             try
                             {
-                                var font = new XFont(fontFamily, fontSize, XFontStyle.Regular);
+                                var font = new XFont(fontFamily, fontSize, XFontStyleEx.Regular);
                                 var brush = XBrushes.Black;
                                 double x = coord.X;
                                 // Template Y is measured up from the bottom edge, while XGraphics

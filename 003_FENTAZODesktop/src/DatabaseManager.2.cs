@@ -1,6 +1,5 @@
 using System;
 using FENTAZO_Desktop.Fiscal;
-using FENTAZO_Desktop.Logging;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SQLite;

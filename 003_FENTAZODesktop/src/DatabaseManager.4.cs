@@ -7,9 +7,7 @@ using System.Windows.Forms;
 using Newtonsoft.Json;
 using FENTAZO_Desktop.Fiscal;
 using FENTAZO_Desktop.QBSDK;
-using FENTAZO_Desktop.QBSDK.QBInvoiceQuery;
-using FENTAZO_Desktop.QBSDK.QBCustomerQuery;
-using FENTAZO_Desktop.QBSDK.QBAccountQuery;
+using static FENTAZO_Desktop.QBSDK.QBAccountQuery;
 
 namespace FENTAZO_Desktop
 {

@@ -8,8 +8,6 @@ using FENTAZO_Desktop.QBSDK;
 using Microsoft.Win32;
 using System.Windows.Controls;
 using System.Windows.Media;
-using FENTAZO_Desktop.DGII;
-using FENTAZO_Desktop.Utilities;
 
 namespace FENTAZO_Desktop
 {

@@ -10,7 +10,6 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using Microsoft.Win32;
-using QBFC16Lib;
 using Newtonsoft.Json.Linq;
 using PdfSharp.Pdf;
 using PdfSharp.Drawing;
@@ -24,7 +23,6 @@ using DW = DocumentFormat.OpenXml.Drawing.Wordprocessing;
 using PIC = DocumentFormat.OpenXml.Drawing.Pictures;
 using static FENTAZO_Desktop.Fiscal.Formato606ReportCalculator;
 using FENTAZO_Desktop.Fiscal;
-using FENTAZO_Desktop.ML;
 using FENTAZO_Desktop.QBSDK;
 using System.Diagnostics;
 using System.Data;
@@ -38,8 +36,6 @@ using Newtonsoft.Json;
 using System.Data.SQLite;
 using FENTAZO_Desktop;
 using static FENTAZO_Desktop.QBSDK.QBXMLMessages;
-using FENTAZO_Desktop.Performance;
-using FENTAZO_Desktop.Diagnostics;
 using System.IO.Compression;
 
 namespace FENTAZO_Desktop

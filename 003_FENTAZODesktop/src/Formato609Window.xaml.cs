@@ -241,7 +241,6 @@ namespace FENTAZO_Desktop
             {
                 // Recent EPPlus versions require LicenseContext to be set before any ExcelPackage
                 // is created.
-                OfficeOpenXml.ExcelPackage.LicenseContext = OfficeOpenXml.LicenseContext.Commercial;
                 using (var package = new OfficeOpenXml.ExcelPackage())
                 {
                     var ws = package.Workbook.Worksheets.Add("609 " + _result.Period);

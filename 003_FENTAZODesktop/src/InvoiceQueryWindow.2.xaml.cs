@@ -10,7 +10,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using FENTAZO_Desktop.QBSDK;
-using FENTAZO_Desktop.FOR;
 
 namespace FENTAZO_Desktop
 {

@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using FENTAZO_Desktop.Fiscal;
 using FENTAZO_Desktop.QBSDK;
-using FENTAZO_Desktop.QBSDK.QBBillQuery;
+using static FENTAZO_Desktop.QBSDK.QBBillQuery;
 
 namespace FENTAZO_Desktop
 {

@@ -11,7 +11,6 @@ using System.Diagnostics;
 using System.Configuration;
 using System.ComponentModel;
 using System.Windows.Data;
-using FENTAZO_Desktop.Data;
 using FENTAZO_Desktop.QBSDK;
 using Microsoft.Win32;
 

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Windows;
-using FENTAZO_Desktop.Core.Config;
 using FENTAZO_Desktop.Services;
 
 namespace FENTAZO_Desktop

@@ -42,7 +42,6 @@ namespace FENTAZO_Desktop.Fiscal
         {
             // EPPlus requires a license context before a package is created. The setting is static
             // and applies to the whole process.
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
             using (var package = new ExcelPackage())
             {
                 // Sheets are added in tab order with the schedule first. Each name must be unique
@@ -363,8 +362,8 @@ namespace FENTAZO_Desktop.Fiscal
             PdfDocument document = new PdfDocument();
             document.Info.Title = "Anexo " + Short(report) + " " + report.FiscalYear;
             XFont normal = new XFont("Arial", 9);
-            XFont bold = new XFont("Arial", 9, XFontStyle.Bold);
-            XFont heading = new XFont("Arial", 14, XFontStyle.Bold);
+            XFont bold = new XFont("Arial", 9, XFontStyleEx.Bold);
+            XFont heading = new XFont("Arial", 14, XFontStyleEx.Bold);
 
             var page = document.AddPage();
             var gfx = XGraphics.FromPdfPage(page);

@@ -14,7 +14,6 @@ namespace FENTAZO_Desktop.Fiscal
         {
             // EPPlus requires a license context before a package is created; this sets it for the
             // whole process.
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
             using (var package = new ExcelPackage())
             {
                 // Sheets are added in this order, so the tabs read D-2, D-1, D, then Conciliación.

@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using FENTAZO_Desktop.Security;
 
 namespace FENTAZO_Desktop.Fiscal
 {

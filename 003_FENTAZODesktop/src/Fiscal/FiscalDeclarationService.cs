@@ -113,7 +113,6 @@ namespace FENTAZO_Desktop.Fiscal
         public static void ExportExcel(DeclarationDraft draft, string path)
         {
             // EPPlus requires a license context before any package is created.
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
             using (ExcelPackage package = new ExcelPackage())
             {
                 HashSet<string> usedNames = new HashSet<string>();
@@ -149,7 +148,7 @@ namespace FENTAZO_Desktop.Fiscal
             PdfPage page = document.AddPage();
             XGraphics graphics = XGraphics.FromPdfPage(page);
             XFont normal = new XFont("Arial", 10);
-            XFont title = new XFont("Arial", 14, XFontStyle.Bold);
+            XFont title = new XFont("Arial", 14, XFontStyleEx.Bold);
             double y = 40;
             graphics.DrawString("BORRADOR — no presentado ante DGII", title, XBrushes.DarkRed, 40, y);
             y += 24;

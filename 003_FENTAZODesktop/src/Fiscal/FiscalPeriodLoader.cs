@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.Linq;
-using FENTAZO_Desktop.Security;
 
 namespace FENTAZO_Desktop.Fiscal
 {

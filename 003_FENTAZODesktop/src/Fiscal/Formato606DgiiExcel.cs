@@ -97,7 +97,6 @@ namespace FENTAZO_Desktop.Fiscal
 
             // EPPlus requires the license context before a package is opened. It is a process-wide
             // static.
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
             using (var package = new ExcelPackage(new FileInfo(outputPath)))
             {
                 var ws = package.Workbook.Worksheets[SheetName];

@@ -19,7 +19,6 @@ namespace FENTAZO_Desktop.Fiscal
         public static void ExportExcel(HAnnexPayload payload, A1RunInfo run, string path)
         {
             // EPPlus requires a license context before a package is created.
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
 
             // A null payload still yields a workbook with empty tables, blank RNC and name, and
             // year 0.

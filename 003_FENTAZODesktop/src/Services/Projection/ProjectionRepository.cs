@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.Linq;
-using FENTAZO_Desktop.Database;
 namespace FENTAZO_Desktop.Services.Projection
 {
     public sealed class ProjectionRepository : IFiscalProjectionDataSource
