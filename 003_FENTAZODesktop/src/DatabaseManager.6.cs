@@ -79,11 +79,15 @@ namespace FENTAZO_Desktop
 
         /// <summary>
         /// incluirSinMovimiento=false drops categories whose amounts are all zero.
-        /// incluirLineaTotal appends a "TOTAL" row, which is not a catalog code.
+        /// includeTotalRow appends a "TOTAL" row, which is not a catalog code.
+        /// includeTaxApportionment applies the company's proportional ITBIS rule for goods
+        /// (setting FORMATO606_ITBIS_PROPOR_BIENES): a "Bien" line counts its ITBIS as proportional.
         /// </summary>
-        public List<ResumenTipoBienesServicios> GetFormato606ReporteTipoBienesServicios(int mes, int ano, bool incluirSinMovimiento = true, bool incluirLineaTotal = false)
+        public List<ResumenTipoBienesServicios> GetFormato606ReporteTipoBienesServicios(int mes, int ano, bool incluirSinMovimiento = true, bool includeTotalRow = false, bool includeTaxApportionment = false)
         {
             EnsureInitialized();
+            bool proporcionalBienes = includeTaxApportionment && new[] { "1", "true", "yes", "si" }
+                .Contains(GetCompanySetting("FORMATO606_ITBIS_PROPOR_BIENES", "0").Trim().ToLowerInvariant());
 
             try
             {
@@ -103,7 +107,7 @@ namespace FENTAZO_Desktop
                         COALESCE(SUM(f.TotalInvoicedAmount), 0) AS TotalFacturado,
                         COALESCE(SUM(f.ITBISInvoiced), 0) AS TotalITBIS,
                         COALESCE(SUM(f.ITBISRetained), 0) AS TotalITBISRetenido,
-                        COALESCE(SUM(f.ITBISProportional), 0) AS TotalITBISProporcional
+                        COALESCE(SUM(CASE WHEN @2 = 1 AND LOWER(f.BienServicio) = 'bien' THEN f.ITBISInvoiced ELSE f.ITBISProportional END), 0) AS TotalITBISProporcional
                     FROM Formato606_TipoBienesServiciosCatalog c
                     LEFT JOIN Formato606_Facturas f
                         ON f.PeriodoMes = @0
@@ -113,7 +117,7 @@ namespace FENTAZO_Desktop
                     GROUP BY c.Codigo, c.Descripcion, c.Orden
                     ORDER BY c.Orden";
 
-                var dt = ExecuteQuery(query, mes, ano);
+                var dt = ExecuteQuery(query, mes, ano, proporcionalBienes ? 1 : 0);
                 var lista = new List<ResumenTipoBienesServicios>();
 
                 foreach (DataRow row in dt.Rows)
@@ -150,7 +154,7 @@ namespace FENTAZO_Desktop
 
                 // The total is summed after filtering and appended as the last row. Dropped rows
                 // have zero amounts, so the amount totals are the same either way.
-                if (incluirLineaTotal)
+                if (includeTotalRow)
                 {
                     lista.Add(BuildResumenTipoBienesServiciosTotalRow(lista));
                 }
@@ -186,7 +190,7 @@ namespace FENTAZO_Desktop
                             TotalFacturado = items.Sum(x => x.TotalInvoicedAmount),
                             TotalITBIS = items.Sum(x => x.ITBISInvoiced),
                             TotalITBISRetenido = items.Sum(x => x.ITBISRetained),
-                            TotalITBISProporcional = items.Sum(x => x.ITBISProportional)
+                            TotalITBISProporcional = items.Sum(x => proporcionalBienes && "Bien".Equals(x.BienServicio, StringComparison.OrdinalIgnoreCase) ? x.ITBISInvoiced : x.ITBISProportional)
                         };
                     })
                     .ToList();
@@ -204,7 +208,7 @@ namespace FENTAZO_Desktop
                         .ToList();
                 }
 
-                if (incluirLineaTotal)
+                if (includeTotalRow)
                 {
                     lista.Add(BuildResumenTipoBienesServiciosTotalRow(lista));
                 }
