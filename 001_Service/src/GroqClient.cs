@@ -3,6 +3,7 @@ using System.Text.Json;
 using Polly;
 using Polly.Retry;
 using FentaZo.AI.Contracts;
+using FentaZo.AI.Service;
 
 /// <summary>
 /// Sends prompts to the hosted chat-completions endpoint. All calls on one instance share the same
@@ -48,20 +49,20 @@ internal sealed class GroqClient : IGroqClient
     }
 
     /// <summary>Solicitud libre (chat). Devuelve el texto de respuesta del modelo.</summary>
-    public Task<(string Raw, string Text, LlmUsage Usage)> GetChatTextAsync(string prompt, CancellationToken ct)
+    public Task<(string Json, string Text, LlmUsage Usage)> GetChatTextAsync(string prompt, CancellationToken ct)
     {
         // Chat and projection differ only in the prompt text. Both go through the same request and
         // extraction path.
         return SendCoreAsync(prompt, ct);
     }
 
-    /// <summary>Solicitud para proyecciones; el modelo debe responder JSON. Se devuelve Text (contenido) y Raw (ParsedJson) compatible.</summary>
-    public Task<(string Raw, string Text, LlmUsage Usage)> GetProjectionJsonAsync(string prompt, CancellationToken ct)
+    /// <summary>Solicitud para proyecciones; el modelo debe responder JSON. Se devuelve Text (contenido) y Json (ParsedJson) compatible.</summary>
+    public Task<(string Json, string Text, LlmUsage Usage)> GetProjectionJsonAsync(string prompt, CancellationToken ct)
     {
         return SendCoreAsync(prompt, ct);
     }
 
-    private async Task<(string Raw, string Text, LlmUsage Usage)> SendCoreAsync(string prompt, CancellationToken ct)
+    private async Task<(string Json, string Text, LlmUsage Usage)> SendCoreAsync(string prompt, CancellationToken ct)
     {
         if (string.IsNullOrWhiteSpace(_options.ApiKey))
             throw new InvalidOperationException("Groq API key not configured. Set Groq:ApiKey in appsettings or GROQ_API_KEY environment variable.");

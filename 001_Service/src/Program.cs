@@ -8,6 +8,7 @@ using Polly;
 using Polly.Retry;
 using FentaZo.AI.Contracts;
 using FentaZo.AI.Services;
+using FentaZo.AI.Service;
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Logging.ClearProviders();

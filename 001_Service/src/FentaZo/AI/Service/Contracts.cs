@@ -32,13 +32,13 @@ internal interface IGroqClient
     string ModelName { get; }
 
     /// <summary>
-    /// Returns the text plus the raw response JSON; Usage may be null.
+    /// Returns the JSON part of the reply, the reply's whole text and the token usage.
     /// </summary>
-    Task<(string PrimaryText, string RawJson, LlmUsage? Usage)> GetChatTextAsync(
+    Task<(string Json, string Text, LlmUsage Usage)> GetChatTextAsync(
         string prompt,
         CancellationToken ct);
 
-    Task<(string Json, string RawJson, LlmUsage? Usage)> GetProjectionJsonAsync(
+    Task<(string Json, string Text, LlmUsage Usage)> GetProjectionJsonAsync(
         string prompt,
         CancellationToken ct);
 }
