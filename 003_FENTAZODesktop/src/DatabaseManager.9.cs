@@ -448,7 +448,7 @@ namespace FENTAZO_Desktop
         /// <summary>
         /// Passes both arguments unchanged to Formato606Totals.ConSigno.
         /// </summary>
-        internal static decimal vy(FENTAZO_Desktop.Fiscal.Formato606Linea l, decimal valor)
+        internal static decimal UsdA(FENTAZO_Desktop.Fiscal.Formato606Linea l, decimal valor)
             => FENTAZO_Desktop.Fiscal.Formato606Totals.ConSigno(l, valor);
 
         /// <summary>
