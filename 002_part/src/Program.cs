@@ -351,7 +351,7 @@ public static class Program
                             var corrida = (A1RunInfo)GetField(win, "_ultimaCorrida");
                             // A null _ultimaCorrida after Aprobar_Click means no run was recorded.
                             if (corrida == null) throw new Exception("Fallo: _ultimaCorrida es null tras aprobar.");
-                            if (corrida.Status != "APPROVED") throw new Exception("Fallo: El estado de la corrida no es APPROVED (" + corrida.Status + ").");
+                            if (corrida.Status != "Aprobado") throw new Exception("Fallo: El estado de la corrida no es Aprobado (" + corrida.Status + ").");
                             // An approved run has a revision number of at least 1.
                             if (corrida.Revision < 1) throw new Exception("Fallo: La revisión no es >= 1 (" + corrida.Revision + ").");
                             // 64 characters is the hex form of a SHA-256 digest: 32 bytes at two
@@ -382,8 +382,8 @@ public static class Program
                             A1RunInfo info = null;
                             // The year must match the 2026 passed to the AnexosHWindow
                             // constructor, or the approved run just made would not be found. The
-                            // ref argument receives the run's metadata, including Revision.
-                            HAnnexPayload approved = HAnnexService.LoadApproved(store, 2026, ref info);
+                            // out argument receives the run's metadata, including Revision.
+                            HAnnexPayload approved = HAnnexService.LoadApproved(store, 2026, out info);
                             if (approved == null || info == null)
                                 throw new Exception("Fallo: No se pudo recargar la corrida aprobada desde el store.");
                             
