@@ -91,7 +91,7 @@ namespace FENTAZO_Desktop
                 this,
                 steps,
                 HighlightControlForTour,
-                tituloVentana: "Tour - Editor de plantilla de cheque");
+                windowTitle: "Tour - Editor de plantilla de cheque");
             // The highlight is cleared however the tour window is closed.
             tourWindow.Closed += (s, args) => HighlightControlForTour(null);
             tourWindow.ShowDialog();

@@ -149,7 +149,7 @@ namespace FENTAZO_Desktop
             // With no reachable database, this list holds only the blank entry.
             TiposBienesServicios = dbManager == null
                 ? new List<string> { string.Empty }
-                : dbManager.GetFormato606TipoBienesServiciosOptions(includeBlank: true);
+                : dbManager.GetFormato606TipoBienesServiciosOptions(includeEmptyOption: true);
 
             // Tipos de retención
             TiposRetencion = new List<string>

@@ -592,13 +592,13 @@ namespace FENTAZO_Desktop.Fiscal
         }
 
         internal static void Block(A1Report report, string code, string message,
-            string box, string accountId, string accountName, decimal? difference = null)
+            string box = null, string accountId = null, string accountName = null, decimal? difference = null)
         {
             Add(report, A1IssueSeverity.Blocking, code, message, box, accountId, accountName, difference);
         }
 
         internal static void Warn(A1Report report, string code, string message,
-            string box, string accountId, string accountName, decimal? difference = null)
+            string box = null, string accountId = null, string accountName = null, decimal? difference = null)
         {
             Add(report, A1IssueSeverity.Warning, code, message, box, accountId, accountName, difference);
         }

@@ -39,7 +39,7 @@ namespace FENTAZO_Desktop.Fiscal
                         report,
                         "BALANCE_MISMATCH",
                         "Total activos (casilla 6) " + assets.ToString("N2") + " no es igual a pasivo y patrimonio (casilla 11) " + passivo.ToString("N2") + ". Diferencia: " + (assets - passivo).ToString("N2") + ".",
-                        boxCode: "6",
+                        box: "6",
                         difference: assets - passivo);
                 }
 
@@ -129,7 +129,7 @@ namespace FENTAZO_Desktop.Fiscal
                     report,
                     "COLUMN_MISMATCH",
                     "La casilla 15 (" + total.ToString("N2") + ") no es igual al total de ingresos, casilla 4 (" + ingresos.ToString("N2") + ").",
-                    boxCode: "15",
+                    box: "15",
                     difference: total - ingresos);
             }
 
@@ -152,7 +152,7 @@ namespace FENTAZO_Desktop.Fiscal
                     "RESULT_MISMATCH",
                     "La casilla 14 (" + resultado.ToString("N2") + ") no coincide con la utilidad neta del estado de resultados de QuickBooks ("
                     + snapshot.ProfitAndLossNetIncome.Value.ToString("N2") + "). Revise que el año fiscal de QuickBooks empiece el " + report.PeriodStart.ToString("dd/MM/yyyy") + ".",
-                    boxCode: "14",
+                    box: "14",
                     difference: resultado - snapshot.ProfitAndLossNetIncome.Value);
             }
 
@@ -171,7 +171,7 @@ namespace FENTAZO_Desktop.Fiscal
                     report,
                     "A1_RESULT_MISMATCH",
                     "La casilla 14 (" + resultado.ToString("N2") + ") no es igual al resultado del ejercicio del A-1, casilla 10.5 (" + input.LinkedResult.Value.ToString("N2") + (string.IsNullOrEmpty(input.LinkedResultLabel) ? string.Empty : ", " + input.LinkedResultLabel) + ").",
-                    boxCode: "14",
+                    box: "14",
                     difference: resultado - input.LinkedResult.Value);
             }
 
@@ -252,7 +252,7 @@ namespace FENTAZO_Desktop.Fiscal
                     report,
                     "RESULT_MISMATCH",
                     "La casilla 10.5 (" + line.FinalAmount.ToString("N2") + ") no coincide con la utilidad neta del estado de resultados (" + profitAndLossNetIncome.ToString("N2") + "). Revise que el año fiscal de QuickBooks empiece el " + report.PeriodStart.ToString("dd/MM/yyyy") + ".",
-                    boxCode: "10.5",
+                    box: "10.5",
                     difference: diferencia);
             }
 
@@ -404,14 +404,14 @@ namespace FENTAZO_Desktop.Fiscal
                 if (!account.IsActive)
                 {
                     // The net is debit minus credit, so credit balances show as negative.
-                    A1Calculator.Warn(report, "INACTIVE_WITH_BALANCE", "La cuenta inactiva «" + account.FullName + "» tiene saldo " + net.ToString("N2") + " (débito - crédito).", accountListId: account.ListId, accountName: account.FullName, amount: net);
+                    A1Calculator.Warn(report, "INACTIVE_WITH_BALANCE", "La cuenta inactiva «" + account.FullName + "» tiene saldo " + net.ToString("N2") + " (débito - crédito).", accountId: account.ListId, accountName: account.FullName, difference: net);
                 }
 
                 // A null, blank or padded currency counts as home currency, because the text is
                 // trimmed and the set contains the empty string.
                 if (!HomeCurrencies.Contains((account.Currency ?? string.Empty).Trim()))
                 {
-                    A1Calculator.Warn(report, "FOREIGN_CURRENCY", "La cuenta «" + account.FullName + "» está en " + account.Currency + ". El anexo va en RD$: confirme que el saldo está revaluado a la tasa de cierre.", accountListId: account.ListId, accountName: account.FullName);
+                    A1Calculator.Warn(report, "FOREIGN_CURRENCY", "La cuenta «" + account.FullName + "» está en " + account.Currency + ". El anexo va en RD$: confirme que el saldo está revaluado a la tasa de cierre.", accountId: account.ListId, accountName: account.FullName);
                 }
 
                 var tipo = A1AccountTypes.Normalize(account.AccountType);
@@ -419,18 +419,18 @@ namespace FENTAZO_Desktop.Fiscal
                 // net of -250.00 is reported as 250.00.
                 if (tipo == "AccountsReceivable" && net < 0m)
                 {
-                    A1Calculator.Warn(report, "ADVANCE_MISCLASSIFIED", "«" + account.FullName + "» tiene saldo acreedor " + (-net).ToString("N2") + ": pueden ser anticipos de clientes que se presentan en 7.5 con un ajuste de presentación.", accountListId: account.ListId, accountName: account.FullName, amount: net);
+                    A1Calculator.Warn(report, "ADVANCE_MISCLASSIFIED", "«" + account.FullName + "» tiene saldo acreedor " + (-net).ToString("N2") + ": pueden ser anticipos de clientes que se presentan en 7.5 con un ajuste de presentación.", accountId: account.ListId, accountName: account.FullName, difference: net);
                 }
 
                 if (tipo == "AccountsPayable" && net > 0m)
                 {
-                    A1Calculator.Warn(report, "ADVANCE_MISCLASSIFIED", "«" + account.FullName + "» tiene saldo deudor " + net.ToString("N2") + ": pueden ser anticipos a proveedores que se presentan como activo con un ajuste de presentación.", accountListId: account.ListId, accountName: account.FullName, amount: net);
+                    A1Calculator.Warn(report, "ADVANCE_MISCLASSIFIED", "«" + account.FullName + "» tiene saldo deudor " + net.ToString("N2") + ": pueden ser anticipos a proveedores que se presentan como activo con un ajuste de presentación.", accountId: account.ListId, accountName: account.FullName, difference: net);
                 }
 
                 if (tipo == "Equity" && A1AccountSuggester.Has(A1AccountSuggester.Plain(account.FullName), "opening balance", "saldo inicial"))
                 {
                     // The sign is flipped so the usual credit balance of equity reads as positive.
-                    A1Calculator.Warn(report, "OPENING_BALANCE_EQUITY", "«" + account.FullName + "» tiene saldo " + (-net).ToString("N2") + ". Es una cuenta técnica de QuickBooks: el contador debe reclasificarla.", accountListId: account.ListId, accountName: account.FullName);
+                    A1Calculator.Warn(report, "OPENING_BALANCE_EQUITY", "«" + account.FullName + "» tiene saldo " + (-net).ToString("N2") + ". Es una cuenta técnica de QuickBooks: el contador debe reclasificarla.", accountId: account.ListId, accountName: account.FullName);
                 }
             }
 

@@ -102,7 +102,7 @@ namespace FENTAZO_Desktop.Fiscal
                 : transactions.Where(t => t != null && !t.IsVoided).ToList();
             foreach (string format in new[] { "607", "606" })
             {
-                var direction = format == "607" ? FiscalDirection.Sales : FiscalDirection.Purchases;
+                var direction = format == "607" ? FiscalDirection.Sale : FiscalDirection.Purchase;
                 // This holds every remaining transaction of the direction. If it is empty, the
                 // format gets no links and no label, which can lead to J_NO_FORMATS.
                 List<FiscalTransaction> month = all.Where(t => t.Direction == direction).ToList();
@@ -307,5 +307,171 @@ namespace FENTAZO_Desktop.Fiscal
         public ComplementaryInputs Inputs { get; set; }
         public ComplementaryContext Context { get; set; }
         public ComplementaryReport Report { get; set; }
+    }
+
+    /// <summary>
+    /// Workflow of the Formato J and the ACTIVO form, shaped like the D annexes and the
+    /// liquidation: typed inputs, links from the saved 606/607, the approved A-1 and the
+    /// approved liquidation, drafts and approvals sealed with the SHA-256 of their payload.
+    /// </summary>
+    public static class ComplementaryService
+    {
+        /// <summary>
+        /// The same settings as the other annexes: they fix the exact JSON that is hashed, and
+        /// decimals are read back exactly for VerifyRun.
+        /// </summary>
+        private static readonly JsonSerializerSettings JsonSettings = new JsonSerializerSettings
+        {
+            Formatting = Formatting.None,
+            DateFormatString = "yyyy-MM-ddTHH:mm:ss",
+            ObjectCreationHandling = ObjectCreationHandling.Replace,
+            FloatParseHandling = FloatParseHandling.Decimal,
+            Converters = { new Newtonsoft.Json.Converters.StringEnumConverter() }
+        };
+
+        /// <summary>Only saved values under these form prefixes belong to the annex's inputs.</summary>
+        public static readonly string[] ValuePrefixes = { ComplementaryForms.J + ":", ComplementaryForms.Assets + ":" };
+
+        public static DAnnexStore OpenStore(DatabaseManager database)
+        {
+            return new DAnnexStore(database, A1Service.CurrentCompanyKey(), ComplementaryForms.RunFormCode);
+        }
+
+        public static ComplementaryInputs LoadInputs(DAnnexStore store, int fiscalYear)
+        {
+            return new ComplementaryInputs { Values = store.LoadValues(fiscalYear, ValuePrefixes) };
+        }
+
+        /// <summary>
+        /// Links the year's saved 606/607, the approved A-1 ("A1C:box") and the approved
+        /// liquidation ("IR2:12"). A missing source adds no link.
+        /// </summary>
+        public static ComplementaryContext BuildContext(DAnnexStore store, int fiscalYear)
+        {
+            var context = new ComplementaryContext { FiscalYear = fiscalYear };
+            List<string> voided;
+            List<FiscalSourceDocument> documents = FiscalPeriodLoader.LoadYear(store.Database, fiscalYear, out voided);
+            ComplementaryCalculator.AddFormats(context, FiscalNormalizer.Normalize(documents, voided).Transactions);
+
+            A1RunInfo a1Run = new A1Store(store.Database, store.CompanyKey, "A1").LoadLatestApprovedRun(fiscalYear);
+            A1RunPayload a1Payload = A1Service.ReadPayload(a1Run);
+            if (a1Payload != null && a1Payload.Report != null)
+            {
+                // Group 5 (accumulated depreciation) is taken as an absolute value, as in the D annexes.
+                foreach (A1ReportLine line in a1Payload.Report.Lines)
+                    context.Links["A1C:" + line.Code] = line.Code == "5" || line.Code.StartsWith("5.", StringComparison.Ordinal)
+                        ? Math.Abs(line.FinalAmount) : line.FinalAmount;
+                context.LinkLabels["A1C"] = "A-1 " + fiscalYear + " aprobado, revisión " + a1Run.Revision;
+            }
+
+            A1RunInfo liquidationRun;
+            LiquidationReport liquidation = LiquidationService.LoadApproved(
+                LiquidationService.OpenStore(store.Database, store.CompanyKey), fiscalYear, out liquidationRun);
+            if (liquidation != null)
+            {
+                context.Links["IR2:12"] = liquidation.TaxLiquidated;
+                context.LinkLabels["IR2"] = "Liquidación " + fiscalYear + " aprobada, revisión " + liquidationRun.Revision;
+            }
+
+            return context;
+        }
+
+        public static ComplementaryReport Generate(ComplementaryInputs inputs, ComplementaryContext context, string user)
+        {
+            ComplementaryReport report = ComplementaryCalculator.Calculate(inputs, context);
+            report.GeneratedAt = DateTime.Now;
+            report.GeneratedBy = user;
+            return report;
+        }
+
+        public static A1RunInfo SaveDraftRun(DAnnexStore store, ComplementaryInputs inputs, ComplementaryContext context, ComplementaryReport report, string user)
+        {
+            string json = Serialize(inputs, context, report);
+            return store.SaveRun(context.FiscalYear, report, "Borrador", json, A1Service.Hash(json), user, null);
+        }
+
+        /// <summary>Blocks refuse approval; warnings need the reviewer's name. A refusal saves nothing.</summary>
+        public static A1RunInfo Approve(DAnnexStore store, ComplementaryInputs inputs, ComplementaryContext context, ComplementaryReport report, string user, string warningsReviewedBy)
+        {
+            if (!report.CanApprove)
+                throw new InvalidOperationException(
+                    "El anexo J y el ACTIVO tienen " + report.BlockingIssues.Count() + " bloqueos. Resuélvalos antes de aprobar.");
+            if (report.Warnings.Any() && string.IsNullOrWhiteSpace(warningsReviewedBy))
+                throw new InvalidOperationException(
+                    "Marque que revisó las " + report.Warnings.Count() + " advertencias antes de aprobar.");
+            string json = Serialize(inputs, context, report);
+            return store.SaveRun(context.FiscalYear, report, "Aprobado", json, A1Service.Hash(json), user, warningsReviewedBy);
+        }
+
+        public static ComplementaryPayload ReadPayload(A1RunInfo run)
+        {
+            if (run == null || string.IsNullOrWhiteSpace(run.PayloadJson))
+                return null;
+            return JsonConvert.DeserializeObject<ComplementaryPayload>(run.PayloadJson, JsonSettings);
+        }
+
+        public static ComplementaryReport LoadApproved(DAnnexStore store, int fiscalYear, out A1RunInfo run)
+        {
+            run = store.LoadLatestApprovedRun(fiscalYear);
+            ComplementaryPayload payload = ReadPayload(run);
+            return payload == null ? null : payload.Report;
+        }
+
+        /// <summary>Checks the stored hash and recalculates the run from its own inputs and context.</summary>
+        public static List<string> VerifyRun(A1RunInfo run)
+        {
+            var issues = new List<string>();
+            if (!string.Equals(A1Service.Hash(run.PayloadJson), run.PayloadHash, StringComparison.OrdinalIgnoreCase))
+                issues.Add("La huella SHA-256 no coincide: el contenido guardado fue alterado.");
+            ComplementaryPayload payload = ReadPayload(run);
+            ComplementaryReport recomputed = ComplementaryCalculator.Calculate(payload.Inputs, payload.Context);
+            foreach (WorksheetLine line in payload.Report.Lines)
+            {
+                decimal fresh = recomputed.Amount(line.Key);
+                if (fresh != line.Amount)
+                    issues.Add(line.Form + " " + line.Code + " " + line.Column + ": guardado "
+                        + line.Amount.ToString("N2") + ", recalculado " + fresh.ToString("N2") + ".");
+            }
+            return issues;
+        }
+
+        public static string Serialize(ComplementaryInputs inputs, ComplementaryContext context, ComplementaryReport report)
+        {
+            var payload = new ComplementaryPayload
+            {
+                CatalogVersion = report.CatalogVersion,
+                Inputs = inputs,
+                Context = context,
+                Report = report
+            };
+            return JsonConvert.SerializeObject(payload, JsonSettings);
+        }
+    }
+
+    /// <summary>Excel of a J and ACTIVO run: one sheet per form and the reconciliation.</summary>
+    public static class ComplementaryExport
+    {
+        public static void ExportExcel(ComplementaryReport report, A1RunInfo run, string path)
+        {
+            using (var package = new ExcelPackage())
+            {
+                ExcelWorksheet j = package.Workbook.Worksheets.Add("Anexo J");
+                DAnnexExport.Header(j, "Anexo J — IR-2 " + report.FiscalYear, run);
+                DAnnexExport.WriteLines(j, report.Form(ComplementaryForms.J));
+                ExcelWorksheet assets = package.Workbook.Worksheets.Add("ACTIVO");
+                DAnnexExport.Header(assets, "Impuesto sobre los activos — IR-2 " + report.FiscalYear, run);
+                DAnnexExport.WriteLines(assets, report.Form(ComplementaryForms.Assets));
+                DAnnexExport.WriteIssues(package, "Conciliación del anexo J y el ACTIVO — IR-2 " + report.FiscalYear, run, report,
+                    new Dictionary<string, decimal>
+                    {
+                        { "Total de ingresos (J casilla 1.9)", report.SalesTotal },
+                        { "Gastos con comprobante (J casilla 2.6)", report.PurchasesTotal },
+                        { "Impuesto a los activos (ACTIVO casilla 39)", report.AssetTax },
+                        { "Diferencia a pagar (ACTIVO casilla 41)", report.AssetTaxDifference },
+                        { "Total a pagar (ACTIVO casilla 45)", report.AssetTaxDue }
+                    });
+                package.SaveAs(new System.IO.FileInfo(path));
+            }
+        }
     }
 }

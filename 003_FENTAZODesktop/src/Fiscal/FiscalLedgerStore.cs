@@ -64,7 +64,7 @@ namespace FENTAZO_Desktop.Fiscal
         /// Returns adjustments only for the requested forms, compared case-insensitively, in
         /// insertion order. Null or empty formCodes gives an empty list.
         /// </summary>
-        public List<FiscalAdjustment> LoadAdjustments(int month, int year, IList<string> formCodes)
+        public List<FiscalAdjustment> LoadAdjustments(int month, int year, params string[] formCodes)
         {
             var formFilter = new HashSet<string>(formCodes ?? new string[0], StringComparer.OrdinalIgnoreCase);
             var table = _database.ExecuteQuery(@"

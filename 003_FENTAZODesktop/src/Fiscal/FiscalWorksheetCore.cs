@@ -138,10 +138,10 @@ namespace FENTAZO_Desktop.Fiscal
             => Linked(form, code, code, null, label, section, link, source);
 
         protected WorksheetLine Linked(string form, string code, string display, string column, string label,
-            string section, decimal? link, string source, bool optional = false)
+            string section, decimal? link, string source, bool withRow = false)
         {
             // Casilla opcional sin dato de origen: nace como dato capturable
-            if (optional && !link.HasValue)
+            if (withRow && !link.HasValue)
                 return Input(form, code, display, column, label, section);
             _inputs.TryGetValue(form + ":" + code, out var manual);
             // A manual entry always wins over the link, even when the link has a value. The link
