@@ -134,6 +134,14 @@ namespace FENTAZO_Desktop.QBSDK
                     }
                 }
 
+                // Without a registered processor, the stand-in (stubs/QBXMLRP2Stub) answers from the
+                // company file that QB_STUB_COMPANY_FILE names.
+                if (type == null && !string.IsNullOrEmpty(QBXMLRP2Stub.RequestProcessor.CompanyFile))
+                {
+                    type = typeof(QBXMLRP2Stub.RequestProcessor);
+                    successfulProgId = type.FullName;
+                }
+
                 if (type == null)
                 {
                     FileLogger.Error("No se pudo encontrar ningún RequestProcessor válido");

@@ -167,6 +167,10 @@ namespace FENTAZO_Desktop.QBSDK
                     }
                 }
 
+                // As in QBSDKManager.Connect: the stand-in when QB_STUB_COMPANY_FILE names its file.
+                if (!string.IsNullOrEmpty(QBXMLRP2Stub.RequestProcessor.CompanyFile))
+                    return new QBXMLRP2Stub.RequestProcessor();
+
                 Debug.WriteLine("No se pudo crear RequestProcessor con ningún ProgID");
                 return null;
             }
