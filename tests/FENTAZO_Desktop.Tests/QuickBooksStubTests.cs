@@ -1,0 +1,109 @@
+using FENTAZO_Desktop.Bank.Bpd;
+using FENTAZO_Desktop.QBSDK;
+using Xunit;
+
+/// <summary>
+/// The jobs that read QuickBooks, run against the request-processor stand-in (stubs/QBXMLRP2Stub)
+/// on a company file each test writes: QBSDKManager creates the stand-in because no ProgID resolves
+/// here and QB_STUB_COMPANY_FILE names that file.
+/// </summary>
+public sealed class QuickBooksStubTests : IDisposable
+{
+    private const string Company = """
+        <Company>
+          <CompanyRet><CompanyName>Comercial Demo SRL</CompanyName></CompanyRet>
+          <AccountRet><ListID>A-BPD</ListID><Name>Banco Popular</Name><FullName>Banco Popular</FullName><IsActive>true</IsActive><AccountType>Bank</AccountType><AccountNumber>1010</AccountNumber><TotalBalance>150000.00</TotalBalance></AccountRet>
+          <AccountRet><ListID>A-OLD</ListID><Name>Banco Cerrado</Name><FullName>Banco Cerrado</FullName><IsActive>false</IsActive><AccountType>Bank</AccountType><AccountNumber>1020</AccountNumber><TotalBalance>999.00</TotalBalance></AccountRet>
+          <AccountRet><ListID>A-HON</ListID><Name>Honorarios profesionales</Name><FullName>Honorarios profesionales</FullName><IsActive>true</IsActive><AccountType>Expense</AccountType><AccountNumber>6100</AccountNumber></AccountRet>
+          <VendorRet><ListID>V-LOC</ListID><Name>Papeleria Central</Name><IsActive>true</IsActive><AccountNumber>101010101</AccountNumber></VendorRet>
+          <VendorRet><ListID>V-EXT</ListID><Name>Cloud Services Inc</Name><IsActive>true</IsActive><VendorAddress><Country>USA</Country></VendorAddress><CurrencyRef><FullName>US Dollar</FullName></CurrencyRef></VendorRet>
+          <ItemServiceRet><ListID>I-ASE</ListID><FullName>Asesoria</FullName><IsActive>true</IsActive><SalesOrPurchase><AccountRef><FullName>Honorarios profesionales</FullName></AccountRef></SalesOrPurchase></ItemServiceRet>
+          <BillRet><TxnID>B-1</TxnID><TxnDate>2024-03-05</TxnDate><VendorRef><ListID>V-LOC</ListID><FullName>Papeleria Central</FullName></VendorRef><RefNumber>B0100000001</RefNumber><DueDate>2024-04-04</DueDate><AmountDue>1180.00</AmountDue><ExchangeRate>1</ExchangeRate><Memo>Asesoria marzo</Memo><IsPaid>false</IsPaid>
+            <ItemLineRet><ItemRef><ListID>I-ASE</ListID><FullName>Asesoria</FullName></ItemRef><Amount>1180.00</Amount></ItemLineRet></BillRet>
+          <BillRet><TxnID>B-EXT</TxnID><TxnDate>2024-03-10</TxnDate><VendorRef><ListID>V-EXT</ListID><FullName>Cloud Services Inc</FullName></VendorRef><RefNumber>INV-77</RefNumber><DueDate>2024-03-10</DueDate><AmountDue>2000.00</AmountDue><ExchangeRate>1</ExchangeRate><IsPaid>true</IsPaid>
+            <ExpenseLineRet><AccountRef><ListID>A-HON</ListID><FullName>Honorarios profesionales</FullName></AccountRef><Amount>2000.00</Amount></ExpenseLineRet></BillRet>
+          <BillRet><TxnID>B-APR</TxnID><TxnDate>2024-04-02</TxnDate><VendorRef><ListID>V-LOC</ListID><FullName>Papeleria Central</FullName></VendorRef><RefNumber>B0100000009</RefNumber><AmountDue>300.00</AmountDue><ExchangeRate>1</ExchangeRate><IsPaid>false</IsPaid></BillRet>
+          <VendorCreditRet><TxnID>VC-1</TxnID><TxnDate>2024-03-05</TxnDate><VendorRef><ListID>V-LOC</ListID><FullName>Papeleria Central</FullName></VendorRef><RefNumber>B0400000001</RefNumber><AmountDue>-100.00</AmountDue><Memo>B0100000001</Memo></VendorCreditRet>
+          <BillPaymentCheckRet><TxnID>P-1</TxnID><TxnDate>2024-03-20</TxnDate><PayeeEntityRef><ListID>V-LOC</ListID><FullName>Papeleria Central</FullName></PayeeEntityRef><BankAccountRef><ListID>A-BPD</ListID><FullName>Banco Popular</FullName></BankAccountRef><TotalAmount>500.00</TotalAmount><RefNumber>2001</RefNumber>
+            <AppliedToTxnRet><TxnID>B-1</TxnID><TxnType>Bill</TxnType><PaymentAmount>500.00</PaymentAmount></AppliedToTxnRet></BillPaymentCheckRet>
+          <BillPaymentCreditCardRet><TxnID>P-2</TxnID><TxnDate>2024-03-25</TxnDate><PayeeEntityRef><ListID>V-EXT</ListID><FullName>Cloud Services Inc</FullName></PayeeEntityRef><CreditCardAccountRef><ListID>A-TC</ListID><FullName>Tarjeta</FullName></CreditCardAccountRef><TotalAmount>2000.00</TotalAmount>
+            <AppliedToTxnRet><TxnID>B-EXT</TxnID><TxnType>Bill</TxnType><PaymentAmount>2000.00</PaymentAmount></AppliedToTxnRet></BillPaymentCreditCardRet>
+          <CheckRet><TxnID>C-1</TxnID><TxnDate>2024-03-05</TxnDate><AccountRef><ListID>A-BPD</ListID><FullName>Banco Popular</FullName></AccountRef><PayeeEntityRef><ListID>V-LOC</ListID><FullName>Papeleria Central</FullName></PayeeEntityRef><RefNumber>2000</RefNumber><Amount>250.00</Amount></CheckRet>
+          <CheckRet><TxnID>C-APR</TxnID><TxnDate>2024-04-05</TxnDate><AccountRef><ListID>A-BPD</ListID></AccountRef><RefNumber>2002</RefNumber><Amount>75.00</Amount></CheckRet>
+        </Company>
+        """;
+
+    private readonly string file = Path.Combine(Path.GetTempPath(), "qb-company-" + Guid.NewGuid().ToString("N") + ".xml");
+    private readonly QBSDKManager qb = new QBSDKManager();
+
+    public QuickBooksStubTests()
+    {
+        File.WriteAllText(file, Company);
+        Environment.SetEnvironmentVariable("QB_STUB_COMPANY_FILE", file);
+        Assert.True(qb.Connect());
+    }
+
+    public void Dispose()
+    {
+        qb.Disconnect();
+        Environment.SetEnvironmentVariable("QB_STUB_COMPANY_FILE", null);
+        File.Delete(file);
+    }
+
+    [Fact]
+    public void Formato606_ReadsTheMonthsBillsAndCreditsWithTheirPayments()
+    {
+        var bills = new QBBillQuery(qb).QueryBillsByDateRange(new DateTime(2024, 3, 1), new DateTime(2024, 3, 31));
+        var payments = new QBBillPaymentQuery(qb).QueryBillPaymentsByDateRange(new DateTime(2024, 3, 1), new DateTime(2024, 3, 31));
+
+        Assert.Equal(new[] { "B-1", "VC-1", "B-EXT" }, bills.Select(b => b.TxnID));
+        Assert.Equal(("VendorCredit", 100m), (bills[1].DocumentType, bills[1].AmountDue));
+        // The item line's account comes from the ItemQuery the bill query sends for I-ASE.
+        Assert.Equal("Honorarios profesionales", bills[0].JournalEntries.Single().Cuenta);
+        // Formato606Window joins payments to bills by the bill's TxnID.
+        var check = Assert.Single(payments[bills[0].TxnID]);
+        Assert.Equal(("Check", 500m, "A-BPD"), (check.PaymentType, check.PaymentAmount, check.PaymentAccountListID));
+        Assert.Equal(("CreditCard", new DateTime(2024, 3, 25)), (payments["B-EXT"].Single().PaymentType, payments["B-EXT"].Single().PaymentDate));
+    }
+
+    [Fact]
+    public void CheckPrinting_ReadsBillPaymentChecksAndWrittenChecksOfTheRange()
+    {
+        var checks = new QBCheckQuery(qb).QueryChecks(new DateTime(2024, 3, 1), new DateTime(2024, 3, 31));
+
+        Assert.Equal(new[] { ("C-1", "Check", "2000", 250m), ("P-1", "BillPaymentCheck", "2001", 500m) },
+            checks.Select(c => (c.TxnID, c.CheckSource, c.CheckNumber, c.Amount)));
+        Assert.Equal("B-1", checks[1].AppliedToBillTxnID);
+    }
+
+    [Fact]
+    public void PagosPopular_TurnsTheDaysBillsIntoTheBpdFile()
+    {
+        var bills = BpdBillSource.Load(qb, new DateTime(2024, 3, 5, 15, 0, 0));
+        // PagosPopularWindow.AddRow and ToPayment: the bill's vendor, number, amount and memo, with
+        // the account and bank the user keeps in the supplier's record.
+        var payments = bills.Select(b => new BpdPayment
+        {
+            DestinationAccount = "123456789", AccountType = "1", BankCode = BpdLayout.PopularBankCode,
+            BeneficiaryName = b.VendorFullName, Reference = b.RefNumber, Description = b.Memo,
+            Amount = Math.Abs(b.AmountDue), CurrencyCode = BpdLayout.MapCurrency(null)
+        }).ToList();
+        var result = BpdTxt.TryBuild(new BpdFileRequest
+        {
+            CompanyNumber = "12345", CompanyRnc = "131000001", CompanyName = "Comercial Demo SRL",
+            Sequence = 1, EffectiveDate = new DateTime(2024, 3, 6), SentAt = new DateTime(2024, 3, 5), Payments = payments
+        });
+
+        Assert.Equal("B-1", Assert.Single(bills).TxnID);
+        Assert.True(result.Ok, string.Join("; ", result.Errors));
+        var row = result.Content.Split("\r\n")[1];
+        Assert.Contains("0000000118000", row);
+        Assert.Contains("Papeleria Central", row);
+    }
+
+    [Fact]
+    public void ABillQuickBooksDoesNotHold_IsAnsweredWithNoMatchAndReadAsNone()
+    {
+        Assert.Null(new QBBillQuery(qb).QueryBillByTxnID("NO-EXISTE"));
+    }
+}
