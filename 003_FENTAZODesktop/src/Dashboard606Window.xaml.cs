@@ -369,7 +369,7 @@ namespace FENTAZO_Desktop
             };
 
             chartTendencia.AxisX.Add(CreateAxis(MesesCortos));
-            chartTendencia.AxisY.Add(CreateAxis(label: v => Compact(v), showArea: true));
+            chartTendencia.AxisY.Add(CreateAxis(formatter: v => Compact(v), showSeparator: true));
             // This keeps the baseline at zero even when every value is small.
             chartTendencia.AxisY[0].MinValue = 0;
         }

@@ -340,7 +340,7 @@ namespace FENTAZO_Desktop
             };
 
             chartTendencia.AxisX.Add(DashboardChartHelper.CreateAxis(DashboardChartHelper.MesesCortos));
-            chartTendencia.AxisY.Add(DashboardChartHelper.CreateAxis(labeler: v => DashboardChartHelper.Compact(v), separated: true));
+            chartTendencia.AxisY.Add(DashboardChartHelper.CreateAxis(formatter: v => DashboardChartHelper.Compact(v), showSeparator: true));
             // The value axis starts at zero.
             chartTendencia.AxisY[0].MinValue = 0;
         }
