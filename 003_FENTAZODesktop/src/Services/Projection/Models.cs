@@ -75,6 +75,79 @@ namespace FENTAZO_Desktop.Services.Projection
         public ProjectionAssumptions Assumptions { get; set; } = new();
     }
 
+    /// <summary>
+    /// A new profile closes its fiscal year on December 31; the other defaults are the table's.
+    /// </summary>
+    public sealed class FiscalCompanyProfile
+    {
+        public string TaxpayerType { get; set; } = "Persona jurídica";
+        public string TaxRegime { get; set; } = "Ordinario";
+        public int FiscalYearEndMonth { get; set; } = 12;
+        public int FiscalYearEndDay { get; set; } = 31;
+        public string EconomicActivity { get; set; }
+        public decimal AnnualRevenueReference { get; set; }
+        public bool IsWithholdingAgent { get; set; } = true;
+        public bool IsLargeTaxpayer { get; set; }
+        public string Currency { get; set; } = "DOP";
+        public decimal MinimumCash { get; set; }
+    }
+
+    public sealed class FiscalRuleVersion
+    {
+        public string PackageVersion { get; set; }
+        public DateTime EffectiveFrom { get; set; }
+        public string Source { get; set; }
+    }
+
+    public sealed class FiscalObligation
+    {
+        public string TaxCode { get; set; }
+        public string FormCode { get; set; }
+        public string Period { get; set; }
+        public DateTime DueDate { get; set; }
+        public decimal Amount { get; set; }
+        public string Status { get; set; } = "Proyectado";
+        public string Formula { get; set; }
+        public string RuleVersion { get; set; }
+        public string Source { get; set; }
+    }
+
+    public sealed class ProjectionAssumptions
+    {
+        public decimal SalesGrowthPercent { get; set; }
+        public decimal PurchaseGrowthPercent { get; set; }
+        public decimal AnnualTaxableProfit { get; set; }
+        public decimal PriorYearGrossIncome { get; set; }
+        public decimal PriorYearIncomeTax { get; set; }
+        public decimal PriorYearTaxCredits { get; set; }
+        public decimal TaxableAssets { get; set; }
+        public decimal IsrCredits { get; set; }
+        public decimal PreviousItbisCredit { get; set; }
+        public decimal MonthlyPayrollWithholding { get; set; }
+        public decimal MonthlyForeignPaymentWithholding { get; set; }
+        public decimal ProjectedNetMarginPercent { get; set; }
+    }
+
+    public sealed class ProjectionInputMonth
+    {
+        public DateTime Month { get; set; }
+        public decimal Sales { get; set; }
+        public decimal ItbisSales { get; set; }
+        public decimal Purchases { get; set; }
+        public decimal ItbisPurchases { get; set; }
+        public decimal ItbisWithheld { get; set; }
+        public decimal IsrWithheld { get; set; }
+    }
+
+    public sealed class ProjectionSnapshot
+    {
+        public string Id { get; set; } = Guid.NewGuid().ToString("N");
+        public DateTime CreatedAt { get; set; } = DateTime.Now;
+        public string RuleVersion { get; set; }
+        public IList<ProjectionInputMonth> Months { get; set; } = new List<ProjectionInputMonth>();
+        public IList<ProjectionWarning> Issues { get; set; } = new List<ProjectionWarning>();
+    }
+
     public sealed class DominicanFiscalRuleProvider : IFiscalRuleProvider
     {
         public const string CurrentVersion = "DO-2026.1";
