@@ -75,6 +75,9 @@ namespace FENTAZO_Desktop.Tests
             A1RunInfo approved = ComplementaryService.Approve(j, jInputs, jContext, jReport, "tester", "tester");
             Assert.Equal(draft.Revision + 1, approved.Revision);
             Assert.Empty(ComplementaryService.VerifyRun(j.LoadRun(approved.Id)));
+            string xlsx = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xlsx");
+            ComplementaryExport.ExportExcel(jReport, approved, xlsx);
+            Assert.True(new FileInfo(xlsx).Length > 0);
             Assert.Equal(1000m, ComplementaryService.LoadApproved(j, Year, out _).AssetTax);
 
             // The IR-2 draft takes every approved annex: the ACTIVO replaces the manual R30.
