@@ -1102,7 +1102,7 @@ namespace FENTAZO_Desktop
                         PeriodoMes INTEGER NOT NULL,
                         PeriodoAno INTEGER NOT NULL,
                         FechaGeneracion DATETIME NOT NULL,
-                        Tipo INTEGER NOT NULL,
+                        Tipo TEXT NOT NULL,
                         Descripcion TEXT NOT NULL,
                         Cantidad INTEGER DEFAULT 0,
                         MontoTotal REAL DEFAULT 0,
