@@ -3,6 +3,7 @@ using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace FENTAZO_Desktop.AI.Infrastructure
 {
@@ -108,5 +109,90 @@ namespace FENTAZO_Desktop.AI.Infrastructure
 
         [JsonProperty("monthsBack")]
         public int MonthsBack { get; set; }
+    }
+
+    /// <summary>
+    /// The body of POST ai/projection's answer. The projection object keeps the model schema's
+    /// snake_case names (projection.itbis_payable_month_end, risk.level, insights.summary...).
+    /// </summary>
+    internal sealed class ProjectionEnvelopeDto
+    {
+        [JsonProperty("projection")]
+        public JObject Projection { get; set; }
+
+        [JsonProperty("fromCache")]
+        public bool FromCache { get; set; }
+
+        [JsonProperty("payloadHash")]
+        public string PayloadHash { get; set; }
+
+        /// <summary>itbisSales, itbisPurchases, withholdings, itbisPayableEstimated.</summary>
+        [JsonProperty("deterministic")]
+        public JObject Deterministic { get; set; }
+
+        [JsonProperty("modelName")]
+        public string ModelName { get; set; }
+
+        [JsonProperty("schemaValidationOk")]
+        public bool SchemaValidationOk { get; set; }
+
+        [JsonProperty("schemaValidationResult")]
+        public string SchemaValidationResult { get; set; }
+
+        [JsonProperty("rawModelResponseJson")]
+        public JToken RawModelResponseJson { get; set; }
+    }
+
+    internal sealed class ChatRequestDto
+    {
+        [JsonProperty("companyId")]
+        public string CompanyId { get; set; }
+
+        [JsonProperty("tenantDbPath")]
+        public string TenantDbPath { get; set; }
+
+        /// <summary>Null starts a new session; the answer carries the id to send next time.</summary>
+        [JsonProperty("sessionId")]
+        public string SessionId { get; set; }
+
+        [JsonProperty("prompt")]
+        public string Prompt { get; set; }
+
+        [JsonProperty("period")]
+        public string Period { get; set; }
+
+        [JsonProperty("enableProcessHelp")]
+        public bool EnableProcessHelp { get; set; }
+
+        [JsonProperty("enableDbInsight")]
+        public bool EnableDbInsight { get; set; }
+    }
+
+    internal sealed class ChatResponseDto
+    {
+        [JsonProperty("sessionId")]
+        public string SessionId { get; set; }
+
+        [JsonProperty("answer")]
+        public string Answer { get; set; }
+
+        /// <summary>A projection in the model schema, when the answer carries one.</summary>
+        [JsonProperty("structured")]
+        public JObject Structured { get; set; }
+
+        [JsonProperty("schemaValidationOk")]
+        public bool SchemaValidationOk { get; set; }
+
+        [JsonProperty("schemaValidationResult")]
+        public string SchemaValidationResult { get; set; }
+
+        [JsonProperty("modelName")]
+        public string ModelName { get; set; }
+
+        [JsonProperty("tokensIn")]
+        public int TokensIn { get; set; }
+
+        [JsonProperty("tokensOut")]
+        public int TokensOut { get; set; }
     }
 }
