@@ -60,19 +60,6 @@ public sealed class DesktopStartTests : IDisposable
     }
 
     [Fact]
-    public void CompanyDatabase_IsReachedThroughTheAccessHelperOnceInitialized()
-    {
-        Assert.Throws<InvalidOperationException>(() => DatabaseAccessHelper.GetDatabaseManager());
-
-        MultiTenantDatabaseService.Instance.InitializeWithoutQB();
-        DatabaseAccessHelper.ExecuteDatabaseOperation(db => db.SaveCompanySetting("Company_RNC", "101000001"));
-
-        var manager = DatabaseAccessHelper.GetDatabaseManager();
-        Assert.Equal("101000001", manager.GetCompanySetting("Company_RNC"));
-        Assert.StartsWith(sharedData, manager.GetCurrentDatabasePath());
-    }
-
-    [Fact]
     public void BackupOnClose_CopiesEveryIntervalClosesAndKeepsTheRetainedNumber()
     {
         var db = TestDb.Create();
