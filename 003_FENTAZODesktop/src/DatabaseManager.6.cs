@@ -92,22 +92,24 @@ namespace FENTAZO_Desktop
             try
             {
                 // The period filter sits in the LEFT JOIN's ON clause, not in WHERE, so every
-                // active catalog code still yields a row in a month with no invoices, and COALESCE
-                // turns those empty sums into 0. An invoice matches when the first two characters
-                // of its trimmed code equal the catalog code, so a stored "  12abc" lands in row
-                // "12". An invoice with both goods and services adds to both counts.
+                // active catalog code still yields a row in a month with no invoices. COALESCE turns
+                // empty counts into 0. TOTAL always gives amounts as REAL (0.0 when empty), so a
+                // first row of whole numbers cannot type the column as integer and round the rest.
+                // An invoice matches when the first two characters of its trimmed code equal the
+                // catalog code, so a stored "  12abc" lands in row "12". An invoice with both goods
+                // and services adds to both counts.
                 var query = @"
                     SELECT
                         c.Codigo AS TipoBienesServicios,
                         c.Descripcion AS Descripcion,
                         COALESCE(SUM(CASE WHEN f.GoodsAmount > 0 THEN 1 ELSE 0 END), 0) AS CantidadBienes,
-                        COALESCE(SUM(f.GoodsAmount), 0) AS MontoBienes,
+                        TOTAL(f.GoodsAmount) AS MontoBienes,
                         COALESCE(SUM(CASE WHEN f.ServicesAmount > 0 THEN 1 ELSE 0 END), 0) AS CantidadServicios,
-                        COALESCE(SUM(f.ServicesAmount), 0) AS MontoServicios,
-                        COALESCE(SUM(f.TotalInvoicedAmount), 0) AS TotalFacturado,
-                        COALESCE(SUM(f.ITBISInvoiced), 0) AS TotalITBIS,
-                        COALESCE(SUM(f.ITBISRetained), 0) AS TotalITBISRetenido,
-                        COALESCE(SUM(CASE WHEN @2 = 1 AND LOWER(f.BienServicio) = 'bien' THEN f.ITBISInvoiced ELSE f.ITBISProportional END), 0) AS TotalITBISProporcional
+                        TOTAL(f.ServicesAmount) AS MontoServicios,
+                        TOTAL(f.TotalInvoicedAmount) AS TotalFacturado,
+                        TOTAL(f.ITBISInvoiced) AS TotalITBIS,
+                        TOTAL(f.ITBISRetained) AS TotalITBISRetenido,
+                        TOTAL(CASE WHEN @2 = 1 AND LOWER(f.BienServicio) = 'bien' THEN f.ITBISInvoiced ELSE f.ITBISProportional END) AS TotalITBISProporcional
                     FROM Formato606_TipoBienesServiciosCatalog c
                     LEFT JOIN Formato606_Facturas f
                         ON f.PeriodoMes = @0

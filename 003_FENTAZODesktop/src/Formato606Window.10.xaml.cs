@@ -46,6 +46,12 @@ namespace FENTAZO_Desktop
             return text;
         }
 
+        private static string GetText(XmlNode node, string xpath)
+        {
+            var scope = new XmlNodeScope { node = node };
+            return GetNodeText(xpath, ref scope);
+        }
+
         /// <summary>
         /// Auto layout lets the runtime order the fields freely. Such a struct cannot be marshalled
         /// to unmanaged code.

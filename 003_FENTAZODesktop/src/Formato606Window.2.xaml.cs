@@ -765,6 +765,40 @@ namespace FENTAZO_Desktop
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
+
+        private void btnExportComoGrid_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                if (comprasList == null || !comprasList.Any())
+                {
+                    MessageBox.Show("No hay datos para exportar. Primero debes consultar compras.",
+                        "Sin datos", MessageBoxButton.OK, MessageBoxImage.Information);
+                    return;
+                }
+
+                var saveDialog = new System.Windows.Forms.SaveFileDialog
+                {
+                    Title = "Exportar Formato Excel 606",
+                    Filter = "Excel (*.xlsx)|*.xlsx",
+                    FileName = $"Formato606_Excel_{DateTime.Now:yyyyMMdd_HHmmss}"
+                };
+
+                if (saveDialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
+                {
+                    return;
+                }
+
+                ExportToExcelComoGrid(saveDialog.FileName);
+                MessageBox.Show(BuildExportSuccessMessage(), "Éxito", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"Error exportando: {ex.Message}", "Error",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
         #endregion
     }
 }

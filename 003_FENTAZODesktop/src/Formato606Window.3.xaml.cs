@@ -109,6 +109,104 @@ namespace FENTAZO_Desktop
             }
         }
 
+        /// <summary>
+        /// Writes the grid as shown, one column per GridHeaders entry, in the layout that
+        /// LeerFormato606DesdeExcel reads back, plus the goods and services sheet.
+        /// </summary>
+        private void ExportToExcel(string filePath)
+        {
+            using (var package = new ExcelPackage())
+            {
+                var worksheet = package.Workbook.Worksheets.Add("Formato 606");
+                for (int i = 0; i < GridHeaders.Length; i++)
+                    worksheet.Cells[1, i + 1].Value = GridHeaders[i];
+
+                using (var headerRange = worksheet.Cells[1, 1, 1, GridHeaders.Length])
+                {
+                    headerRange.Style.Font.Bold = true;
+                    headerRange.Style.Fill.PatternType = ExcelFillStyle.Solid;
+                    headerRange.Style.Fill.BackgroundColor.SetColor(System.Drawing.Color.LightBlue);
+                }
+
+                for (int i = 0; i < comprasList.Count; i++)
+                {
+                    object[] values = GetGridRowValues(comprasList[i], i);
+                    for (int col = 0; col < values.Length; col++)
+                    {
+                        var cell = worksheet.Cells[i + 2, col + 1];
+                        if (values[col] is decimal amount)
+                        {
+                            cell.Value = Formato606ExportFormat.Round2(amount);
+                            cell.Style.Numberformat.Format = "#,##0.00";
+                        }
+                        else
+                        {
+                            cell.Value = values[col] ?? "";
+                        }
+                    }
+                }
+
+                worksheet.Cells.AutoFitColumns();
+                AddBienesServiciosWorksheetFromCompras(package);
+                package.SaveAs(new FileInfo(filePath));
+            }
+        }
+
+        /// <summary>
+        /// Same columns as ExportToExcel; amounts as the grid shows them in the current culture.
+        /// </summary>
+        private void ExportToCsv(string filePath)
+        {
+            var lines = new List<string> { string.Join(",", GridHeaders.Select(Formato606ExportFormat.CsvField)) };
+            for (int i = 0; i < comprasList.Count; i++)
+            {
+                lines.Add(string.Join(",", GetGridRowValues(comprasList[i], i).Select(v => v is decimal amount
+                    ? Formato606ExportFormat.CsvGridAmount(amount, System.Globalization.CultureInfo.CurrentCulture)
+                    : Formato606ExportFormat.CsvField(v?.ToString()))));
+            }
+
+            File.WriteAllLines(filePath, lines, new System.Text.UTF8Encoding(true));
+        }
+
+        /// <summary>
+        /// One value per GridHeaders entry. Dates go as YYYYMM plus day, 0 when unset, as in the
+        /// Formato Excel 606 sheet.
+        /// </summary>
+        private static object[] GetGridRowValues(BillInfo c, int index)
+        {
+            bool hasDocumentDate = c.DocumentDate != default;
+            bool hasPaymentDate = c.PaymentDate != default && c.PaymentDate != DateTime.MinValue;
+            return new object[]
+            {
+                c.RowNumber > 0 ? c.RowNumber : index + 1, c.VendorTaxID, c.VendorTaxIDType, c.TipoBienesServicios,
+                c.BienServicio, c.RefNumber, c.ModifiedNCF,
+                hasDocumentDate ? c.DocumentDate.Year * 100 + c.DocumentDate.Month : 0, hasDocumentDate ? c.DocumentDate.Day : 0,
+                hasPaymentDate ? c.PaymentDate.Year * 100 + c.PaymentDate.Month : 0, hasPaymentDate ? c.PaymentDate.Day : 0,
+                c.ServicesAmount, c.GoodsAmount, c.TotalInvoicedAmount, c.ITBISInvoiced, c.ITBISRetained,
+                c.ITBISProportional, c.ITBISCost, c.ITBISAdvance, c.ITBISReceived, c.ISRRetentionType,
+                c.ISRRetentionAmount, c.ISRRetentionAdditionalAmount, c.ISCAmount, c.OtrosImpuestosAmount,
+                c.LegalTipAmount, c.PaymentMethod, c.Status
+            };
+        }
+
+        private string BuildExportSuccessMessage()
+        {
+            var mensaje = $"Exportación completada exitosamente.\nRegistros exportados: {comprasList.Count}";
+            return string.IsNullOrEmpty(_ultimaExclusionProveedores) ? mensaje : mensaje + "\n" + _ultimaExclusionProveedores;
+        }
+
+        /// <summary>
+        /// The saved period's summary by type of goods and services, with its TOTAL row and the
+        /// company's proportional ITBIS rule for goods. Empty without a database.
+        /// </summary>
+        private List<DatabaseManager.ResumenTipoBienesServicios> GetResumenTipoBienesServiciosParaPeriodoActual()
+        {
+            if (databaseManager == null || !TryGetPeriodo606(out int mes, out int ano))
+                return new List<DatabaseManager.ResumenTipoBienesServicios>();
+
+            return databaseManager.GetFormato606ReporteTipoBienesServicios(mes, ano, includeTotalRow: true, includeTaxApportionment: true);
+        }
+
         private void AddResumenTipoBienesServiciosWorksheet(ExcelPackage package)
         {
             var resumen = GetResumenTipoBienesServiciosParaPeriodoActual();

@@ -21,7 +21,7 @@ using DocumentFormat.OpenXml;
 using A = DocumentFormat.OpenXml.Drawing;
 using DW = DocumentFormat.OpenXml.Drawing.Wordprocessing;
 using PIC = DocumentFormat.OpenXml.Drawing.Pictures;
-using static FENTAZO_Desktop.Fiscal.Formato606ReportCalculator;
+using static FENTAZO_Desktop.Fiscal.Formato606Totals;
 using FENTAZO_Desktop.Fiscal;
 using FENTAZO_Desktop.QBSDK;
 using System.Diagnostics;
@@ -35,7 +35,7 @@ using WinForms = System.Windows.Forms;
 using Newtonsoft.Json;
 using System.Data.SQLite;
 using FENTAZO_Desktop;
-using static FENTAZO_Desktop.QBSDK.QBXMLMessages;
+using static FENTAZO_Desktop.QBSDK.QBXmlHelper;
 using System.IO.Compression;
 
 namespace FENTAZO_Desktop

@@ -1,0 +1,123 @@
+using FENTAZO_Desktop.Fiscal;
+using FENTAZO_Desktop.QBSDK;
+using Xunit;
+
+namespace FENTAZO_Desktop.Tests
+{
+    /// <summary>
+    /// The Formato 606 window (D4) and its configuration (D5), through the classes beneath them.
+    /// </summary>
+    public class Formato606Tests
+    {
+        private static readonly DateTime March5 = new DateTime(2024, 3, 5);
+
+        private static List<QBBillQuery.BillInfo> Bills() => new List<QBBillQuery.BillInfo>
+        {
+            new QBBillQuery.BillInfo { TxnID = "B-1", TxnDate = March5, DocumentDate = March5, PaymentDate = new DateTime(2024, 3, 20),
+                VendorTaxID = "101010101", VendorTaxIDType = "1", RefNumber = "B0100000001", TipoBienesServicios = "02 - GASTOS POR TRABAJOS, SUMINISTROS Y SERVICIOS",
+                BienServicio = "Servicio", ServicesAmount = 1000m, TotalInvoicedAmount = 1000m, ITBISInvoiced = 180m, ITBISRetained = 54m,
+                ISRRetentionType = "02 - HONORARIOS POR SERVICIOS INDEPENDIENTES", ISRRetentionAmount = 100m, PaymentMethod = "02", ExchangeRate = 1m },
+            new QBBillQuery.BillInfo { TxnID = "B-2", TxnDate = March5, DocumentDate = March5, PaymentDate = DateTime.MinValue,
+                VendorTaxID = "00112345678", VendorTaxIDType = "2", RefNumber = "B0100000002", TipoBienesServicios = "09",
+                BienServicio = "Bien", GoodsAmount = 500.555m, TotalInvoicedAmount = 500.555m, ITBISInvoiced = 90.10m, PaymentMethod = "", ExchangeRate = 1m },
+        };
+
+        [Fact]
+        public void SavedPeriodLoadsBackReplacesOnResaveAndSummarisesByType()
+        {
+            var db = TestDb.Create();
+            db.SaveFormato606Data(3, 2024, Bills());
+            db.SaveFormato606Data(3, 2024, Bills());
+
+            var loaded = db.GetFormato606Facturas(3, 2024);
+            Assert.True(db.PeriodoExists606(3, 2024));
+            Assert.Equal(new[] { "B-1", "B-2" }, loaded.Select(b => b.TxnID).OrderBy(x => x));
+            var b1 = loaded.Single(b => b.TxnID == "B-1");
+            Assert.Equal((1000m, 54m, new DateTime(2024, 3, 20), PaymentMethod606Catalog.ChequeTransferenciaDeposito),
+                (b1.ServicesAmount, b1.ITBISRetained, b1.PaymentDate, b1.PaymentMethod));
+            Assert.Equal(PaymentMethod606Catalog.CompraCredito, loaded.Single(b => b.TxnID == "B-2").PaymentMethod);
+
+            var report = db.GetFormato606ReporteTipoBienesServicios(3, 2024, incluirSinMovimiento: false, includeTotalRow: true);
+            Assert.Equal(new[] { "02", "09", "TOTAL" }, report.Select(r => r.TipoBienesServicios));
+            Assert.Equal((1500.555m, 270.10m), (report.Last().TotalFacturado, report.Last().TotalITBIS));
+            Assert.Equal(report.Take(2).Select(r => r.TotalFacturado),
+                db.BuildResumenTipoBienesServiciosFromCompras(loaded).Where(r => r.TotalFacturado != 0m).Select(r => r.TotalFacturado));
+            Assert.Throws<Exception>(() => db.SaveFormato606Data(4, 2024, new List<QBBillQuery.BillInfo>()));
+        }
+
+        [Fact]
+        public void SavedPeriodWrittenInTheDgiiTxtLayoutIsReadBackByTheImporter()
+        {
+            var db = TestDb.Create();
+            db.SaveFormato606Data(3, 2024, Bills());
+            var compras = db.GetFormato606Facturas(3, 2024);
+
+            // The columns Formato606Window.ExportToDgiiTxt writes, with the same formatting classes.
+            string Code(string v) => v.Length >= 2 && v.Substring(0, 2).All(char.IsDigit) ? v.Substring(0, 2) : v;
+            string Date(DateTime d) => d == DateTime.MinValue ? "" : d.ToString("yyyyMMdd");
+            var lines = new List<string> { $"606|131246796|202403|{compras.Count}" };
+            lines.AddRange(compras.Select(c => string.Join("|", new[]
+            {
+                c.VendorTaxID, c.VendorTaxIDType, Code(c.TipoBienesServicios), c.RefNumber, c.ModifiedNCF, Date(c.DocumentDate), Date(c.PaymentDate),
+            }.Concat(new[] { c.ServicesAmount, c.GoodsAmount, c.TotalInvoicedAmount, c.ITBISInvoiced, c.ITBISRetained, c.ITBISProportional,
+                c.ITBISCost, c.ITBISAdvance, c.ITBISReceived }.Select(Formato606ExportFormat.DgiiAmount))
+              .Append(Formato606ExportFormat.IsrRetentionTypeCode(c.ISRRetentionType))
+              .Concat(new[] { c.ISRRetentionAmount, c.ISRRetentionAdditionalAmount, c.ISCAmount, c.OtrosImpuestosAmount, c.LegalTipAmount }
+                .Select(Formato606ExportFormat.DgiiAmount))
+              .Append(Code(PaymentMethod606Catalog.NormalizeOrDefault(c.PaymentMethod, "04 - COMPRA A CREDITO"))))));
+
+            var read = Formato606TxtImport.Parse(lines);
+            Assert.True(read.IsValid, string.Join("; ", read.Errors));
+            Assert.Equal(("131246796", 2024, 3), (read.CompanyRnc, read.Year, read.Month));
+            var services = read.Rows.Single(r => r.Ncf == "B0100000001");
+            Assert.Equal(("02", "02", "02", 1000m, new DateTime(2024, 3, 20)),
+                (services.TipoBienesServicios, services.IsrRetentionType, services.PaymentMethod, services.ServicesAmount, services.PaymentDate));
+            var goods = read.Rows.Single(r => r.Ncf == "B0100000002");
+            Assert.Equal(("09", "04", 500.55m, (DateTime?)null), (goods.TipoBienesServicios, goods.PaymentMethod, goods.GoodsAmount, goods.PaymentDate));
+            Assert.Equal("500.55|500.55|90.1", string.Join("|", lines[2].Split('|').Skip(8).Take(3)));
+        }
+
+        [Fact]
+        public void TxtImportKeepsTheGoodRowsAndReportsTheBadLine()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "606_" + Guid.NewGuid().ToString("N") + ".TXT");
+            File.WriteAllLines(file, new[]
+            {
+                "606|131246796|202403|3",
+                "101010101|1|02|B0100000001||20240305|20240320|1000|0|1000|180|54|0|0|126|0|02|100|0|0|0|0|02",
+                "10101|1|02|B0100000002||20240305||1000|0|1000|180|0|0|0|180|0|||0|0|0|0|04",
+                "00112345678|2|09|B0100000003||20240306||0|500.55|500.55|90.1|0|0|0|90.1|0|||0|0|0|0|04",
+            }, new System.Text.UTF8Encoding(true));
+
+            var result = Formato606TxtImport.ParseFile(file);
+            File.Delete(file);
+
+            Assert.False(result.IsValid);
+            Assert.Equal(new[] { "B0100000001", "B0100000003" }, result.Rows.Select(r => r.Ncf));
+            Assert.Equal(new[] { "Línea 3: RNC/cédula del proveedor inválido (10101)." }, result.Errors);
+            Assert.Equal(1500.55m, result.TotalInvoiced);
+        }
+
+        [Fact]
+        public void AccountAndPaymentMethodConfigurationIsSavedAndReadBack()
+        {
+            var db = TestDb.Create();
+            // The account row as Formato606ConfigWindow saves it: INSERT OR REPLACE keyed on ListID.
+            const string save = @"INSERT OR REPLACE INTO AccountConfig606 (ListID, FullName, Name, TipoBienesServiciosSeleccionado, BienServicio, Itbis, RetencionISR, TipoRetencion)
+                                  VALUES (@0, @1, @2, @3, @4, @5, @6, @7)";
+            db.ExecuteNonQuery(save, "A-HON", "Honorarios", "Honorarios", "02", "Bien", 0, 0, "");
+            db.ExecuteNonQuery(save, "A-HON", "Honorarios", "Honorarios", "02", "Servicio", 1, 1, "02 - HONORARIOS");
+            var accounts = db.ExecuteQuery("SELECT BienServicio, Itbis, TipoRetencion FROM AccountConfig606 WHERE FullName = @0", "Honorarios");
+            Assert.Equal(1, accounts.Rows.Count);
+            Assert.Equal(("Servicio", 1L, "02 - HONORARIOS"), ((string)accounts.Rows[0][0], (long)accounts.Rows[0][1], (string)accounts.Rows[0][2]));
+
+            db.SavePaymentMethod606AccountMapping(new PaymentMethod606AccountMapping { AccountListID = "A-BPD", AccountName = "Banco Popular", DgiiPaymentLabel = "01" });
+            db.SavePaymentMethod606AccountMapping(new PaymentMethod606AccountMapping { AccountListID = "A-BPD", AccountName = "Banco Popular", DgiiPaymentLabel = "02 - CHEQUE/TRANSFERENCIA/DEPÓSITO" });
+            db.SavePaymentMethod606AccountMapping(new PaymentMethod606AccountMapping { AccountListID = "A-TC", AccountName = "Tarjeta", DgiiPaymentLabel = "no existe" });
+            var mappings = db.GetPaymentMethod606AccountMappings();
+            Assert.Equal(new[] { ("A-BPD", "02", PaymentMethod606Catalog.ChequeTransferenciaDeposito), ("A-TC", "04", PaymentMethod606Catalog.CompraCredito) },
+                mappings.Select(m => (m.AccountListID, m.DgiiPaymentCode, m.DgiiPaymentLabel)));
+            Assert.Throws<ArgumentException>(() => db.SavePaymentMethod606AccountMapping(new PaymentMethod606AccountMapping { AccountName = "Sin cuenta" }));
+        }
+    }
+}
