@@ -7,6 +7,7 @@ using Xunit;
 /// on a company file each test writes: QBSDKManager creates the stand-in because no ProgID resolves
 /// here and QB_STUB_COMPANY_FILE names that file.
 /// </summary>
+[Collection("QuickBooks stand-in")]
 public sealed class QuickBooksStubTests : IDisposable
 {
     private const string Company = """
