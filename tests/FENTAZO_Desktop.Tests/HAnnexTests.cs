@@ -44,9 +44,10 @@ public class HAnnexTests
     }
 
     [Fact]
-    public void Approval_saves_a_run_whose_payload_hash_is_its_sha256_and_verifies()
+    public void Approval_saves_a_run_whose_payload_hash_is_its_sha256_and_reaches_the_IR2_draft()
     {
-        var store = HAnnexService.OpenStore(TestDb.Create(), "EMPRESA");
+        var db = TestDb.Create();
+        var store = HAnnexService.OpenStore(db);
         var data = Worksheet(Person("B", "00100000009", 100m), Person("C", "00100000009", 100m), Person("D", "001-0000000-9", null));
 
         var run = HAnnexService.Approve(store, data, 2025, "tester", "tester");
@@ -58,6 +59,9 @@ public class HAnnexTests
         Assert.Equal(run.Revision, loaded.Revision);
         Assert.Equal(1, HAnnexService.BeneficiaryCount(approved)); // the same person in C and D
         Assert.Empty(HAnnexService.VerifyRun(loaded));
+        var h0 = FiscalDeclarationService.Generate(db, string.Empty, 0, 2025, FiscalFormCodes.IR2).Find("H", "H0");
+        Assert.Equal(("OK", 1), (h0.LineStatus, h0.Count));
+        Assert.EndsWith("revisión " + run.Revision, h0.Formula);
 
         loaded.PayloadJson = loaded.PayloadJson.Replace("Santo Domingo", "Santiago");
         Assert.Contains(HAnnexService.VerifyRun(loaded), p => p.Contains("SHA-256"));
