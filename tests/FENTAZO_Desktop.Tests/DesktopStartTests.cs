@@ -60,6 +60,27 @@ public sealed class DesktopStartTests : IDisposable
     }
 
     [Fact]
+    public void CompanySettings_AreKept_AndFillTheRetentionLetterTemplate()
+    {
+        var db = TestDb.Create();
+        string template = Path.Combine(sharedData, "plantilla.docx");
+        Directory.CreateDirectory(sharedData);
+        var generator = new RetentionLetterGenerator();
+        generator.CreateSampleTemplate(template);
+        db.SaveCompanySetting("Company_Name", "EMPRESA DEMO SRL");
+        db.SaveCompanySetting("RetentionLetter_TemplatePath", template);
+
+        string letter = Path.Combine(sharedData, "carta.docx");
+        generator.GenerateFromTemplate(db.GetCompanySetting("RetentionLetter_TemplatePath"),
+            new Dictionary<string, string> { ["{{COMPANY_NAME}}"] = db.GetCompanySetting("Company_Name") }, letter);
+
+        using var doc = DocumentFormat.OpenXml.Packaging.WordprocessingDocument.Open(letter, false);
+        string text = doc.MainDocumentPart!.Document.Body!.InnerText;
+        Assert.Contains("Nombre: EMPRESA DEMO SRL", text);
+        Assert.DoesNotContain("{{COMPANY_NAME}}", text);
+    }
+
+    [Fact]
     public void BackupOnClose_CopiesEveryIntervalClosesAndKeepsTheRetainedNumber()
     {
         var db = TestDb.Create();
