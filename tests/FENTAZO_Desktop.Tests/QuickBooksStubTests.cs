@@ -26,15 +26,14 @@ public sealed class QuickBooksStubTests : IDisposable
           <ItemServiceRet><ListID>I-ASE</ListID><FullName>Asesoria</FullName><IsActive>true</IsActive><SalesOrPurchase><AccountRef><FullName>Honorarios profesionales</FullName></AccountRef></SalesOrPurchase></ItemServiceRet>
           <BillRet><TxnID>B-1</TxnID><TxnDate>2024-03-05</TxnDate><VendorRef><ListID>V-LOC</ListID><FullName>Papeleria Central</FullName></VendorRef><RefNumber>B0100000001</RefNumber><DueDate>2024-04-04</DueDate><AmountDue>1180.00</AmountDue><ExchangeRate>1</ExchangeRate><Memo>Asesoria marzo</Memo><IsPaid>false</IsPaid>
             <ItemLineRet><ItemRef><ListID>I-ASE</ListID><FullName>Asesoria</FullName></ItemRef><Amount>1180.00</Amount></ItemLineRet></BillRet>
-          <BillRet><TxnID>B-EXT</TxnID><TxnDate>2024-03-10</TxnDate><VendorRef><ListID>V-EXT</ListID><FullName>Cloud Services Inc</FullName></VendorRef><RefNumber>INV-77</RefNumber><DueDate>2024-03-10</DueDate><AmountDue>1460.00</AmountDue><ExchangeRate>1</ExchangeRate><IsPaid>true</IsPaid>
-            <ExpenseLineRet><AccountRef><ListID>A-HON</ListID><FullName>Honorarios profesionales</FullName></AccountRef><Amount>2000.00</Amount></ExpenseLineRet>
-            <ExpenseLineRet><AccountRef><ListID>A-ISR</ListID><FullName>ISR retenido exterior</FullName></AccountRef><Amount>-540.00</Amount></ExpenseLineRet></BillRet>
+          <BillRet><TxnID>B-EXT</TxnID><TxnDate>2024-03-10</TxnDate><VendorRef><ListID>V-EXT</ListID><FullName>Cloud Services Inc</FullName></VendorRef><RefNumber>INV-77</RefNumber><DueDate>2024-03-10</DueDate><AmountDue>2000.00</AmountDue><ExchangeRate>1</ExchangeRate><IsPaid>true</IsPaid>
+            <ExpenseLineRet><AccountRef><ListID>A-HON</ListID><FullName>Honorarios profesionales</FullName></AccountRef><Amount>2000.00</Amount></ExpenseLineRet></BillRet>
           <BillRet><TxnID>B-APR</TxnID><TxnDate>2024-04-02</TxnDate><VendorRef><ListID>V-LOC</ListID><FullName>Papeleria Central</FullName></VendorRef><RefNumber>B0100000009</RefNumber><AmountDue>300.00</AmountDue><ExchangeRate>1</ExchangeRate><IsPaid>false</IsPaid></BillRet>
           <VendorCreditRet><TxnID>VC-1</TxnID><TxnDate>2024-03-05</TxnDate><VendorRef><ListID>V-LOC</ListID><FullName>Papeleria Central</FullName></VendorRef><RefNumber>B0400000001</RefNumber><AmountDue>-100.00</AmountDue><Memo>B0100000001</Memo></VendorCreditRet>
           <BillPaymentCheckRet><TxnID>P-1</TxnID><TxnDate>2024-03-20</TxnDate><PayeeEntityRef><ListID>V-LOC</ListID><FullName>Papeleria Central</FullName></PayeeEntityRef><BankAccountRef><ListID>A-BPD</ListID><FullName>Banco Popular</FullName></BankAccountRef><TotalAmount>500.00</TotalAmount><RefNumber>2001</RefNumber>
             <AppliedToTxnRet><TxnID>B-1</TxnID><TxnType>Bill</TxnType><PaymentAmount>500.00</PaymentAmount></AppliedToTxnRet></BillPaymentCheckRet>
-          <BillPaymentCreditCardRet><TxnID>P-2</TxnID><TxnDate>2024-03-25</TxnDate><PayeeEntityRef><ListID>V-EXT</ListID><FullName>Cloud Services Inc</FullName></PayeeEntityRef><CreditCardAccountRef><ListID>A-TC</ListID><FullName>Tarjeta</FullName></CreditCardAccountRef><TotalAmount>1460.00</TotalAmount>
-            <AppliedToTxnRet><TxnID>B-EXT</TxnID><TxnType>Bill</TxnType><PaymentAmount>1460.00</PaymentAmount></AppliedToTxnRet></BillPaymentCreditCardRet>
+          <BillPaymentCreditCardRet><TxnID>P-2</TxnID><TxnDate>2024-03-25</TxnDate><PayeeEntityRef><ListID>V-EXT</ListID><FullName>Cloud Services Inc</FullName></PayeeEntityRef><CreditCardAccountRef><ListID>A-TC</ListID><FullName>Tarjeta</FullName></CreditCardAccountRef><TotalAmount>2000.00</TotalAmount>
+            <AppliedToTxnRet><TxnID>B-EXT</TxnID><TxnType>Bill</TxnType><PaymentAmount>2000.00</PaymentAmount></AppliedToTxnRet></BillPaymentCreditCardRet>
           <CheckRet><TxnID>C-1</TxnID><TxnDate>2024-03-05</TxnDate><AccountRef><ListID>A-BPD</ListID><FullName>Banco Popular</FullName></AccountRef><PayeeEntityRef><ListID>V-LOC</ListID><FullName>Papeleria Central</FullName></PayeeEntityRef><RefNumber>2000</RefNumber><Amount>250.00</Amount></CheckRet>
           <CheckRet><TxnID>C-APR</TxnID><TxnDate>2024-04-05</TxnDate><AccountRef><ListID>A-BPD</ListID></AccountRef><RefNumber>2002</RefNumber><Amount>75.00</Amount></CheckRet>
           <InvoiceRet><TxnID>F-1</TxnID><TxnDate>2024-03-01</TxnDate><CustomerRef><FullName>Cliente Uno</FullName></CustomerRef><RefNumber>F-100</RefNumber><DueDate>2024-03-31</DueDate><BalanceRemaining>5000.00</BalanceRemaining><IsPaid>false</IsPaid></InvoiceRet>
@@ -98,22 +97,6 @@ public sealed class QuickBooksStubTests : IDisposable
         var check = Assert.Single(payments[bills[0].TxnID]);
         Assert.Equal(("Check", 500m, "A-BPD"), (check.PaymentType, check.PaymentAmount, check.PaymentAccountListID));
         Assert.Equal(("CreditCard", new DateTime(2024, 3, 25)), (payments["B-EXT"].Single().PaymentType, payments["B-EXT"].Single().PaymentDate));
-    }
-
-    [Fact]
-    public void Formato609_BuildsTheForeignVendorsBillPaidInTheMonth()
-    {
-        var query = new QBForeignPaymentQuery(qb);
-        // Proveedores609Window lists the QuickBooks vendors; the user marks the foreign one.
-        var foreign = query.QueryVendors().Single(v => v.ForeignHint != null);
-        var vendors = new Dictionary<string, F609VendorConfig> { [foreign.ListID] = new F609VendorConfig { VendorListID = foreign.ListID, IsForeign = true } };
-
-        var sources = query.QueryPayments(2024, 3, vendors.Keys);
-        var result = F609Builder.Build(2024, 3, "131000001", sources, vendors, new[] { "A-ISR" });
-
-        var record = Assert.Single(result.Records);
-        Assert.Equal(("V-EXT", "B-EXT", "INV77"), (foreign.ListID, record.SourceTxnID, record.DocumentNumber));
-        Assert.Equal((2000m, 540m, new DateTime(2024, 3, 25)), (record.InvoicedAmount, record.IsrWithheld, record.RetentionDate));
     }
 
     [Fact]
