@@ -540,7 +540,7 @@ namespace FENTAZO_Desktop
                 var directPrinter = new CheckDirectPrinterService();
                 // A false result means the user cancelled, so nothing is counted. The count
                 // changes only after a successful print.
-                bool printed = directPrinter.PrintCheck(template, BuildCheckDataForPdf(selected), includeBackground, waitForJobOnClose: true);
+                bool printed = directPrinter.PrintCheck(template, BuildCheckDataForPdf(selected), includeBackground);
                 if (!printed)
                 {
                     txtStatus.Text = "Impresión cancelada por el usuario.";

@@ -607,6 +607,7 @@ namespace FENTAZO_Desktop
                 // __FiscalMigrations does not exist yet when the 606 ISR column is checked, so
                 // that marker is only written on a later start.
                 CreateFormato606Tables(dbManager);
+                CreateFormato608Table(dbManager);
                 // Must precede CreateA1BalanceTables, which reads __FiscalMigrations and copies
                 // from FiscalBeneficialOwners. That method also calls this one itself, so its own
                 // order is covered.
@@ -906,6 +907,27 @@ namespace FENTAZO_Desktop
                 System.Diagnostics.Debug.WriteLine($"Error creando tabla CheckPrintHistory: {ex.Message}");
                 throw;
             }
+        }
+
+        /// <summary>
+        /// Comprobantes anulados del Formato 608; FiscalPeriodLoader lee NCF, PeriodoMes y PeriodoAno.
+        /// </summary>
+        private static void CreateFormato608Table(DatabaseManager dbManager)
+        {
+            dbManager.ExecuteNonQuery(@"
+                CREATE TABLE IF NOT EXISTS Formato608_Facturas (
+                    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+                    PeriodoMes INTEGER NOT NULL,
+                    PeriodoAno INTEGER NOT NULL,
+                    FechaGeneracion DATETIME NOT NULL,
+                    TxnID TEXT,
+                    TxnType TEXT,
+                    NCF TEXT NOT NULL,
+                    FechaComprobante TEXT NOT NULL,
+                    Cliente TEXT,
+                    TipoAnulacion TEXT,
+                    CreatedAt DATETIME DEFAULT CURRENT_TIMESTAMP
+                )");
         }
 
         private static void MigrateAccountsTableForNewColumns(DatabaseManager dbManager)
