@@ -665,7 +665,7 @@ namespace FENTAZO_Desktop.QBSDK
                             DocumentType = "Bill", // BillRet siempre es Bill
                             VendorFullName = G("VendorRef/FullName"),
                             VendorListID = G("VendorRef/ListID"),
-                            ExchangeRate = ParseDecimal(G("ExchangeRate")),
+                            ExchangeRate = ParseExchangeRate(G("ExchangeRate")),
                             Subtotal = ParseDecimal(G("Subtotal")),
                             SalesTaxTotal = ParseDecimal(G("SalesTaxTotal")), // ITBIS desde QuickBooks
                             AmountDue = ParseDecimal(G("AmountDue")),
@@ -788,7 +788,7 @@ namespace FENTAZO_Desktop.QBSDK
                             DocumentType = "VendorCredit",
                             VendorFullName = T("VendorRef/FullName"),
                             VendorListID = T("VendorRef/ListID"),
-                            ExchangeRate = ParseDecimal(T("ExchangeRate")),
+                            ExchangeRate = ParseExchangeRate(T("ExchangeRate")),
                             Subtotal = subtotal,
                             SalesTaxTotal = iTax,
                             AmountDue = totalAmount,
@@ -1377,6 +1377,16 @@ namespace FENTAZO_Desktop.QBSDK
             // callers treat as "no value" through ReadAbsoluteAmount and the amount != 0 checks.
             if (decimal.TryParse(decimalString, out decimal result)) return result;
             return 0.00m;
+        }
+
+        /// <summary>
+        /// A company without multicurrency sends no ExchangeRate: its amounts are already local, so
+        /// the rate is 1, as BillInfo starts with.
+        /// </summary>
+        private decimal ParseExchangeRate(string rateString)
+        {
+            decimal rate = ParseDecimal(rateString);
+            return rate == 0 ? 1m : rate;
         }
 
         /// <summary>
