@@ -2,6 +2,7 @@ using System;
 using System.Xml;
 using System.Xml.XPath;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.IO;
 using System.Threading.Tasks;
@@ -634,6 +635,165 @@ namespace FENTAZO_Desktop
 
                 // Ocultar progreso con delay
                 Task.Delay(2000).ContinueWith(_ => this.Dispatcher.Invoke(() => HideProgress()));
+            }
+        }
+
+        /// <summary>
+        /// One InvoiceInfo per InvoiceRet and CreditMemoRet of the response, in document order.
+        /// InvoiceRet has no TotalAmount, so its total is Subtotal plus SalesTaxTotal; the balance is
+        /// BalanceRemaining for an invoice and CreditRemaining for a credit memo. The NCF starts as
+        /// the RefNumber (ApplyTemplateMappingToInvoices completes it), a credit memo's modified NCF
+        /// is its memo, and only ReceivePayment links become payment links.
+        /// </summary>
+        private List<InvoiceInfo> ParseInvoiceAndCreditMemoQueryRs(string responseXml)
+        {
+            var invoices = new List<InvoiceInfo>();
+            var doc = new XmlDocument();
+            doc.LoadXml(responseXml);
+
+            foreach (XmlNode node in doc.SelectNodes("//InvoiceRet | //CreditMemoRet"))
+            {
+                var scope = new NodeScope { node = node };
+                string T(string xpath) => GetNodeText(xpath, ref scope);
+                decimal D(string xpath) => decimal.TryParse(T(xpath), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal v) ? v : 0m;
+
+                bool isCreditMemo = node.Name == "CreditMemoRet";
+                var invoice = new InvoiceInfo
+                {
+                    TxnID = T("TxnID"),
+                    RefNumber = T("RefNumber"),
+                    NCF = T("RefNumber"),
+                    Memo = T("Memo"),
+                    ModifiedNCF = isCreditMemo ? T("Memo").Trim() : "",
+                    TxnDate = DateTime.TryParse(T("TxnDate"), CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime date) ? date : DateTime.MinValue,
+                    CustomerFullName = T("CustomerRef/FullName"),
+                    CustomerListID = T("CustomerRef/ListID"),
+                    TemplateListID = T("TemplateRef/ListID"),
+                    TemplateName = T("TemplateRef/FullName"),
+                    DocumentType = isCreditMemo ? "CreditMemo" : "Invoice",
+                    Subtotal = D("Subtotal"),
+                    SalesTaxTotal = D("SalesTaxTotal"),
+                    TotalAmount = node.SelectSingleNode("TotalAmount") != null ? D("TotalAmount") : D("Subtotal") + D("SalesTaxTotal"),
+                    AmountDue = D(isCreditMemo ? "CreditRemaining" : "BalanceRemaining"),
+                    ExchangeRate = D("ExchangeRate") > 0 ? D("ExchangeRate") : 1m,
+                    CurrencyCode = T("CurrencyRef/FullName")
+                };
+
+                foreach (XmlNode link in node.SelectNodes("LinkedTxn[TxnType='ReceivePayment']"))
+                {
+                    invoice.PaymentLinks.Add(new InvoicePaymentLink
+                    {
+                        PaymentTxnID = GetNodeValue(link, "TxnID"),
+                        AppliedAmount = Math.Abs(decimal.TryParse(GetNodeValue(link, "Amount"), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal amount) ? amount : 0m)
+                    });
+                }
+
+                invoice.IncomeAccount = GetIncomeAccountFromFirstLine(node);
+                invoice.Category = GetCategoryFromIncomeAccount(invoice.IncomeAccount, out bool usedFallback);
+                invoice.CategoryFromFallback = usedFallback;
+                invoices.Add(invoice);
+            }
+
+            FileLogger.Info($"Documentos parseados: {invoices.Count} ({invoices.Count(i => i.DocumentType == "CreditMemo")} notas de crédito)");
+            return invoices;
+        }
+
+        /// <summary>
+        /// Tipo de identificación del 607 según el Account No del cliente: 1 RNC (9 dígitos), 2
+        /// Cédula (11 dígitos), 3 otro documento (pasaporte). Guiones y espacios no cuentan. Sin
+        /// número ("N/A" o vacío) da 0, que la grilla muestra como "Vacío".
+        /// </summary>
+        private int DetermineDocumentType(string customerAccountNo)
+        {
+            string value = (customerAccountNo ?? string.Empty).Trim();
+            if (value.Length == 0 || value == "N/A") return 0;
+
+            int digits = value.Count(char.IsDigit);
+            if (digits == value.Count(char.IsLetterOrDigit))
+            {
+                if (digits == 9) return 1;
+                if (digits == 11) return 2;
+            }
+            return 3;
+        }
+
+        /// <summary>
+        /// Category of a QuickBooks payment method (by ListID) as saved in TemplateQueryWindow
+        /// ("02 - Cheque/Transferencia/Depósito"), without its code: one of the payment amount keys.
+        /// An unmapped method gives "Sin mapeo configurado", which is none of them. The amount comes
+        /// back beside the category.
+        /// </summary>
+        private (string Category, decimal Amount) MapPaymentMethodToCategory(string paymentMethodListID, decimal amount)
+        {
+            PaymentMethodMapping mapping = string.IsNullOrWhiteSpace(paymentMethodListID) || databaseManager == null || !databaseManager.IsInitialized
+                ? null
+                : databaseManager.GetPaymentMethodMappingByListID(paymentMethodListID);
+            string category = mapping?.Formato607Category ?? string.Empty;
+            int separator = category.IndexOf(" - ", StringComparison.Ordinal);
+            if (separator >= 0) category = category.Substring(separator + 3);
+            return (string.IsNullOrWhiteSpace(category) ? "Sin mapeo configurado" : category.Trim(), amount);
+        }
+
+        /// <summary>
+        /// Each document takes its template's saved type (Tipo E first, else Tipo 607, e.g. "B01 –
+        /// Factura con Valor de Crédito Fiscal") as TemplateMapping, and its NCF becomes that prefix
+        /// plus the RefNumber's digits, 8 for a B series and 10 for an E series ("B01" and "123" give
+        /// "B0100000123"). A RefNumber that already starts with B or E and a digit is kept as the NCF.
+        /// </summary>
+        private void ApplyTemplateMappingToInvoices(List<InvoiceInfo> invoices)
+        {
+            var templates = new Dictionary<string, TemplateInfo>();
+            if (databaseManager != null && databaseManager.IsInitialized)
+            {
+                foreach (var template in databaseManager.LoadAllTemplates()) templates[template.ListID] = template;
+            }
+
+            foreach (var invoice in invoices)
+            {
+                if (string.IsNullOrWhiteSpace(invoice.TemplateListID))
+                {
+                    invoice.TemplateMapping = "Sin plantilla o tipo";
+                    continue;
+                }
+
+                templates.TryGetValue(invoice.TemplateListID, out TemplateInfo mapped);
+                string tipo = !string.IsNullOrWhiteSpace(mapped?.TipoComprobanteE) ? mapped.TipoComprobanteE : mapped?.TipoComprobante607;
+                if (string.IsNullOrWhiteSpace(tipo) || tipo.Trim().Length < 3)
+                {
+                    invoice.TemplateMapping = "Sin mapeo configurado";
+                    continue;
+                }
+
+                invoice.TemplateType = mapped.Type;
+                invoice.TemplateMapping = tipo;
+                string prefix = tipo.Trim().Substring(0, 3).ToUpperInvariant();
+                string reference = (invoice.RefNumber ?? string.Empty).Trim().ToUpperInvariant();
+                string digits = new string(reference.Where(char.IsDigit).ToArray());
+                bool isNcf = reference.Length > 1 && (reference[0] == 'B' || reference[0] == 'E') && char.IsDigit(reference[1]);
+                if (!isNcf && digits.Length > 0)
+                {
+                    invoice.NCF = prefix + digits.PadLeft(prefix[0] == 'E' ? 10 : 8, '0');
+                }
+            }
+        }
+
+        /// <summary>
+        /// A voided document (QuickBooks zeroes it and starts its memo with "VOID") is "Anulada";
+        /// otherwise the balance decides: none left is "Pagada" ("Aplicada" for a credit memo), part
+        /// of the total is "Parcial", and the whole total is "Pendiente".
+        /// </summary>
+        private void DetermineInvoiceStatus(List<InvoiceInfo> invoices)
+        {
+            foreach (var invoice in invoices)
+            {
+                if (invoice.TotalAmount == 0 && (invoice.Memo ?? string.Empty).StartsWith("VOID", StringComparison.OrdinalIgnoreCase))
+                    invoice.Status = "Anulada";
+                else if (invoice.AmountDue <= 0)
+                    invoice.Status = DatabaseManager.EsNotaCredito607(invoice) ? "Aplicada" : "Pagada";
+                else if (invoice.AmountDue < invoice.TotalAmount)
+                    invoice.Status = "Parcial";
+                else
+                    invoice.Status = "Pendiente";
             }
         }
     }

@@ -3,6 +3,7 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -834,6 +835,102 @@ namespace FENTAZO_Desktop
                 Debug.WriteLine($"❌ ERROR GENERAL en GetRetentionDiscountsForPayments: {ex.Message}");
                 Debug.WriteLine($"❌ StackTrace: {ex.StackTrace}");
                 return new Dictionary<string, PaymentDiscountInfo>();
+            }
+        }
+
+        /// <summary>
+        /// Text of the first node the xpath finds under node, or "" when there is none.
+        /// </summary>
+        private static string GetNodeValue(System.Xml.XmlNode node, string xpath)
+        {
+            return node.SelectSingleNode(xpath)?.InnerText ?? string.Empty;
+        }
+
+        /// <summary>
+        /// Names of the accounts marked as retention in the account catalog (Accounts.Retention,
+        /// set in TemplateQueryWindow). Empty without a database.
+        /// </summary>
+        private List<string> GetRetentionAccountsFromCatalog()
+        {
+            var accounts = new List<string>();
+            if (databaseManager == null || !databaseManager.IsInitialized) return accounts;
+
+            foreach (System.Data.DataRow row in databaseManager.ExecuteQuery("SELECT Name FROM Accounts WHERE Retention = 1 ORDER BY Name").Rows)
+            {
+                accounts.Add(row["Name"].ToString());
+            }
+            return accounts;
+        }
+
+        /// <summary>
+        /// The customer's retentions on one payment: the discounts of its AppliedToTxnRet lines
+        /// whose DiscountAccountRef (its last name segment) is a retention account, summed by
+        /// account into DiscountsByType and TotalDiscount, dated with the payment. Null when the
+        /// response holds no ReceivePaymentRet.
+        /// </summary>
+        private PaymentDiscountInfo ParseRetentionDiscountResponse(string responseXml, string paymentTxnID, List<string> retentionAccounts)
+        {
+            var xmlDoc = new System.Xml.XmlDocument();
+            xmlDoc.LoadXml(responseXml);
+
+            var payment = new PaymentNodeScope { paymentNode = xmlDoc.SelectSingleNode("//ReceivePaymentRet") };
+            if (payment.paymentNode == null) return null;
+
+            var retention = new PaymentDiscountInfo { PaymentTxnID = paymentTxnID };
+            if (DateTime.TryParse(GetPaymentNodeText("TxnDate", ref payment), CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime paymentDate))
+            {
+                retention.DiscountDate = paymentDate;
+            }
+
+            foreach (System.Xml.XmlNode appliedTxnNode in payment.paymentNode.SelectNodes("AppliedToTxnRet"))
+            {
+                var applied = new AppliedTxnScope { appliedTxnNode = appliedTxnNode };
+                string account = GetAppliedTxnValue("DiscountAccountRef/FullName", "", ref applied).Split(':').Last().Trim();
+                if (!retentionAccounts.Any(a => string.Equals((a ?? string.Empty).Trim(), account, StringComparison.OrdinalIgnoreCase))) continue;
+                if (!decimal.TryParse(GetAppliedTxnValue("DiscountAmount", "0", ref applied), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal amount) || amount <= 0) continue;
+
+                retention.DiscountsByType.TryGetValue(account, out decimal byAccount);
+                retention.DiscountsByType[account] = byAccount + amount;
+                retention.TotalDiscount += amount;
+            }
+
+            retention.DiscountReason = retention.DiscountsByType.Count > 0 ? "Retención: " + string.Join(", ", retention.DiscountsByType.Keys) : string.Empty;
+            return retention;
+        }
+
+        /// <summary>
+        /// Shares each payment's retentions among the documents it pays, in proportion to the amount
+        /// applied to each. An account whose name holds "ITBIS" goes to ITBISRetenidoTerceros, any
+        /// other to RetencionTerceros (ISR); both add to RetentionAmount, and RetentionDate is the
+        /// payment's date.
+        /// </summary>
+        private void ApplyRetentionDiscountsToInvoices(List<InvoiceInfo> invoices, Dictionary<string, PaymentDiscountInfo> retentionDiscountMap)
+        {
+            var appliedByPayment = invoices.SelectMany(i => i.PaymentLinks)
+                .Where(l => !string.IsNullOrWhiteSpace(l.PaymentTxnID))
+                .GroupBy(l => l.PaymentTxnID)
+                .ToDictionary(g => g.Key, g => g.Sum(l => l.AppliedAmount));
+
+            foreach (var invoice in invoices)
+            {
+                foreach (var link in invoice.PaymentLinks)
+                {
+                    if (string.IsNullOrWhiteSpace(link.PaymentTxnID) || !retentionDiscountMap.TryGetValue(link.PaymentTxnID, out PaymentDiscountInfo retention)) continue;
+
+                    decimal totalApplied = appliedByPayment[link.PaymentTxnID];
+                    decimal share = totalApplied > 0 ? link.AppliedAmount / totalApplied : 1m;
+                    foreach (var byAccount in retention.DiscountsByType)
+                    {
+                        decimal amount = Math.Round(byAccount.Value * share, 2);
+                        if (byAccount.Key.IndexOf("ITBIS", StringComparison.OrdinalIgnoreCase) >= 0)
+                            invoice.ITBISRetenidoTerceros += amount;
+                        else
+                            invoice.RetencionTerceros += amount;
+                        invoice.RetentionAmount += amount;
+                    }
+
+                    if (retention.DiscountDate != DateTime.MinValue) invoice.RetentionDate = retention.DiscountDate;
+                }
             }
         }
 
