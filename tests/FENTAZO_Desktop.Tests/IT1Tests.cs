@@ -42,6 +42,26 @@ namespace FENTAZO_Desktop.Tests
         }
     }
 
+    public class IT1SummaryWindowTests
+    {
+        [Fact]
+        public void OlderIt1SummaryFromSavedMonthIsExported()
+        {
+            var db = FiscalData.SavedMonth(7, 2025);
+
+            IT1SummaryResponse summary = db.GenerateIT1Summary(7, 2025);
+
+            Assert.Equal(3, summary.Count);
+            Assert.Equal(10000m, summary.Header.Single(l => l.Name == "TIPO B - Comprobantes Físicos").Value);
+            Assert.Equal(11800m, summary.Collection1.Single(l => l.Name == "01-Efectivo").Value);
+            Assert.Empty(ExportHelperIT1.ValidateIT1SummaryData(summary));
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xlsx");
+            ExportHelperIT1.ExportIT1ToExcel(summary, file);
+            string csv = File.ReadAllText(Path.ChangeExtension(file, ".csv"));
+            Assert.Contains("01-Efectivo,11800" + System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator + "00", csv);
+        }
+    }
+
     /// <summary>A tenant database with one month of saved 607 and 606, as the format windows save them.</summary>
     internal static class FiscalData
     {
