@@ -23,7 +23,6 @@ namespace FENTAZO_Desktop
     {
         private void ExportToExcelComoGrid(string filePath)
         {
-            // EPPlus needs a license context set before the first package is created.
 
             // Drops grid headers at positions 4 and 27 so the remaining 26 line up with the 26
             // columns written per row below. Changing either side means changing the other.

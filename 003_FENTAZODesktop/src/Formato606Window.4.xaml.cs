@@ -85,7 +85,6 @@ namespace FENTAZO_Desktop
         {
             List<QBBillQuery.BillInfo> result = new List<QBBillQuery.BillInfo>();
 
-            // EPPlus needs the license context set before the first package is opened.
             using (ExcelPackage package = new ExcelPackage(new FileInfo(filePath)))
             {
                 // Prefers a sheet whose name contains both "Formato" and "606", otherwise the

@@ -19,6 +19,8 @@ namespace FENTAZO_Desktop
         private List<Formato608Record> _registros = new List<Formato608Record>();
         private bool _sinGuardar;
         private bool _cargando;
+        /// <summary>Período al que pertenecen los comprobantes mostrados.</summary>
+        private int _mes, _ano;
 
         public Formato608Window(QBSDKManager qbManager)
         {
@@ -55,7 +57,10 @@ namespace FENTAZO_Desktop
             if (_cargando || !IsLoaded) return;
             if (_sinGuardar && MessageBox.Show("La consulta anterior no está guardada y se descartará. ¿Continuar?",
                     "608", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+            {
+                MostrarPeriodo();
                 return;
+            }
             _sinGuardar = false;
             CargarGuardado();
         }
@@ -65,6 +70,7 @@ namespace FENTAZO_Desktop
             try
             {
                 _registros = Formato608.Load(_database, Mes, Ano);
+                _mes = Mes; _ano = Ano;
                 Mostrar(_registros.Count == 0
                     ? $"Sin 608 guardado para {Mes:00}/{Ano}. Pulse «Consultar QuickBooks»."
                     : $"{_registros.Count} comprobante(s) anulado(s) guardado(s).");
@@ -74,6 +80,15 @@ namespace FENTAZO_Desktop
                 FileLogger.Error("608, cargar período: " + ex);
                 MessageBox.Show(ex.Message, "No se pudo cargar el 608", MessageBoxButton.OK, MessageBoxImage.Error);
             }
+        }
+
+        /// <summary>Vuelve los selectores al período de los comprobantes mostrados.</summary>
+        private void MostrarPeriodo()
+        {
+            _cargando = true;
+            cmbMes.SelectedItem = _mes;
+            cmbAno.SelectedItem = _ano;
+            _cargando = false;
         }
 
         private void Mostrar(string estado)
@@ -95,12 +110,14 @@ namespace FENTAZO_Desktop
             txtEstado.Text = "Consultando QuickBooks…";
             try
             {
-                var encontrados = await Task.Run(() => Formato608.QueryVoided(_qb, month, year));
+                var encontrados = await Task.Run(() => Formato608.QueryVoided(_qb, month, year, _database));
                 // El tipo de anulación ya elegido para un NCF guardado se conserva.
                 var guardados = _registros.GroupBy(r => r.NCF).ToDictionary(g => g.Key, g => g.First().TipoAnulacion);
                 foreach (var r in encontrados)
                     if (guardados.TryGetValue(r.NCF, out var tipo)) r.TipoAnulacion = tipo;
                 _registros = encontrados;
+                _mes = month; _ano = year;
+                MostrarPeriodo();
                 _sinGuardar = true;
                 Mostrar($"Consulta de QuickBooks sin guardar: {encontrados.Count} comprobante(s) anulado(s).");
             }
@@ -118,7 +135,7 @@ namespace FENTAZO_Desktop
             dgAnulados.CommitEdit(DataGridEditingUnit.Row, true);
             try
             {
-                Formato608.Save(_database, Mes, Ano, _registros);
+                Formato608.Save(_database, _mes, _ano, _registros);
                 _sinGuardar = false;
                 CargarGuardado();
                 MessageBox.Show("608 guardado. El IT-1 del mes excluirá estos comprobantes.", "608",
@@ -153,12 +170,12 @@ namespace FENTAZO_Desktop
             var dlg = new Microsoft.Win32.SaveFileDialog
             {
                 Filter = "Texto (*.txt)|*.txt",
-                FileName = $"DGII_F_608_{rnc}_{Ano}{Mes:00}.TXT"
+                FileName = $"DGII_F_608_{rnc}_{_ano}{_mes:00}.TXT"
             };
             if (dlg.ShowDialog() != true) return;
             try
             {
-                System.IO.File.WriteAllText(dlg.FileName, Formato608.Txt(rnc, Mes, Ano, _registros), new System.Text.UTF8Encoding(false));
+                System.IO.File.WriteAllText(dlg.FileName, Formato608.Txt(rnc, _mes, _ano, _registros), new System.Text.UTF8Encoding(false));
                 MessageBox.Show("TXT generado. Envíelo en la Oficina Virtual › Enviar archivos › «608 – Comprobantes anulados».",
                     "608", MessageBoxButton.OK, MessageBoxImage.Information);
             }

@@ -239,8 +239,6 @@ namespace FENTAZO_Desktop
             if (dlg.ShowDialog() != true) return;
             try
             {
-                // Recent EPPlus versions require LicenseContext to be set before any ExcelPackage
-                // is created.
                 using (var package = new OfficeOpenXml.ExcelPackage())
                 {
                     var ws = package.Workbook.Worksheets.Add("609 " + _result.Period);

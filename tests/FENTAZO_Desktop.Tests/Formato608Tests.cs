@@ -6,12 +6,13 @@ namespace FENTAZO_Desktop.Tests
 {
     public sealed class Formato608Tests : IDisposable
     {
-        // QuickBooks leaves a voided document at zero with "VOID:" in its memo.
+        // QuickBooks leaves a voided document at zero with "VOID:" in its memo. S-1 is the 607 sale
+        // saved as B0100000001 (its number in QuickBooks is 1).
         private const string Company = """
             <Company>
               <CompanyRet><CompanyName>Comercial Demo SRL</CompanyName></CompanyRet>
-              <InvoiceRet><TxnID>I-1</TxnID><TxnDate>2025-07-10</TxnDate><CustomerRef><FullName>Cliente SRL</FullName></CustomerRef><RefNumber>B0100000001</RefNumber><Subtotal>0.00</Subtotal><Memo>VOID: mal facturada</Memo></InvoiceRet>
-              <InvoiceRet><TxnID>I-2</TxnID><TxnDate>2025-07-12</TxnDate><RefNumber>B0100000002</RefNumber><Subtotal>500.00</Subtotal><Memo>Venta julio</Memo></InvoiceRet>
+              <InvoiceRet><TxnID>S-1</TxnID><TxnDate>2025-07-10</TxnDate><CustomerRef><FullName>Cliente SRL</FullName></CustomerRef><RefNumber>1</RefNumber><Subtotal>0.00</Subtotal><Memo>VOID: mal facturada</Memo></InvoiceRet>
+              <InvoiceRet><TxnID>I-2</TxnID><TxnDate>2025-07-12</TxnDate><RefNumber>B0100000002</RefNumber><Subtotal>500.00</Subtotal><Memo>VOID? revisar con el cliente</Memo></InvoiceRet>
               <InvoiceRet><TxnID>I-3</TxnID><TxnDate>2025-08-01</TxnDate><RefNumber>B0100000003</RefNumber><Memo>VOID:</Memo></InvoiceRet>
               <CreditMemoRet><TxnID>N-1</TxnID><TxnDate>2025-07-20</TxnDate><RefNumber>B0400000001</RefNumber><Memo>VOID: </Memo></CreditMemoRet>
             </Company>
@@ -39,7 +40,7 @@ namespace FENTAZO_Desktop.Tests
         {
             var db = FiscalData.SavedMonth(7, 2025);
 
-            var voided = Formato608.QueryVoided(qb, 7, 2025);
+            var voided = Formato608.QueryVoided(qb, 7, 2025, db);
             voided.ForEach(r => r.TipoAnulacion = Formato608.TiposAnulacion[3]);
             Formato608.Save(db, 7, 2025, voided);
 

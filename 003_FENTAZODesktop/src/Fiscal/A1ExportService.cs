@@ -40,8 +40,6 @@ namespace FENTAZO_Desktop.Fiscal
 
         public static void ExportExcel(A1CalculationInput input, A1Report report, A1RunInfo run, string path)
         {
-            // EPPlus requires a license context before a package is created. The setting is static
-            // and applies to the whole process.
             using (var package = new ExcelPackage())
             {
                 // Sheets are added in tab order with the schedule first. Each name must be unique

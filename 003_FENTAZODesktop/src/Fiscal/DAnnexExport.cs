@@ -12,8 +12,6 @@ namespace FENTAZO_Desktop.Fiscal
 
         public static void ExportExcel(DAnnexReport report, A1RunInfo run, string path)
         {
-            // EPPlus requires a license context before a package is created; this sets it for the
-            // whole process.
             using (var package = new ExcelPackage())
             {
                 // Sheets are added in this order, so the tabs read D-2, D-1, D, then Conciliación.

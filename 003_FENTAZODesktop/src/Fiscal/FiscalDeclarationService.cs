@@ -112,7 +112,6 @@ namespace FENTAZO_Desktop.Fiscal
 
         public static void ExportExcel(DeclarationDraft draft, string path)
         {
-            // EPPlus requires a license context before any package is created.
             using (ExcelPackage package = new ExcelPackage())
             {
                 HashSet<string> usedNames = new HashSet<string>();

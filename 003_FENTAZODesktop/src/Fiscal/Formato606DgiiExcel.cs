@@ -95,8 +95,6 @@ namespace FENTAZO_Desktop.Fiscal
             // output file is overwritten.
             File.Copy(templatePath, outputPath, overwrite: true);
 
-            // EPPlus requires the license context before a package is opened. It is a process-wide
-            // static.
             using (var package = new ExcelPackage(new FileInfo(outputPath)))
             {
                 var ws = package.Workbook.Worksheets[SheetName];

@@ -42,10 +42,11 @@ namespace FENTAZO_Desktop.Fiscal
 
         /// <summary>
         /// Facturas y notas de crédito del mes que QuickBooks marca como anuladas: al anular, QuickBooks
-        /// deja el documento en cero con el memo «VOID:». El NCF es el número del documento (RefNumber),
-        /// como en el 606.
+        /// deja el documento en cero con el memo «VOID:» (la misma regla del 607). El NCF es el que el
+        /// 607 guardó para el documento, para que el IT-1 lo excluya; si el 607 no lo tiene, el número
+        /// del documento (RefNumber), como en el 606.
         /// </summary>
-        public static List<Formato608Record> QueryVoided(QBSDKManager qb, int month, int year)
+        public static List<Formato608Record> QueryVoided(QBSDKManager qb, int month, int year, DatabaseManager db = null)
         {
             if (qb == null || !qb.IsConnected)
                 throw new InvalidOperationException("No hay conexión activa con QuickBooks.");
@@ -69,12 +70,16 @@ namespace FENTAZO_Desktop.Fiscal
                     throw new InvalidOperationException("QuickBooks rechazó la consulta del 608 (" + status + ": " + rs.GetAttribute("statusMessage") + ").");
                 foreach (XmlElement ret in rs.SelectNodes("InvoiceRet|CreditMemoRet"))
                 {
-                    if (!Text(ret, "Memo").TrimStart().StartsWith("VOID", StringComparison.OrdinalIgnoreCase)) continue;
+                    if (!Text(ret, "Memo").TrimStart().StartsWith("VOID", StringComparison.OrdinalIgnoreCase)
+                        || (decimal.TryParse(Text(ret, "Subtotal"), NumberStyles.Number, CultureInfo.InvariantCulture, out var subtotal) && subtotal != 0)) continue;
+                    string txnId = Text(ret, "TxnID");
+                    string ncf607 = db == null ? null
+                        : Convert.ToString(db.ExecuteScalar("SELECT NCF FROM Formato607_Facturas WHERE TxnID = @param0 AND TRIM(IFNULL(NCF, '')) <> '' LIMIT 1", txnId));
                     records.Add(new Formato608Record
                     {
-                        TxnID = Text(ret, "TxnID"),
+                        TxnID = txnId,
                         TxnType = ret.Name == "InvoiceRet" ? "Invoice" : "CreditMemo",
-                        NCF = Text(ret, "RefNumber").Trim(),
+                        NCF = string.IsNullOrEmpty(ncf607) ? Text(ret, "RefNumber").Trim() : ncf607,
                         FechaComprobante = DateTime.ParseExact(Text(ret, "TxnDate"), "yyyy-MM-dd", CultureInfo.InvariantCulture),
                         Cliente = Text(ret, "CustomerRef/FullName")
                     });

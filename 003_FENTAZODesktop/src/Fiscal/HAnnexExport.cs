@@ -18,7 +18,6 @@ namespace FENTAZO_Desktop.Fiscal
         /// </summary>
         public static void ExportExcel(HAnnexPayload payload, A1RunInfo run, string path)
         {
-            // EPPlus requires a license context before a package is created.
 
             // A null payload still yields a workbook with empty tables, blank RNC and name, and
             // year 0.

@@ -223,7 +223,6 @@ namespace FENTAZO_Desktop.Fiscal
     {
         public static void ExportExcel(LiquidationReport report, A1RunInfo run, string path)
         {
-            // EPPlus needs the license context set before the first package is created.
             using (var pkg = new ExcelPackage())
             {
                 // Sheet order in the workbook is G, E, IR-2, then the reconciliation sheet.

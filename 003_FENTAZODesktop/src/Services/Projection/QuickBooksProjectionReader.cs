@@ -17,8 +17,8 @@ public sealed class ProjectionExportService : IProjectionExportService {
  /// </summary>
  public void ExportExcel(string path, ProjectionResult result, IEnumerable<CashFlowProjectionPeriod> cash) => ExportExcel(path,result,cash,null);
  /// <summary>
- /// EPPlus needs the license context set before a package is created. Months start at row 6 under
- /// headers on row 5, and each value column must follow the header order.
+ /// Months start at row 6 under headers on row 5, and each value column must follow the header
+ /// order.
  /// </summary>
  public void ExportExcel(string path, ProjectionResult result, IEnumerable<CashFlowProjectionPeriod> cash, IncomeTaxProvisionResult provision)
  { using(var pkg=new OfficeOpenXml.ExcelPackage()){var s=pkg.Workbook.Worksheets.Add("Proyeccion fiscal");s.Cells[1,1].Value="FENTAZO - Proyeccion fiscal";s.Cells[2,1].Value="Reglas";s.Cells[2,2].Value=result.RuleVersion;s.Cells[3,1].Value="Instantanea";s.Cells[3,2].Value=result.SnapshotId;var headers=new[]{"Mes","ITBIS","IR-17","609","Anticipo ISR","ISR anual","Activos","Total","Traza"};for(int c=0;c<headers.Length;c++)s.Cells[5,c+1].Value=headers[c];int r=6;foreach(var m in result.Months){s.Cells[r,1].Value=m.Month;s.Cells[r,1].Style.Numberformat.Format="mmm-yyyy";s.Cells[r,2].Value=m.Itbis;s.Cells[r,3].Value=m.Ir17;s.Cells[r,4].Value=m.ForeignWithholding609;s.Cells[r,5].Value=m.IncomeTaxAdvance;s.Cells[r,6].Value=m.AnnualIncomeTax;s.Cells[r,7].Value=m.AssetTax;s.Cells[r,8].Value=m.Total;s.Cells[r,9].Value=m.Trace;r++;}
