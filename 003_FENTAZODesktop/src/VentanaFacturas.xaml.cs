@@ -864,9 +864,9 @@ namespace FENTAZO_Desktop
 
         /// <summary>
         /// The customer's retentions on one payment: the discounts of its AppliedToTxnRet lines
-        /// whose DiscountAccountRef (its last name segment) is a retention account, summed by
-        /// account into DiscountsByType and TotalDiscount, dated with the payment. Null when the
-        /// response holds no ReceivePaymentRet.
+        /// whose DiscountAccountRef (its last name segment) is a retention account, summed into
+        /// DiscountsByType by "document TxnID|account" and into TotalDiscount, dated with the
+        /// payment. Null when the response holds no ReceivePaymentRet.
         /// </summary>
         private PaymentDiscountInfo ParseRetentionDiscountResponse(string responseXml, string paymentTxnID, List<string> retentionAccounts)
         {
@@ -889,47 +889,39 @@ namespace FENTAZO_Desktop
                 if (!retentionAccounts.Any(a => string.Equals((a ?? string.Empty).Trim(), account, StringComparison.OrdinalIgnoreCase))) continue;
                 if (!decimal.TryParse(GetAppliedTxnValue("DiscountAmount", "0", ref applied), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal amount) || amount <= 0) continue;
 
-                retention.DiscountsByType.TryGetValue(account, out decimal byAccount);
-                retention.DiscountsByType[account] = byAccount + amount;
+                string key = GetAppliedTxnValue("TxnID", "", ref applied) + "|" + account;
+                retention.DiscountsByType.TryGetValue(key, out decimal byAccount);
+                retention.DiscountsByType[key] = byAccount + amount;
                 retention.TotalDiscount += amount;
             }
 
-            retention.DiscountReason = retention.DiscountsByType.Count > 0 ? "Retención: " + string.Join(", ", retention.DiscountsByType.Keys) : string.Empty;
+            retention.DiscountReason = retention.DiscountsByType.Count > 0 ? "Retención: " + string.Join(", ", retention.DiscountsByType.Keys.Select(k => k.Substring(k.IndexOf('|') + 1)).Distinct()) : string.Empty;
             return retention;
         }
 
         /// <summary>
-        /// Shares each payment's retentions among the documents it pays, in proportion to the amount
-        /// applied to each. An account whose name holds "ITBIS" goes to ITBISRetenidoTerceros, any
-        /// other to RetencionTerceros (ISR); both add to RetentionAmount, and RetentionDate is the
-        /// payment's date.
+        /// Gives each document the retentions its payments withheld on it. An account whose name
+        /// holds "ITBIS" goes to ITBISRetenidoTerceros, any other to RetencionTerceros (ISR); both
+        /// add to RetentionAmount, and RetentionDate is the payment's date.
         /// </summary>
         private void ApplyRetentionDiscountsToInvoices(List<InvoiceInfo> invoices, Dictionary<string, PaymentDiscountInfo> retentionDiscountMap)
         {
-            var appliedByPayment = invoices.SelectMany(i => i.PaymentLinks)
-                .Where(l => !string.IsNullOrWhiteSpace(l.PaymentTxnID))
-                .GroupBy(l => l.PaymentTxnID)
-                .ToDictionary(g => g.Key, g => g.Sum(l => l.AppliedAmount));
-
             foreach (var invoice in invoices)
             {
                 foreach (var link in invoice.PaymentLinks)
                 {
                     if (string.IsNullOrWhiteSpace(link.PaymentTxnID) || !retentionDiscountMap.TryGetValue(link.PaymentTxnID, out PaymentDiscountInfo retention)) continue;
 
-                    decimal totalApplied = appliedByPayment[link.PaymentTxnID];
-                    decimal share = totalApplied > 0 ? link.AppliedAmount / totalApplied : 1m;
-                    foreach (var byAccount in retention.DiscountsByType)
+                    string prefix = invoice.TxnID + "|";
+                    foreach (var byAccount in retention.DiscountsByType.Where(d => d.Key.StartsWith(prefix, StringComparison.Ordinal)))
                     {
-                        decimal amount = Math.Round(byAccount.Value * share, 2);
-                        if (byAccount.Key.IndexOf("ITBIS", StringComparison.OrdinalIgnoreCase) >= 0)
-                            invoice.ITBISRetenidoTerceros += amount;
+                        if (byAccount.Key.IndexOf("ITBIS", prefix.Length, StringComparison.OrdinalIgnoreCase) >= 0)
+                            invoice.ITBISRetenidoTerceros += byAccount.Value;
                         else
-                            invoice.RetencionTerceros += amount;
-                        invoice.RetentionAmount += amount;
+                            invoice.RetencionTerceros += byAccount.Value;
+                        invoice.RetentionAmount += byAccount.Value;
+                        if (retention.DiscountDate != DateTime.MinValue) invoice.RetentionDate = retention.DiscountDate;
                     }
-
-                    if (retention.DiscountDate != DateTime.MinValue) invoice.RetentionDate = retention.DiscountDate;
                 }
             }
         }

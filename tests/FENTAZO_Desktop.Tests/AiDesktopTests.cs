@@ -54,8 +54,12 @@ public sealed class AiDesktopTests : IDisposable
     public async Task Client_ChatAndProjection_RoundTripThroughTheDtos()
     {
         var db = TestDb.Create();
-        db.ExecuteNonQuery("INSERT INTO Formato607_Periodos (PeriodoMes, PeriodoAno, FechaGeneracion, TotalDocumentos, TotalVentasLocal, TotalImpuestosLocal) VALUES (2, 2025, '2025-03-01', 42, 110000, 19800), (3, 2025, '2025-04-01', 45, 150000, 27000)");
-        db.ExecuteNonQuery("INSERT INTO Formato606_Periodos (PeriodoMes, PeriodoAno, FechaGeneracion, TotalDocumentos, TotalFacturado, TotalITBIS, TotalRetenciones) VALUES (2, 2025, '2025-03-01', 25, 70000, 12600, 700), (3, 2025, '2025-04-01', 30, 80000, 14400, 900)");
+        const string sales = "INSERT INTO Formato607_Periodos (PeriodoMes, PeriodoAno, FechaGeneracion, TotalDocumentos, TotalVentasLocal, TotalImpuestosLocal) VALUES (@0, @1, @2, @3, @4, @5)";
+        const string purchases = "INSERT INTO Formato606_Periodos (PeriodoMes, PeriodoAno, FechaGeneracion, TotalDocumentos, TotalFacturado, TotalITBIS, TotalRetenciones) VALUES (@0, @1, @2, @3, @4, @5, @6)";
+        db.ExecuteNonQuery(sales, 2, 2025, "2025-03-01", 42, 110000, 19800);
+        db.ExecuteNonQuery(sales, 3, 2025, "2025-04-01", 45, 150000, 27000);
+        db.ExecuteNonQuery(purchases, 2, 2025, "2025-03-01", 25, 70000, 12600, 700);
+        db.ExecuteNonQuery(purchases, 3, 2025, "2025-04-01", 30, 80000, 14400, 900);
         await sidecar.EnsureRunningAsync();
         var client = new AiServiceClient(baseUrl);
 

@@ -76,7 +76,7 @@ namespace FENTAZO_Desktop.Tests
             var db = TestDb.Create();
             db.SaveFormato607Data(7, 2025, Ventas());
             db.ExecuteNonQuery("DELETE FROM Formato607_ResumenTipoComprobante");
-            db.ExecuteNonQuery("UPDATE Formato607_ResumenTipoPago SET MontoTotal = 0");
+            db.ExecuteNonQuery("UPDATE Formato607_ResumenTipoPago SET MontoTotal = @0", 0);
 
             db.RegenerarResumenesFormato607ConClasificacionDGII();
 

@@ -89,7 +89,7 @@ public sealed class DesktopStartTests : IDisposable
         string name = Path.GetFileNameWithoutExtension(dbPath);
         Directory.CreateDirectory(backups);
         File.WriteAllText(Path.Combine(backups, name + "_onclose_20240101_000000.db"), "");
-        Thread.Sleep(50); // cleanup orders the copies by creation time
+        Thread.Sleep(1100); // cleanup orders the copies by creation time, which may be kept in whole seconds
         File.WriteAllText(Path.Combine(backups, name + "_onclose_20240102_000000.db"), "");
         DatabaseBackupScheduler.SaveSettings(new ControlPlane(), interval: 3, retention: 2);
 

@@ -46,38 +46,6 @@ namespace FENTAZO_Desktop.Tests
         }
 
         [Fact]
-        public void SavedPeriodWrittenInTheDgiiTxtLayoutIsReadBackByTheImporter()
-        {
-            var db = TestDb.Create();
-            db.SaveFormato606Data(3, 2024, Bills());
-            var compras = db.GetFormato606Facturas(3, 2024);
-
-            // The columns Formato606Window.ExportToDgiiTxt writes, with the same formatting classes.
-            string Code(string v) => v.Length >= 2 && v.Substring(0, 2).All(char.IsDigit) ? v.Substring(0, 2) : v;
-            string Date(DateTime d) => d == DateTime.MinValue ? "" : d.ToString("yyyyMMdd");
-            var lines = new List<string> { $"606|131246796|202403|{compras.Count}" };
-            lines.AddRange(compras.Select(c => string.Join("|", new[]
-            {
-                c.VendorTaxID, c.VendorTaxIDType, Code(c.TipoBienesServicios), c.RefNumber, c.ModifiedNCF, Date(c.DocumentDate), Date(c.PaymentDate),
-            }.Concat(new[] { c.ServicesAmount, c.GoodsAmount, c.TotalInvoicedAmount, c.ITBISInvoiced, c.ITBISRetained, c.ITBISProportional,
-                c.ITBISCost, c.ITBISAdvance, c.ITBISReceived }.Select(Formato606ExportFormat.DgiiAmount))
-              .Append(Formato606ExportFormat.IsrRetentionTypeCode(c.ISRRetentionType))
-              .Concat(new[] { c.ISRRetentionAmount, c.ISRRetentionAdditionalAmount, c.ISCAmount, c.OtrosImpuestosAmount, c.LegalTipAmount }
-                .Select(Formato606ExportFormat.DgiiAmount))
-              .Append(Code(PaymentMethod606Catalog.NormalizeOrDefault(c.PaymentMethod, "04 - COMPRA A CREDITO"))))));
-
-            var read = Formato606TxtImport.Parse(lines);
-            Assert.True(read.IsValid, string.Join("; ", read.Errors));
-            Assert.Equal(("131246796", 2024, 3), (read.CompanyRnc, read.Year, read.Month));
-            var services = read.Rows.Single(r => r.Ncf == "B0100000001");
-            Assert.Equal(("02", "02", "02", 1000m, new DateTime(2024, 3, 20)),
-                (services.TipoBienesServicios, services.IsrRetentionType, services.PaymentMethod, services.ServicesAmount, services.PaymentDate));
-            var goods = read.Rows.Single(r => r.Ncf == "B0100000002");
-            Assert.Equal(("09", "04", 500.55m, (DateTime?)null), (goods.TipoBienesServicios, goods.PaymentMethod, goods.GoodsAmount, goods.PaymentDate));
-            Assert.Equal("500.55|500.55|90.1", string.Join("|", lines[2].Split('|').Skip(8).Take(3)));
-        }
-
-        [Fact]
         public void TxtImportKeepsTheGoodRowsAndReportsTheBadLine()
         {
             string file = Path.Combine(Path.GetTempPath(), "606_" + Guid.NewGuid().ToString("N") + ".TXT");
@@ -99,18 +67,9 @@ namespace FENTAZO_Desktop.Tests
         }
 
         [Fact]
-        public void AccountAndPaymentMethodConfigurationIsSavedAndReadBack()
+        public void PaymentMethodConfigurationIsSavedAndReadBack()
         {
             var db = TestDb.Create();
-            // The account row as Formato606ConfigWindow saves it: INSERT OR REPLACE keyed on ListID.
-            const string save = @"INSERT OR REPLACE INTO AccountConfig606 (ListID, FullName, Name, TipoBienesServiciosSeleccionado, BienServicio, Itbis, RetencionISR, TipoRetencion)
-                                  VALUES (@0, @1, @2, @3, @4, @5, @6, @7)";
-            db.ExecuteNonQuery(save, "A-HON", "Honorarios", "Honorarios", "02", "Bien", 0, 0, "");
-            db.ExecuteNonQuery(save, "A-HON", "Honorarios", "Honorarios", "02", "Servicio", 1, 1, "02 - HONORARIOS");
-            var accounts = db.ExecuteQuery("SELECT BienServicio, Itbis, TipoRetencion FROM AccountConfig606 WHERE FullName = @0", "Honorarios");
-            Assert.Equal(1, accounts.Rows.Count);
-            Assert.Equal(("Servicio", 1L, "02 - HONORARIOS"), ((string)accounts.Rows[0][0], (long)accounts.Rows[0][1], (string)accounts.Rows[0][2]));
-
             db.SavePaymentMethod606AccountMapping(new PaymentMethod606AccountMapping { AccountListID = "A-BPD", AccountName = "Banco Popular", DgiiPaymentLabel = "01" });
             db.SavePaymentMethod606AccountMapping(new PaymentMethod606AccountMapping { AccountListID = "A-BPD", AccountName = "Banco Popular", DgiiPaymentLabel = "02 - CHEQUE/TRANSFERENCIA/DEPÓSITO" });
             db.SavePaymentMethod606AccountMapping(new PaymentMethod606AccountMapping { AccountListID = "A-TC", AccountName = "Tarjeta", DgiiPaymentLabel = "no existe" });

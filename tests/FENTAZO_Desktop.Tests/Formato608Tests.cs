@@ -4,6 +4,7 @@ using Xunit;
 
 namespace FENTAZO_Desktop.Tests
 {
+    [Collection("QuickBooks stand-in")]
     public sealed class Formato608Tests : IDisposable
     {
         // QuickBooks leaves a voided document at zero with "VOID:" in its memo. S-1 is the 607 sale

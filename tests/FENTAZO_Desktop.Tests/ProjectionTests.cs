@@ -11,8 +11,12 @@ public class ProjectionTests
     public void ProjectionFromSaved606And607GivesTheMonthlyItbisAndIsr()
     {
         var db = TestDb.Create();
-        db.ExecuteNonQuery("INSERT INTO Formato607_Periodos(PeriodoMes,PeriodoAno,FechaGeneracion,TotalDocumentos,TotalVentasLocal,TotalImpuestosLocal) VALUES(1,2026,'2026-02-01',10,100000,18000),(2,2026,'2026-03-01',12,200000,36000)");
-        db.ExecuteNonQuery("INSERT INTO Formato606_Periodos(PeriodoMes,PeriodoAno,FechaGeneracion,TotalFacturado,TotalITBIS,TotalITBISRetenido,TotalRetenciones) VALUES(1,2026,'2026-02-01',50000,9000,1000,500),(2,2026,'2026-03-01',70000,12600,2000,1500)");
+        const string sales = "INSERT INTO Formato607_Periodos(PeriodoMes,PeriodoAno,FechaGeneracion,TotalDocumentos,TotalVentasLocal,TotalImpuestosLocal) VALUES(@0,@1,@2,@3,@4,@5)";
+        const string purchases = "INSERT INTO Formato606_Periodos(PeriodoMes,PeriodoAno,FechaGeneracion,TotalFacturado,TotalITBIS,TotalITBISRetenido,TotalRetenciones) VALUES(@0,@1,@2,@3,@4,@5,@6)";
+        db.ExecuteNonQuery(sales, 1, 2026, "2026-02-01", 10, 100000, 18000);
+        db.ExecuteNonQuery(sales, 2, 2026, "2026-03-01", 12, 200000, 36000);
+        db.ExecuteNonQuery(purchases, 1, 2026, "2026-02-01", 50000, 9000, 1000, 500);
+        db.ExecuteNonQuery(purchases, 2, 2026, "2026-03-01", 70000, 12600, 2000, 1500);
         var repository = new ProjectionRepository(db);
         var profile = repository.LoadProfile();
         var snapshot = repository.CreateSnapshot(new DateTime(2026, 2, 28), 12);
@@ -61,7 +65,6 @@ public class ProjectionTests
         Assert.Equal(new[] { 100m, 20m, 30m, 400m, 50m, 0m }, new[] { amounts["IT-1"], amounts["IR-17"], amounts["ANT"], amounts["IR-2"], amounts["ACT"], amounts["606"] });
     }
 
-    // The PDF, because the workbook's AutoFitColumns needs GDI+ (libgdiplus), which this machine lacks.
     [Fact]
     public void ExportWritesThePdf()
     {

@@ -65,12 +65,23 @@ CREATE TABLE Formato607_Periodos (PeriodoMes INTEGER, PeriodoAno INTEGER, TotalD
 CREATE TABLE Formato606_Periodos (PeriodoMes INTEGER, PeriodoAno INTEGER, TotalDocumentos INTEGER, TotalFacturado REAL, TotalITBIS REAL, TotalRetenciones REAL);
 CREATE TABLE Formato606_ResumenTipoBienesServicios (PeriodoMes INTEGER, PeriodoAno INTEGER, TipoBienesServicios TEXT, CantidadBienes INTEGER, CantidadServicios INTEGER, TotalFacturado REAL, TotalITBIS REAL);
 CREATE TABLE Formato606_Facturas (PeriodoMes INTEGER, PeriodoAno INTEGER, TipoBienesServicios TEXT, TotalInvoicedAmount REAL, ITBISInvoiced REAL);
-INSERT INTO Formato607_Periodos VALUES (1, 2025, 40, 100000, 18000), (2, 2025, 42, 110000, 19800), (3, 2025, 45, 150000, 27000);
-INSERT INTO Formato606_Periodos VALUES (1, 2025, 20, 60000, 10800, 500), (2, 2025, 25, 70000, 12600, 700), (3, 2025, 30, 80000, 14400, 900);
-INSERT INTO Formato606_ResumenTipoBienesServicios VALUES (3, 2025, '02', 0, 12, 50000, 9000), (3, 2025, '09', 18, 0, 30000, 5400);
-INSERT INTO Formato606_Facturas VALUES (2, 2025, '01', 1000, 180), (2, 2025, '01', 2000, 360);
 """;
         cmd.ExecuteNonQuery();
+        Insert(conn, "Formato607_Periodos", [1, 2025, 40, 100000, 18000], [2, 2025, 42, 110000, 19800], [3, 2025, 45, 150000, 27000]);
+        Insert(conn, "Formato606_Periodos", [1, 2025, 20, 60000, 10800, 500], [2, 2025, 25, 70000, 12600, 700], [3, 2025, 30, 80000, 14400, 900]);
+        Insert(conn, "Formato606_ResumenTipoBienesServicios", [3, 2025, "02", 0, 12, 50000, 9000], [3, 2025, "09", 18, 0, 30000, 5400]);
+        Insert(conn, "Formato606_Facturas", [2, 2025, "01", 1000, 180], [2, 2025, "01", 2000, 360]);
+    }
+
+    private static void Insert(SqliteConnection conn, string table, params object[][] rows)
+    {
+        foreach (var row in rows)
+        {
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = $"INSERT INTO {table} VALUES ({string.Join(", ", row.Select((_, i) => "$p" + i))})";
+            for (int i = 0; i < row.Length; i++) cmd.Parameters.AddWithValue("$p" + i, row[i]);
+            cmd.ExecuteNonQuery();
+        }
     }
 
     public void Dispose()
