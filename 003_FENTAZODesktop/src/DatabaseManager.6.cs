@@ -80,14 +80,12 @@ namespace FENTAZO_Desktop
         /// <summary>
         /// incluirSinMovimiento=false drops categories whose amounts are all zero.
         /// includeTotalRow appends a "TOTAL" row, which is not a catalog code.
-        /// includeTaxApportionment applies the company's proportional ITBIS rule for goods
-        /// (setting FORMATO606_ITBIS_PROPOR_BIENES): a "Bien" line counts its ITBIS as proportional.
+        /// includeTaxApportionment includes the proportional ITBIS saved with each line (the 606
+        /// window applies the company's proportional rule before saving); without it that column is 0.
         /// </summary>
         public List<ResumenTipoBienesServicios> GetFormato606ReporteTipoBienesServicios(int mes, int ano, bool incluirSinMovimiento = true, bool includeTotalRow = false, bool includeTaxApportionment = false)
         {
             EnsureInitialized();
-            bool proporcionalBienes = includeTaxApportionment && new[] { "1", "true", "yes", "si" }
-                .Contains(GetCompanySetting("FORMATO606_ITBIS_PROPOR_BIENES", "0").Trim().ToLowerInvariant());
 
             try
             {
@@ -109,7 +107,7 @@ namespace FENTAZO_Desktop
                         TOTAL(f.TotalInvoicedAmount) AS TotalFacturado,
                         TOTAL(f.ITBISInvoiced) AS TotalITBIS,
                         TOTAL(f.ITBISRetained) AS TotalITBISRetenido,
-                        TOTAL(CASE WHEN @2 = 1 AND LOWER(f.BienServicio) = 'bien' THEN f.ITBISInvoiced ELSE f.ITBISProportional END) AS TotalITBISProporcional
+                        TOTAL(CASE WHEN @2 = 1 THEN f.ITBISProportional ELSE 0 END) AS TotalITBISProporcional
                     FROM Formato606_TipoBienesServiciosCatalog c
                     LEFT JOIN Formato606_Facturas f
                         ON f.PeriodoMes = @0
@@ -119,7 +117,7 @@ namespace FENTAZO_Desktop
                     GROUP BY c.Codigo, c.Descripcion, c.Orden
                     ORDER BY c.Orden";
 
-                var dt = ExecuteQuery(query, mes, ano, proporcionalBienes ? 1 : 0);
+                var dt = ExecuteQuery(query, mes, ano, includeTaxApportionment ? 1 : 0);
                 var lista = new List<ResumenTipoBienesServicios>();
 
                 foreach (DataRow row in dt.Rows)
@@ -192,7 +190,7 @@ namespace FENTAZO_Desktop
                             TotalFacturado = items.Sum(x => x.TotalInvoicedAmount),
                             TotalITBIS = items.Sum(x => x.ITBISInvoiced),
                             TotalITBISRetenido = items.Sum(x => x.ITBISRetained),
-                            TotalITBISProporcional = items.Sum(x => proporcionalBienes && "Bien".Equals(x.BienServicio, StringComparison.OrdinalIgnoreCase) ? x.ITBISInvoiced : x.ITBISProportional)
+                            TotalITBISProporcional = includeTaxApportionment ? items.Sum(x => x.ITBISProportional) : 0m
                         };
                     })
                     .ToList();

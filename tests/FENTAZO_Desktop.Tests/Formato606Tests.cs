@@ -19,7 +19,7 @@ namespace FENTAZO_Desktop.Tests
                 ISRRetentionType = "02 - HONORARIOS POR SERVICIOS INDEPENDIENTES", ISRRetentionAmount = 100m, PaymentMethod = "02", ExchangeRate = 1m },
             new QBBillQuery.BillInfo { TxnID = "B-2", TxnDate = March5, DocumentDate = March5, PaymentDate = DateTime.MinValue,
                 VendorTaxID = "00112345678", VendorTaxIDType = "2", RefNumber = "B0100000002", TipoBienesServicios = "09",
-                BienServicio = "Bien", GoodsAmount = 500.555m, TotalInvoicedAmount = 500.555m, ITBISInvoiced = 90.10m, PaymentMethod = "", ExchangeRate = 1m },
+                BienServicio = "Bien", GoodsAmount = 500.555m, TotalInvoicedAmount = 500.555m, ITBISInvoiced = 90.10m, ITBISProportional = 90.10m, PaymentMethod = "", ExchangeRate = 1m },
         };
 
         [Fact]
@@ -37,9 +37,9 @@ namespace FENTAZO_Desktop.Tests
                 (b1.ServicesAmount, b1.ITBISRetained, b1.PaymentDate, b1.PaymentMethod));
             Assert.Equal(PaymentMethod606Catalog.CompraCredito, loaded.Single(b => b.TxnID == "B-2").PaymentMethod);
 
-            var report = db.GetFormato606ReporteTipoBienesServicios(3, 2024, incluirSinMovimiento: false, includeTotalRow: true);
+            var report = db.GetFormato606ReporteTipoBienesServicios(3, 2024, incluirSinMovimiento: false, includeTotalRow: true, includeTaxApportionment: true);
             Assert.Equal(new[] { "02", "09", "TOTAL" }, report.Select(r => r.TipoBienesServicios));
-            Assert.Equal((1500.555m, 270.10m), (report.Last().TotalFacturado, report.Last().TotalITBIS));
+            Assert.Equal((1500.555m, 270.10m, 90.10m), (report.Last().TotalFacturado, report.Last().TotalITBIS, report.Last().TotalITBISProporcional));
             Assert.Equal(report.Take(2).Select(r => r.TotalFacturado),
                 db.BuildResumenTipoBienesServiciosFromCompras(loaded).Where(r => r.TotalFacturado != 0m).Select(r => r.TotalFacturado));
             Assert.Throws<Exception>(() => db.SaveFormato606Data(4, 2024, new List<QBBillQuery.BillInfo>()));
