@@ -7,7 +7,7 @@ using Xunit;
 /// withheld on the ISR account) paid on 8 July, and a July check to a local vendor.
 /// </summary>
 [Collection("QuickBooks stand-in")]
-public sealed class F609Tests : IDisposable
+public sealed class F609Tests : QuickBooksCompanyTest
 {
     private const string Company = """
         <Company>
@@ -23,22 +23,7 @@ public sealed class F609Tests : IDisposable
         </Company>
         """;
 
-    private readonly string file = Path.Combine(Path.GetTempPath(), "qb-609-" + Guid.NewGuid().ToString("N") + ".xml");
-    private readonly QBSDKManager qb = new QBSDKManager();
-
-    public F609Tests()
-    {
-        File.WriteAllText(file, Company);
-        Environment.SetEnvironmentVariable("QB_STUB_COMPANY_FILE", file);
-        Assert.True(qb.Connect());
-    }
-
-    public void Dispose()
-    {
-        qb.Disconnect();
-        Environment.SetEnvironmentVariable("QB_STUB_COMPANY_FILE", null);
-        File.Delete(file);
-    }
+    public F609Tests() : base(Company) { }
 
     private static F609VendorConfig Foreign(string taxId, string country) => new F609VendorConfig
     {

@@ -5,7 +5,7 @@ using Xunit;
 namespace FENTAZO_Desktop.Tests
 {
     [Collection("QuickBooks stand-in")]
-    public sealed class Formato608Tests : IDisposable
+    public sealed class Formato608Tests : QuickBooksCompanyTest
     {
         // QuickBooks leaves a voided document at zero with "VOID:" in its memo. S-1 is the 607 sale
         // saved as B0100000001 (its number in QuickBooks is 1).
@@ -19,22 +19,7 @@ namespace FENTAZO_Desktop.Tests
             </Company>
             """;
 
-        private readonly string file = Path.Combine(Path.GetTempPath(), "qb-608-" + Guid.NewGuid().ToString("N") + ".xml");
-        private readonly QBSDKManager qb = new QBSDKManager();
-
-        public Formato608Tests()
-        {
-            File.WriteAllText(file, Company);
-            Environment.SetEnvironmentVariable("QB_STUB_COMPANY_FILE", file);
-            Assert.True(qb.Connect());
-        }
-
-        public void Dispose()
-        {
-            qb.Disconnect();
-            Environment.SetEnvironmentVariable("QB_STUB_COMPANY_FILE", null);
-            File.Delete(file);
-        }
+        public Formato608Tests() : base(Company) { }
 
         [Fact]
         public void TheMonthsVoidedNcfsAreSavedAndTheIt1LeavesThemOut()

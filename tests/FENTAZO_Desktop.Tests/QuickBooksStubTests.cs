@@ -11,7 +11,7 @@ using Xunit;
 /// here and QB_STUB_COMPANY_FILE names that file.
 /// </summary>
 [Collection("QuickBooks stand-in")]
-public sealed class QuickBooksStubTests : IDisposable
+public sealed class QuickBooksStubTests : QuickBooksCompanyTest
 {
     private const string Company = """
         <Company>
@@ -47,22 +47,7 @@ public sealed class QuickBooksStubTests : IDisposable
         </Company>
         """;
 
-    private readonly string file = Path.Combine(Path.GetTempPath(), "qb-company-" + Guid.NewGuid().ToString("N") + ".xml");
-    private readonly QBSDKManager qb = new QBSDKManager();
-
-    public QuickBooksStubTests()
-    {
-        File.WriteAllText(file, Company);
-        Environment.SetEnvironmentVariable("QB_STUB_COMPANY_FILE", file);
-        Assert.True(qb.Connect());
-    }
-
-    public void Dispose()
-    {
-        qb.Disconnect();
-        Environment.SetEnvironmentVariable("QB_STUB_COMPANY_FILE", null);
-        File.Delete(file);
-    }
+    public QuickBooksStubTests() : base(Company) { }
 
     [Fact]
     public void Connect_RegistersTheOpenCompanyUnderItsNameAndFile()

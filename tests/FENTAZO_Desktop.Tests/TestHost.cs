@@ -3,6 +3,7 @@ using System.Configuration;
 using System.Diagnostics;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using FENTAZO_Desktop.QBSDK;
 
 // Tests share process-wide state (app settings, environment variables, singletons): run them one
 // class at a time.
@@ -78,5 +79,29 @@ internal static class TestHost
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(dir.FullName, "FENTAZO.slnx"))) dir = dir.Parent!;
         return dir.FullName;
+    }
+}
+
+/// <summary>
+/// A test connected through the QuickBooks stand-in (stubs/QBXMLRP2Stub) to a company file it writes:
+/// QBSDKManager creates the stand-in because no ProgID resolves here and QB_STUB_COMPANY_FILE names it.
+/// </summary>
+public abstract class QuickBooksCompanyTest : IDisposable
+{
+    protected readonly string file = Path.Combine(Path.GetTempPath(), "qb-company-" + Guid.NewGuid().ToString("N") + ".xml");
+    protected readonly QBSDKManager qb = new QBSDKManager();
+
+    protected QuickBooksCompanyTest(string company)
+    {
+        File.WriteAllText(file, company);
+        Environment.SetEnvironmentVariable("QB_STUB_COMPANY_FILE", file);
+        Xunit.Assert.True(qb.Connect());
+    }
+
+    public void Dispose()
+    {
+        qb.Disconnect();
+        Environment.SetEnvironmentVariable("QB_STUB_COMPANY_FILE", null);
+        File.Delete(file);
     }
 }
