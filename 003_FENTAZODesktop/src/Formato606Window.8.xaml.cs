@@ -805,8 +805,9 @@ namespace FENTAZO_Desktop
 
             await QueryCompras(fromDate, toDate, mes, ano);
             
-            // Habilitar botón guardar después de consulta exitosa
+            // Habilitar guardar y exportar después de consulta exitosa
             btnGuardarBD.IsEnabled = true;
+            btnExportExcel.IsEnabled = btnExportComoGrid.IsEnabled = btnExportTxtDgii.IsEnabled = true;
         }
         
         /// <summary>
@@ -826,12 +827,13 @@ namespace FENTAZO_Desktop
                     
                     if (comprasList != null && comprasList.Any())
                     {
-                        // The flag and the save button are set only when rows came back. An empty
+                        // The flag, the save and export buttons are set only when rows came back. An empty
                         // period shows a message instead.
                         IsViendoDesdeBD = true;
                         RefreshComprasGridView();
                         ConfigurarComboBoxes();
                         btnGuardarBD.IsEnabled = true;
+                        btnExportExcel.IsEnabled = btnExportComoGrid.IsEnabled = btnExportTxtDgii.IsEnabled = true;
                         txtStatus.Text = $"💾 Datos cargados desde BD: {comprasList.Count} compras para {GetMonthName(mes)} {ano}";
                     }
                     else

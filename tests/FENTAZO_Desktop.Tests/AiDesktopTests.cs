@@ -5,7 +5,7 @@ using Newtonsoft.Json.Linq;
 using Xunit;
 
 /// <summary>
-/// The AI chat panel's path (job D20): AiSidecarManager starts the AI service built from the
+/// The AI chat panel's path (AiAssistantControl): AiSidecarManager starts the AI service built from the
 /// repository when it is down, and AiServiceClient talks to it through the DTOs; the service asks
 /// the LLM stand-in (stubs/LlmStandIn).
 /// </summary>

@@ -5,7 +5,7 @@ using Xunit;
 
 /// <summary>
 /// Start-up of the desktop: sign-in, company database set-up, backup on close, company settings and
-/// the update check (jobs D1, D2, D16, D17, D21).
+/// the update check.
 /// </summary>
 public sealed class DesktopStartTests : IDisposable
 {

@@ -60,6 +60,27 @@ public sealed class F609Tests : QuickBooksCompanyTest
     }
 
     [Fact]
+    public void Guide_compares_the_609_isr_with_the_ir17_foreign_payment_boxes_of_the_month()
+    {
+        var db = TestDb.Create();
+        var store = new F609Store(db);
+        var payment = new F609Source
+        {
+            TxnType = "Check", TxnID = "C-1", VendorListID = "V-EXT", DocumentDate = new DateTime(2025, 7, 8), PaymentDate = new DateTime(2025, 7, 8),
+            Lines = { new F609SourceLine { AccountListID = "A-SW", Amount = 1000m }, new F609SourceLine { AccountListID = "A-ISR", Amount = -270m } }
+        };
+        store.SavePeriod(F609Builder.Build(2025, 7, "1-01-12345-1", new[] { payment },
+            new Dictionary<string, F609VendorConfig> { ["V-EXT"] = Foreign("98-7654321", "US") }, new[] { "A-ISR" }), "tester");
+        // The IR-17 draft of July 2025 (before the 2026 rule set): its boxes 22-24 are summary lines.
+        FiscalDeclarationService.Generate(db, string.Empty, 7, 2025, FiscalFormCodes.IR17);
+
+        var facts = F609GuideData.Load(db, 7, 2025);
+
+        Assert.Equal(270m, store.LoadPeriodInfo(7, 2025).TotalIsr);
+        Assert.Equal(270m, facts.Ir17ForeignIsr);
+    }
+
+    [Fact]
     public void Incomplete_vendor_or_bad_company_rnc_block_the_txt()
     {
         var vendors = new Dictionary<string, F609VendorConfig> { ["V-EXT"] = Foreign(" ", "XX") };

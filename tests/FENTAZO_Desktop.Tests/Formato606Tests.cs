@@ -5,7 +5,7 @@ using Xunit;
 namespace FENTAZO_Desktop.Tests
 {
     /// <summary>
-    /// The Formato 606 window (D4) and its configuration (D5), through the classes beneath them.
+    /// The Formato 606 window and its configuration window, through the classes beneath them.
     /// </summary>
     public class Formato606Tests
     {

@@ -5,7 +5,7 @@ public class ProjectionTests
 {
     private static readonly DateTime Feb = new DateTime(2026, 2, 1);
 
-    // D19 as the window joins it with "today" in February 2026: snapshot of the saved 606/607
+    // The fiscal projection as its window joins it with "today" in February 2026: snapshot of the saved 606/607
     // periods, 607 sales history, sales forecast from March, tax projection from February.
     [Fact]
     public void ProjectionFromSaved606And607GivesTheMonthlyItbisAndIsr()

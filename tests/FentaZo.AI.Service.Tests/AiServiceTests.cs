@@ -6,7 +6,7 @@ using Xunit;
 
 namespace FentaZo.AI.Service.Tests;
 
-/// <summary>The service's jobs S1-S3 over HTTP, as the desktop's AiServiceClient sends them.</summary>
+/// <summary>The service's endpoints (/health, /ai/projection, /ai/chat) over HTTP, as the desktop's AiServiceClient sends them.</summary>
 public sealed class AiServiceTests(AiServiceFixture fx) : IClassFixture<AiServiceFixture>
 {
     [Fact]

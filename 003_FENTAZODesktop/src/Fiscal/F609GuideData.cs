@@ -59,10 +59,12 @@ namespace FENTAZO_Desktop.Fiscal
             DatabaseInitializer.CreateFiscalLedgerTables(database);
             var ledger = new FiscalLedgerStore(database, string.Empty);
             // With no IR-17 run, Ir17ForeignIsr stays null and the guide asks for the draft. A box
-            // without a total adds zero.
+            // without a total adds zero. Only boxes that are concepts of the month's rule set count:
+            // before July 2026 the numbers 22-24 are the IR-17's summary lines.
             if (ledger.LoadLatestRunDate("IR17", month, year) != null)
             {
-                facts.Ir17ForeignIsr = F609Catalog.Ir17Boxes
+                var concepts = IR17CalculationService.ConceptsFor(IR17CalculationService.SelectRuleSet(year, month));
+                facts.Ir17ForeignIsr = F609Catalog.Ir17Boxes.Where(b => concepts.Any(c => c.Number == b))
                     .Select(b => ledger.LoadLatestLineTotal("IR17", month, year, b.ToString(), "IR17") ?? 0).Sum();
             }
 

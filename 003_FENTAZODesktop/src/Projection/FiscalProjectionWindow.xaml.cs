@@ -131,6 +131,8 @@ namespace FENTAZO_Desktop.Projection
             TxtMinimumCash.Text = profile.MinimumCash.ToString("0.##", CultureInfo.CurrentCulture);
             ChkWithholding.IsChecked = profile.IsWithholdingAgent;
             ChkLarge.IsChecked = profile.IsLargeTaxpayer;
+            Select(CmbTaxpayer, profile.TaxpayerType);
+            Select(CmbRegime, profile.TaxRegime);
         }
 
         private void SaveProfile_Click(object sender, RoutedEventArgs e)
@@ -1431,5 +1433,9 @@ namespace FENTAZO_Desktop.Projection
         /// Returns the selected item's content, or "" when nothing is selected.
         /// </summary>
         private static string Selected(ComboBox box) { var item = box.SelectedItem as ComboBoxItem; return item == null ? "" : Convert.ToString(item.Content); }
+        /// <summary>
+        /// Selects the item whose content is the value, as Selected reads it; no match keeps the selection.
+        /// </summary>
+        private static void Select(ComboBox box, string value) { var item = box.Items.OfType<ComboBoxItem>().FirstOrDefault(i => Convert.ToString(i.Content) == value); if (item != null) box.SelectedItem = item; }
     }
 }
