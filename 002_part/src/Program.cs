@@ -91,6 +91,7 @@ public static class Program
             // Aprobar_Click are answered without blocking the run. Their texts are printed near
             // the end.
             MsgBoxInterceptor interceptor = new MsgBoxInterceptor();
+            int exitCode = 0;
             try
             {
                 var app = new App();
@@ -110,6 +111,7 @@ public static class Program
                         // window assigned after Task.Run returns. The pause also gives layout time
                         // to finish, since the ActualHeight checks read 0 before the first layout
                         // pass.
+                        while (Volatile.Read(ref win) == null) Thread.Sleep(50);
                         Thread.Sleep(800); // Esperar que AnexosHWindow se abra y renderice
 
                         // ─── PUNTO 1: CONTACTO ALTURA Y LEGIBILIDAD ───
@@ -462,8 +464,8 @@ public static class Program
                         Console.WriteLine("\nERROR EN VALIDACIÓN: " + ex.ToString());
                         Console.ResetColor();
 
-                        // win is dereferenced before the null check inside the lambda.
-                        win.Dispatcher.Invoke(() => {
+                        // win is checked for null inside the lambda before use.
+                        app.Dispatcher.Invoke(() => {
                             if (win != null)
                             {
                                 typeof(AnexosHWindow).GetField("_sinGuardar", BindingFlags.NonPublic | BindingFlags.Instance)
@@ -483,8 +485,8 @@ public static class Program
                 win.Height = 780;
                 win.WindowStartupLocation = WindowStartupLocation.CenterScreen;
                 // Blocks this STA thread until the task calls app.Shutdown, with exit code 0 on
-                // success or 1 on failure. Main still returns 0 either way.
-                app.Run(win);
+                // success or 1 on failure. Main returns that code.
+                exitCode = app.Run(win);
             }
             finally
             {
@@ -493,7 +495,7 @@ public static class Program
                 if (interceptor != null) interceptor.Dispose();
             }
 
-            return 0;
+            return exitCode;
         }
         finally
         {
