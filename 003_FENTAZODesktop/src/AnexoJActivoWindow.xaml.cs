@@ -132,10 +132,15 @@ namespace FENTAZO_Desktop
                 // Percent values are stored as typed, and amounts are rounded first. Saving null
                 // does the same as Restablecer.
                 _store.SaveValue(_ano, l.Key, raw.Length == 0 ? (decimal?)null : (l.IsPercent ? monto : FiscalMoney.Round(monto)), _user);
+                _ultimaCorrida = null;
                 // Deferred at Background priority because this handler runs while the grid is
                 // still committing the edit. Replacing ItemsSource during that commit is not
                 // allowed in WPF, so the recalculation waits until the commit has finished.
-                Dispatcher.BeginInvoke(new Action(Recalcular), System.Windows.Threading.DispatcherPriority.Background);
+                Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    try { Recalcular(); }
+                    catch (Exception ex) { Error("No se pudo recalcular", ex); }
+                }), System.Windows.Threading.DispatcherPriority.Background);
             }
             catch (Exception ex) { Error("No se pudo guardar la casilla", ex); }
         }
@@ -146,8 +151,13 @@ namespace FENTAZO_Desktop
             var grid = form == "J" ? dgJ : dgActivo;
             var l = grid.SelectedItem as WorksheetLine;
             if (l == null || !l.Editable) { MessageBox.Show("Seleccione una casilla capturada o vinculada.", Titulo); return; }
-            _store.SaveValue(_ano, l.Key, null, _user);
-            Recalcular();
+            try
+            {
+                _store.SaveValue(_ano, l.Key, null, _user);
+                _ultimaCorrida = null;
+                Recalcular();
+            }
+            catch (Exception ex) { Error("No se pudo restablecer la casilla", ex); }
         }
 
         private bool Generar()
@@ -210,8 +220,8 @@ namespace FENTAZO_Desktop
 
         private void Excel_Click(object sender, RoutedEventArgs e)
         {
-            // Exports the last run generated in this window; if there is none for this year, one
-            // is generated first.
+            // Exports the last run generated in this window; if there is none for this year or a
+            // cell changed since, one is generated first.
             if (_ultimaCorrida == null && !Generar()) return;
             var dlg = new SaveFileDialog { Filter = "Excel (*.xlsx)|*.xlsx", FileName = "AnexoJ_Activo_" + _ano + "_r" + _ultimaCorrida.Revision + ".xlsx" };
             if (!(dlg.ShowDialog(this) ?? false)) return;
