@@ -208,9 +208,20 @@ namespace FENTAZO_Desktop
             {
                 // An empty cell stores null, which clears the value just as Restablecer does.
                 _store.SaveValue(_ano, fila.Key, texto.Length == 0 ? (decimal?)null : ParseMonto(texto), _user);
+                _ultimaCorrida = null;
                 // Deferred so the grid finishes its edit before ItemsSource is replaced. Errors
-                // raised in that later Recalcular are not caught by this try.
-                Dispatcher.BeginInvoke(new Action(Recalcular), System.Windows.Threading.DispatcherPriority.Background);
+                // raised in that later Recalcular are reported by its own try.
+                Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    try
+                    {
+                        Recalcular();
+                    }
+                    catch (Exception ex)
+                    {
+                        Error("No se pudo recalcular", ex);
+                    }
+                }), System.Windows.Threading.DispatcherPriority.Background);
             }
             catch (Exception ex)
             {
@@ -229,8 +240,16 @@ namespace FENTAZO_Desktop
                 MessageBox.Show("Seleccione una casilla capturada o vinculada.", "Anexos D");
                 return;
             }
-            _store.SaveValue(_ano, fila.Key, null, _user);
-            Recalcular();
+            try
+            {
+                _store.SaveValue(_ano, fila.Key, null, _user);
+                _ultimaCorrida = null;
+                Recalcular();
+            }
+            catch (Exception ex)
+            {
+                Error("No se pudo restablecer la casilla", ex);
+            }
         }
 
         private void GuardarParametros_Click(object sender, RoutedEventArgs e)
@@ -264,6 +283,7 @@ namespace FENTAZO_Desktop
                 return false;
             }
             _store.SaveParameters(_ano, inflacion, txtFuenteInflacion.Text, tasa, txtTipoInventario.Text, _user);
+            _ultimaCorrida = null;
             return true;
         }
 
@@ -286,6 +306,7 @@ namespace FENTAZO_Desktop
                 Value = FiscalMoney.Round(valor),
                 Base = FiscalMoney.Round(baseValor)
             }, _user);
+            _ultimaCorrida = null;
             txtDescripcion.Clear();
             txtValor.Clear();
             txtBase.Clear();
@@ -301,6 +322,7 @@ namespace FENTAZO_Desktop
                 return;
             }
             _store.DeleteItem(partida.Id);
+            _ultimaCorrida = null;
             Recalcular();
         }
 
@@ -405,7 +427,8 @@ namespace FENTAZO_Desktop
 
         private void Excel_Click(object sender, RoutedEventArgs e)
         {
-            // A draft is generated only when no run exists yet for this year in this window.
+            // A draft is generated when no run exists yet for this year in this window, or when
+            // a value, parameter or item changed since the last one.
             if (_ultimaCorrida == null && !Generar())
             {
                 return;
