@@ -135,7 +135,7 @@ namespace FENTAZO_Desktop
             }
 
             _config = config;
-            _catalog = A1Catalog.ByVersion(config.CatalogVersion) ?? A1Catalog.ForYear(config.FiscalYear, "A1");
+            _catalog = A1Catalog.ByVersion(config.CatalogVersion) ?? A1Catalog.ForYear(config.FiscalYear, _formCode);
             _snapshot = _store.LoadLatestSnapshot(config.FiscalYear);
             _auxiliares = _store.LoadAuxiliary(config.FiscalYear);
             _ajustes = _store.LoadAdjustments(config.FiscalYear);
