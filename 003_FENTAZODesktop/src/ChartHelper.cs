@@ -209,14 +209,20 @@ namespace FENTAZO_Desktop
             foreach (var item in data.OrderByDescending(x => x.Value))
             {
                 // ObservableValue holds a double, so each decimal amount is converted here.
-                pieSeries.Values.Add(new ObservableValue((double)item.Value));
+                // Aplicar colores
+                chart.Series.Add(new PieSeries
+                {
+                    Title = item.Key,
+                    Values = new ChartValues<ObservableValue> { new ObservableValue((double)item.Value) },
+                    DataLabels = pieSeries.DataLabels,
+                    LabelPoint = pieSeries.LabelPoint,
+                    FontSize = pieSeries.FontSize,
+                    Foreground = pieSeries.Foreground,
+                    Fill = new SolidColorBrush(ChartColors[colorIndex % ChartColors.Length])
+                });
                 colorIndex++;
             }
 
-            // Aplicar colores
-            pieSeries.Fill = new SolidColorBrush(ChartColors[0]);
-
-            chart.Series.Add(pieSeries);
             return chart;
         }
 
@@ -302,7 +308,8 @@ namespace FENTAZO_Desktop
             var allCategories = data.Values
                 .SelectMany(x => x.Keys)
                 .Distinct()
-                .OrderBy(x => x)
+                .OrderBy(x => GetMonthOrder(x))
+                .ThenBy(x => x)
                 .ToList();
 
             // Obtener todas las series
@@ -511,6 +518,16 @@ namespace FENTAZO_Desktop
             // Maps 1 to "Ene" through 12 to "Dic"; any other number, such as 0 or 13, becomes "Mes
             // 0" or "Mes 13".
             return mes >= 1 && mes <= 12 ? meses[mes - 1] : $"Mes {mes}";
+        }
+
+        /// <summary>
+        /// Posición cronológica de un nombre de mes; otros textos van al final
+        /// </summary>
+        private static int GetMonthOrder(string nombre)
+        {
+            var meses = new[] { "Ene", "Feb", "Mar", "Abr", "May", "Jun", "Jul", "Ago", "Sep", "Oct", "Nov", "Dic" };
+            int idx = Array.IndexOf(meses, nombre);
+            return idx >= 0 ? idx : meses.Length;
         }
     }
 }
