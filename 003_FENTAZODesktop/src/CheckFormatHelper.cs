@@ -62,9 +62,9 @@ namespace FENTAZO_Desktop
             
             // Casting a decimal above long.MaxValue to long throws OverflowException.
             long enteredInteger = (long)Math.Floor(amount);
-            // Math.Round on decimal rounds half to even: 2.125 gives 12.5 cents, which rounds to
-            // 12.
-            int cents = (int)Math.Round((amount - enteredInteger) * 100);
+            // Midpoints round away from zero, as N2 does: 2.125 gives 12.5 cents, which rounds to
+            // 13.
+            int cents = (int)Math.Round((amount - enteredInteger) * 100, MidpointRounding.AwayFromZero);
 
             // Ensure cents is properly rounded (handle cases like 2.999 -> 3.00)
             if (cents >= 100)
