@@ -61,7 +61,7 @@ namespace FENTAZO_Desktop
             _templateManager = templateManager;
             LoadSizeCombo();
             LoadTemplates();
-            // This replaces whatever LoadTemplates' first selection assigned. The id uses the
+            // This sets the template shown when the editor opens. The id uses the
             // first eight hex digits of a new GUID, so each unsaved template gets a distinct id.
             _currentTemplate = new CheckTemplate
             {
@@ -147,9 +147,7 @@ namespace FENTAZO_Desktop
             var templates = _templateManager.GetAvailableTemplates();
             foreach (var t in templates)
                 cmbTemplates.Items.Add(t);
-            // An empty list leaves the combo without a selection.
-            if (templates.Count > 0)
-                cmbTemplates.SelectedIndex = 0;
+            // The combo is left without a selection, so the template being edited stays current.
         }
 
         private void cmbTemplates_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -792,7 +790,7 @@ namespace FENTAZO_Desktop
                 _templateManager.SaveTemplate(_currentTemplate);
                 MessageBox.Show("Plantilla guardada.", "Guardar", MessageBoxButton.OK, MessageBoxImage.Information);
                 LoadTemplates();
-                var list = _templateManager.GetAvailableTemplates();
+                var list = cmbTemplates.Items.OfType<CheckTemplate>();
                 // The saved template is found again by TemplateId rather than by reference.
                 // Selecting it triggers cmbTemplates_SelectionChanged, which redraws from that
                 // entry.
