@@ -251,7 +251,26 @@ namespace FENTAZO_Desktop
                     // propagate and fail the open. Errors from RecordMigration do not.
                     Debug.WriteLine($"[CompanyContextManager] First create detected, applying baseline schema...");
                     FileLogger.Info($"Primera creación de BD: aplicando schema baseline...");
-                    ApplyBaselineSchema(conn);
+                    try
+                    {
+                        ApplyBaselineSchema(conn);
+                    }
+                    catch
+                    {
+                        // A new store left without its baseline is removed so the next open creates it again.
+                        conn.Dispose();
+                        try
+                        {
+                            File.Delete(dbPath);
+                            File.Delete(dbPath + "-wal");
+                            File.Delete(dbPath + "-shm");
+                        }
+                        catch (Exception delEx)
+                        {
+                            Debug.WriteLine($"[CompanyContextManager] Could not remove incomplete DB: {delEx.Message}");
+                        }
+                        throw;
+                    }
                     RecordMigration(conn, "baseline-1");
                     Debug.WriteLine($"[CompanyContextManager] ✓ Baseline schema applied to new tenant DB");
                     FileLogger.Info($"Schema baseline aplicado correctamente a la nueva BD");
