@@ -259,9 +259,9 @@ namespace FENTAZO_Desktop
                     }
 
                     // Copiar plantilla al directorio de la aplicación
-                    string targetPath = System.IO.Path.Combine(templatesDir, "CartaRetencion.docx");
-                    // The file has a fixed name in the shared Templates folder and each upload
-                    // overwrites it. Any company whose stored path points here sees the new file.
+                    string targetPath = System.IO.Path.Combine(templatesDir, "CartaRetencion_" + Guid.NewGuid().ToString("N") + ".docx");
+                    // Each upload gets its own file name in the shared Templates folder, so no
+                    // other company's stored path sees the new file.
                     System.IO.File.Copy(sourcePath, targetPath, true);
 
                     // Held only in memory. It is stored in this company's settings only when Save
