@@ -247,6 +247,10 @@ namespace FENTAZO_Desktop
             if (string.IsNullOrWhiteSpace(key))
                 return defaultValue ?? string.Empty;
 
+            var controlDir = Path.GetDirectoryName(_controlDbPath);
+            if (!string.IsNullOrEmpty(controlDir))
+                Directory.CreateDirectory(controlDir);
+
             using (var ctrl = new SQLiteConnection("Data Source=" + _controlDbPath + ";Version=3;"))
             {
                 ctrl.Open();
