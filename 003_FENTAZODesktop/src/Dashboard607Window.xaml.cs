@@ -24,6 +24,17 @@ namespace FENTAZO_Desktop
         /// screen. Closing the window also bumps it, so a load still running then drops its result.
         /// </summary>
         private int solicitudCarga;
+        /// <summary>
+        /// Background loads and regenerations still using the database. Once the window has
+        /// closed, the database manager is released when this count reaches zero.
+        /// </summary>
+        private int operacionesActivas;
+        private bool cerrada;
+
+        private void LiberarSiCerrada()
+        {
+            if (cerrada && operacionesActivas == 0) dbManager?.Dispose();
+        }
 
         private class Totales607
         {
@@ -131,9 +142,10 @@ namespace FENTAZO_Desktop
 
         private async Task LoadDashboardData()
         {
-            if (dbManager == null) return;
+            if (dbManager == null || cerrada) return;
 
             int solicitud = ++solicitudCarga;
+            operacionesActivas++;
             try
             {
                 mesActual = cmbMes.SelectedIndex < 0 ? 0 : cmbMes.SelectedIndex;
@@ -167,6 +179,8 @@ namespace FENTAZO_Desktop
             finally
             {
                 btnConsultar.IsEnabled = true;
+                operacionesActivas--;
+                LiberarSiCerrada();
             }
         }
 
@@ -421,6 +435,7 @@ namespace FENTAZO_Desktop
 
         private async void btnRegenerarDGII_Click(object sender, RoutedEventArgs e)
         {
+            operacionesActivas++;
             try
             {
                 var result = MessageBox.Show(
@@ -462,6 +477,8 @@ namespace FENTAZO_Desktop
                 // Stays disabled if there was never a database.
                 btnRegenerarDGII.IsEnabled = dbManager != null;
                 btnRegenerarDGII.Content = "Regenerar DGII";
+                operacionesActivas--;
+                LiberarSiCerrada();
             }
         }
 
@@ -472,7 +489,8 @@ namespace FENTAZO_Desktop
         {
             FiscalDataEvents.Formato607Saved -= OnFormato607Saved;
             solicitudCarga++;
-            dbManager?.Dispose();
+            cerrada = true;
+            LiberarSiCerrada();
             base.OnClosed(e);
         }
     }
