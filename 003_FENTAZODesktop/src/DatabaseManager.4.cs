@@ -332,7 +332,7 @@ namespace FENTAZO_Desktop
             return new Dictionary<string, string>
             {
                 // Comunes (e-CF y NCF tradicional)
-                {"B01", "Factura de crédito Fiscal"},
+                {"010", "Factura de crédito Fiscal"},
                 {"020", "Factura de consumo"},
                 {"030", "Nota de débito"},
                 {"040", "Nota de crédito"},
