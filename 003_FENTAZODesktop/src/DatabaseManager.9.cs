@@ -202,7 +202,7 @@ namespace FENTAZO_Desktop
             }
 
             decimal totalISRRetenido = datos606.Sum(d => d.ISRRetentionAmount);
-            decimal totalRentaRetenida = datos606.Sum(d => d.LegalTipAmount);
+            decimal totalRentaRetenida = datos606.Sum(d => d.ISRRetentionAmount);
 
             if (totalISRRetenido > 0)
             {
