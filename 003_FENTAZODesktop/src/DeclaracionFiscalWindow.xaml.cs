@@ -116,11 +116,16 @@ public partial class DeclaracionFiscalWindow : Window
             if (answer == MessageBoxResult.Yes)
             {
                 // This writes the list to the period being left (_mes/_ano), not to the newly
-                // selected one. Only adjustments are written here. Maps and beneficiaries not yet
-                // saved are replaced when CargarAjustes reloads them below.
+                // selected one. For IR-2 the maps and beneficiaries are written along with the
+                // adjustments.
                 DatabaseInitializer.CreateFiscalLedgerTables(_database);
                 FiscalLedgerStore store = new FiscalLedgerStore(_database, string.Empty);
                 store.ReplaceAdjustments(_mes, _ano, FiscalSectionCatalog.FormsFor(_formCode), _ajustes.ToList());
+                if (_formCode == FiscalFormCodes.IR2)
+                {
+                    store.ReplaceAccountMaps(FiscalFormCodes.B1, _mapas.ToList());
+                    store.ReplaceBeneficiaries(_ano, _beneficiarios.ToList());
+                }
             }
         }
         _mes = month;
@@ -579,8 +584,15 @@ public partial class DeclaracionFiscalWindow : Window
             FileName = _draft.FormCode + "_" + _draft.Year + _draft.Month.ToString("00") + (excel ? ".xlsx" : ".pdf")
         };
         if (!sfd.ShowDialog().GetValueOrDefault()) return;
-        if (excel) FiscalDeclarationService.ExportExcel(_draft, sfd.FileName);
-        else FiscalDeclarationService.ExportPdf(_draft, sfd.FileName);
+        try
+        {
+            if (excel) FiscalDeclarationService.ExportExcel(_draft, sfd.FileName);
+            else FiscalDeclarationService.ExportPdf(_draft, sfd.FileName);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(ex.Message, "No se pudo exportar", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 }
 }
