@@ -169,7 +169,7 @@ namespace FENTAZO_Desktop.Dialogs
 
             FieldName = cmbFieldName.SelectedItem.ToString();
             // Unparsable, zero or negative sizes become 10.
-            double.TryParse(txtFontSize.Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double fontSize);
+            double.TryParse(txtFontSize.Text?.Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double fontSize);
             if (fontSize <= 0) fontSize = 10;
             // Text that does not parse as an integer, such as "12.5", leaves maxWidth at 0.
             int.TryParse(txtMaxWidth.Text, out int maxWidth);
