@@ -74,9 +74,9 @@ namespace FENTAZO_Desktop
                 foreach (var item in it1Summary.Header)
                 {
                     // F2 gives two decimals with no grouping, e.g. 1234.5 gives "1234.50". The
-                    // decimal mark follows the current culture. A null Count or Value leaves its
-                    // field empty.
-                    writer.WriteLine($"{EscapeCSV(item.Name)},{item.Count},{item.Value:F2}");
+                    // decimal mark is always a period (invariant culture). A null Count or Value
+                    // leaves its field empty.
+                    writer.WriteLine(FormattableString.Invariant($"{EscapeCSV(item.Name)},{item.Count},{item.Value:F2}"));
                 }
                 writer.WriteLine(); // Empty line
 
@@ -85,7 +85,7 @@ namespace FENTAZO_Desktop
                 writer.WriteLine("Método de Pago,Monto");
                 foreach (var item in it1Summary.Collection1)
                 {
-                    writer.WriteLine($"{EscapeCSV(item.Name)},{item.Value:F2}");
+                    writer.WriteLine(FormattableString.Invariant($"{EscapeCSV(item.Name)},{item.Value:F2}"));
                 }
                 writer.WriteLine(); // Empty line
 
@@ -94,7 +94,7 @@ namespace FENTAZO_Desktop
                 writer.WriteLine("Tipo de Ingreso,Monto");
                 foreach (var item in it1Summary.Collection2)
                 {
-                    writer.WriteLine($"{EscapeCSV(item.Name)},{item.Value:F2}");
+                    writer.WriteLine(FormattableString.Invariant($"{EscapeCSV(item.Name)},{item.Value:F2}"));
                 }
                 writer.WriteLine(); // Empty line
 
@@ -103,7 +103,7 @@ namespace FENTAZO_Desktop
                 writer.WriteLine("Concepto,Monto");
                 foreach (var item in it1Summary.Collection3)
                 {
-                    writer.WriteLine($"{EscapeCSV(item.Name)},{item.Value:F2}");
+                    writer.WriteLine(FormattableString.Invariant($"{EscapeCSV(item.Name)},{item.Value:F2}"));
                 }
                 writer.WriteLine(); // Empty line
 
@@ -113,7 +113,7 @@ namespace FENTAZO_Desktop
                 foreach (var item in it1Summary.Collection4)
                 {
                     // Group is always written, so rows with an unset group show 0.
-                    writer.WriteLine($"{EscapeCSV(item.Name)},{item.Count},{item.Value:F2},{item.Group}");
+                    writer.WriteLine(FormattableString.Invariant($"{EscapeCSV(item.Name)},{item.Count},{item.Value:F2},{item.Group}"));
                 }
                 writer.WriteLine(); // Empty line
 
@@ -122,7 +122,7 @@ namespace FENTAZO_Desktop
                 writer.WriteLine("Concepto,Monto,Grupo");
                 foreach (var item in it1Summary.Collection5)
                 {
-                    writer.WriteLine($"{EscapeCSV(item.Name)},{item.Value:F2},{item.Group}");
+                    writer.WriteLine(FormattableString.Invariant($"{EscapeCSV(item.Name)},{item.Value:F2},{item.Group}"));
                 }
                 writer.WriteLine(); // Empty line
 
