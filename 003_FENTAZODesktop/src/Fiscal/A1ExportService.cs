@@ -255,7 +255,7 @@ namespace FENTAZO_Desktop.Fiscal
             Title(sheet, "Mapeo de cuentas — versión " + input.Config.VersionNo + " (" + input.Config.Status + ")");
             Header(sheet, 3, new string[] { "ListID", "Cuenta al mapear", "Tipo al mapear", "Casilla", "Distribución", "Valor", "Nota", "Confirmado por", "Fecha" });
             int row = 4;
-            foreach (var m in input.Config.Mappings)
+            foreach (var m in input.Config.Mappings ?? new List<A1AccountMapping>())
             {
                 sheet.Cells[row, 1].Value = m.AccountListId;
                 sheet.Cells[row, 2].Value = m.AccountFullName;
