@@ -235,7 +235,8 @@ namespace FENTAZO_Desktop.Fiscal
                 Input(A, "6", "Activos exentos inversiones bonos de Hacienda", "Activos imponibles (Manufactura, Comercio, Agropecuaria, Hoteles y afines)");
                 Formula(A, "7", "Total activos exentos", "Activos imponibles (Manufactura, Comercio, Agropecuaria, Hoteles y afines)",
                     "2 + 3 + 4 + 5 + 6", V(A, "2") + V(A, "3") + V(A, "4") + V(A, "5") + V(A, "6"));
-                Linked(A, "8", "Depreciación acumulada edificaciones agropecuarias", "Activos imponibles (Manufactura, Comercio, Agropecuaria, Hoteles y afines)", A1("5.2"), source + "5.2, valor absoluto");
+                decimal? depreciation = A1("5.2");
+                Linked(A, "8", "Depreciación acumulada edificaciones agropecuarias", "Activos imponibles (Manufactura, Comercio, Agropecuaria, Hoteles y afines)", depreciation.HasValue ? Math.Abs(depreciation.Value) : (decimal?)null, source + "5.2, valor absoluto");
                 // The result is clamped at zero. For example, assets 10,000,000, exempt 2,000,000
                 // and depreciation 500,000 give 8,500,000.
                 decimal active = V(A, "1") + V(A, "8") - V(A, "7");
