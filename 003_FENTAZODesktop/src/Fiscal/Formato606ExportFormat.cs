@@ -12,9 +12,9 @@ namespace FENTAZO_Desktop.Fiscal
     {
         public static decimal Round2(decimal value)
         {
-            // Floors rather than rounds: 12.349 becomes 12.34 and -12.341 becomes -12.35, so
-            // negative credit-note amounts move away from zero.
-            return Math.Floor(value * 100m) / 100m;
+            // Rounds to two decimals, halves away from zero: 12.349 becomes 12.35 and -12.341
+            // becomes -12.34, so negative credit-note amounts round symmetrically.
+            return Math.Round(value, 2, MidpointRounding.AwayFromZero);
         }
 
         public static string FormatAmount(decimal value)

@@ -50,7 +50,7 @@ namespace FENTAZO_Desktop.Fiscal
             if (linea == null) return 0m;
 
             var total = Math.Abs(linea.ItbisInvoiced);
-            // With a goods/services split, services ITBIS is the total minus the truncated goods
+            // With a goods/services split, services ITBIS is the total minus the rounded goods
             // share, so goods plus services always equals the total ITBIS.
             if (Math.Abs(linea.GoodsAmount) + Math.Abs(linea.ServicesAmount) > 0m)
                 return ConSigno(linea, total - ItbisBienesAbsoluto(linea));
@@ -87,7 +87,7 @@ namespace FENTAZO_Desktop.Fiscal
             decimal bienes = Math.Abs(linea.GoodsAmount);
             decimal servicios = Math.Abs(linea.ServicesAmount);
             // Proportional split by amount. ITBIS 10 with goods 1 and services 2 gives goods 3.333
-            // truncated to 3.33, and services gets the remaining 6.67.
+            // rounded to 3.33, and services gets the remaining 6.67.
             if (bienes + servicios > 0m)
                 return Formato606ExportFormat.Round2(total * bienes / (bienes + servicios));
             // With no amounts to split, all ITBIS goes to goods only when BienServicio is "Bien";
