@@ -73,9 +73,9 @@ namespace FENTAZO_Desktop
                 System.Diagnostics.Debug.WriteLine($"Total bills consultados: {bills.Count}");
                 try
                 {
-                    // A failure here is swallowed and goes only to Debug output. The remaining
+                    // A failure here is logged and shown to the user as a warning. The remaining
                     // steps then run with whatever payment data the bills already carry, so
-                    // retention and payment dates may be incomplete without an error shown.
+                    // retention and payment dates may be incomplete.
                     await ConsultarPagosYBills(bills, fromDate, toDate);
                     System.Diagnostics.Debug.WriteLine("=== CONSULTA DE PAGOS COMPLETADA ===");
                     FileLogger.Info("Paso 2/10: consulta de pagos de bills completada");
@@ -86,6 +86,10 @@ namespace FENTAZO_Desktop
                 {
                     System.Diagnostics.Debug.WriteLine($"❌ ERROR EN CONSULTA DE PAGOS: {paymentEx.Message}");
                     System.Diagnostics.Debug.WriteLine($"Stack trace: {paymentEx.StackTrace}");
+                    FileLogger.Warning($"Error en consulta de pagos de bills: {paymentEx.Message}");
+                    MessageBox.Show($"No se pudieron consultar los pagos de los bills: {paymentEx.Message}\n\n" +
+                                    "La consulta continuará, pero el ITBIS retenido y las fechas de pago pueden estar incompletos.",
+                                    "Advertencia", MessageBoxButton.OK, MessageBoxImage.Warning);
                     // Continuar sin pagos si hay error
                 }
 
