@@ -17,7 +17,7 @@ namespace FENTAZO_Desktop
 
         /// <summary>
         /// Fills PaymentMethod, PaymentMethodName, PaymentDate and PaymentDetails on each bill in
-        /// place. Errors are only logged, so a failure partway leaves the bills already handled
+        /// place. Errors are logged and shown to the user, and a failure partway leaves the bills already handled
         /// updated and the rest with their previous values.
         /// </summary>
         private async System.Threading.Tasks.Task ConsultarPagosYBills(List<QBBillQuery.BillInfo> bills, 
@@ -124,6 +124,10 @@ namespace FENTAZO_Desktop
             {
                 System.Diagnostics.Debug.WriteLine($"❌ Error consultando pagos de bills: {ex.Message}");
                 System.Diagnostics.Debug.WriteLine($"Stack trace: {ex.StackTrace}");
+                FileLogger.Warning($"Error consultando pagos de bills: {ex.Message}");
+                Dispatcher.Invoke(() => MessageBox.Show(
+                    $"Error consultando pagos de las compras. Los métodos y fechas de pago pueden estar incompletos:\n{ex.Message}",
+                    "Error", MessageBoxButton.OK, MessageBoxImage.Warning));
             }
         }
 
