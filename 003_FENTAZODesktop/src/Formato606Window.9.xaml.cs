@@ -320,15 +320,15 @@ namespace FENTAZO_Desktop
                     return;
                 }
 
-                // Rows are skipped by TxnID equality, so every other row sharing the edited row's
-                // TxnID is skipped along with it.
+                // Only the edited row itself is skipped, by reference, so other rows sharing its
+                // TxnID are still updated.
                 int lineasActualizadas = 0;
 
                 // Buscar y actualizar todas las otras líneas con la misma cuenta
                 foreach (var bill in comprasList)
                 {
                     // Saltar la línea que se está editando
-                    if (bill.TxnID == billEditado.TxnID)
+                    if (ReferenceEquals(bill, billEditado))
                         continue;
 
                     // Si tiene la misma cuenta, actualizar el campo
@@ -567,7 +567,7 @@ namespace FENTAZO_Desktop
             var selectedBill = dgCompras.SelectedItem as BillInfo;
             if (selectedBill != null)
             {
-                System.Windows.Clipboard.SetText(selectedBill.TxnID);
+                System.Windows.Clipboard.SetText(selectedBill.TxnID ?? string.Empty);
                 txtStatus.Text = "📋 TxnID copiado: " + selectedBill.TxnID;
             }
         }
