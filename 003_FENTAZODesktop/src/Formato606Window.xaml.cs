@@ -695,7 +695,7 @@ namespace FENTAZO_Desktop
                 else  // origenDatos == "QB"
                 {
                     // ⭐ VERIFICAR SI YA EXISTEN DATOS EN BD
-                    bool periodoExiste = databaseManager.PeriodoExists606(selectedMonth, selectedYear);
+                    bool periodoExiste = databaseManager?.PeriodoExists606(selectedMonth, selectedYear) == true;
 
                     if (periodoExiste)
                     {
