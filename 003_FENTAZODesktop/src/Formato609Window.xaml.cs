@@ -72,7 +72,12 @@ namespace FENTAZO_Desktop
             if (_sinGuardar && MessageBox.Show(
                     "La consulta anterior no está guardada y se descartará. ¿Continuar?",
                     "609", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+            {
+                _cargando = true;
+                if (e.RemovedItems.Count > 0) ((ComboBox)sender).SelectedItem = e.RemovedItems[0];
+                _cargando = false;
                 return;
+            }
             _sinGuardar = false;
             CargarGuardado();
         }
