@@ -182,9 +182,20 @@ namespace FENTAZO_Desktop
                 // Percentages are stored as typed, and amounts go through FiscalMoney.Round. A
                 // null value removes the stored override.
                 _store.SaveValue(_ano, linea.Key, texto.Length == 0 ? (decimal?)null : linea.IsPercent ? monto : FiscalMoney.Round(monto), _user);
+                _ultimaCorrida = null;
                 // Recalcular is queued at Background priority, so the grid finishes committing the
                 // edit before its ItemsSource is replaced.
-                Dispatcher.BeginInvoke(new Action(Recalcular), System.Windows.Threading.DispatcherPriority.Background);
+                Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    try
+                    {
+                        Recalcular();
+                    }
+                    catch (Exception ex)
+                    {
+                        Error("No se pudo recalcular la liquidación", ex);
+                    }
+                }), System.Windows.Threading.DispatcherPriority.Background);
             }
             catch (Exception ex)
             {
@@ -205,8 +216,16 @@ namespace FENTAZO_Desktop
             }
 
             // Saving null drops the override, so the line returns to its computed or linked value.
-            _store.SaveValue(_ano, linea.Key, null, _user);
-            Recalcular();
+            try
+            {
+                _store.SaveValue(_ano, linea.Key, null, _user);
+                _ultimaCorrida = null;
+                Recalcular();
+            }
+            catch (Exception ex)
+            {
+                Error("No se pudo restablecer la casilla", ex);
+            }
         }
 
         /// <summary>Recalcula y guarda el borrador revisable. No aprueba.</summary>
