@@ -348,9 +348,10 @@ namespace FENTAZO_Desktop
                 }
                 int ir1Days = (nextIR1Deadline - today).Days;
 
-                DateTime nextIR2Deadline = new DateTime(today.Year, 12, 31);
-                // The count runs from December 31 of the current year. 120 days later is April 30
-                // of the next year, or April 29 when that February has 29 days.
+                DateTime nextIR2Deadline = new DateTime(today.Year - 1, 12, 31);
+                // The count runs from December 31 of the previous year, or of the current year once
+                // that due date has passed. 120 days later is April 30 of the following year, or
+                // April 29 when that February has 29 days.
                 DateTime nextIR2DueDate = nextIR2Deadline.AddDays(120);
                 if (nextIR2DueDate < today)
                 {
