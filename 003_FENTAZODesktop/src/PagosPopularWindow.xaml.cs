@@ -328,7 +328,17 @@ namespace FENTAZO_Desktop
             }
 
             // ASCII encoding writes any non-ASCII character as '?'.
-            File.WriteAllText(dialog.FileName, result.Content, System.Text.Encoding.ASCII);
+            try
+            {
+                File.WriteAllText(dialog.FileName, result.Content, System.Text.Encoding.ASCII);
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is System.Security.SecurityException)
+            {
+                SetResumen("No se pudo guardar el archivo: " + ex.Message);
+                MessageBox.Show(this, "No se pudo guardar el archivo: " + ex.Message,
+                    "Pagos Popular", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
             // The sequence is recorded only after the file is written, so a cancelled dialog
             // leaves it free to reuse the same day.
             _store.RememberSequence(sentAt, sequence);
