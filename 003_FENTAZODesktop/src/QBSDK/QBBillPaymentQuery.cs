@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml;
 
@@ -130,8 +131,7 @@ namespace FENTAZO_Desktop.QBSDK
                 }
 
                 // Copies are stored, so the dictionary returned below stays the caller's to
-                // modify. If one payment kind failed, the result without it is still cached for
-                // the full five minutes.
+                // modify. If either payment kind fails, the call throws and nothing is cached.
                 _paymentsCache[cacheKey] = (DateTime.UtcNow, paymentsByBill
                     .ToDictionary(pair => pair.Key, pair => pair.Value.Select(ClonePayment).ToList()));
                 return paymentsByBill;
@@ -171,10 +171,9 @@ namespace FENTAZO_Desktop.QBSDK
             }
             catch (Exception ex)
             {
-                // A failure here yields an empty list instead of an exception, so the credit-card
-                // query still runs and its results are still returned.
+                // A failure here is rethrown, so no partial result is returned or cached.
                 System.Diagnostics.Debug.WriteLine($"Error consultando BillPaymentCheck: {ex.Message}");
-                return new List<BillPaymentInfo>();
+                throw;
             }
         }
 
@@ -195,9 +194,9 @@ namespace FENTAZO_Desktop.QBSDK
             }
             catch (Exception ex)
             {
-                // As with checks, a failure yields an empty list, and the check results are kept.
+                // As with checks, a failure is rethrown, so no partial result is returned or cached.
                 System.Diagnostics.Debug.WriteLine($"Error consultando BillPaymentCreditCard: {ex.Message}");
-                return new List<BillPaymentInfo>();
+                throw;
             }
         }
 
@@ -586,7 +585,7 @@ namespace FENTAZO_Desktop.QBSDK
         {
             // Unreadable or missing amounts become 0. That 0 is what triggers the header-sum and
             // whole-total fallbacks in the node parsers.
-            if (decimal.TryParse(decimalString, out decimal result))
+            if (decimal.TryParse(decimalString, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal result))
                 return result;
             return 0;
         }
