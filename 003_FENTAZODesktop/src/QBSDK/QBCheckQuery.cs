@@ -42,9 +42,9 @@ namespace FENTAZO_Desktop.QBSDK
                 // ========================================================================
                 try
                 {
-                    // Each source has its own try/catch. A failure in one only goes to Debug
-                    // output, and the other source's cheques are still returned, so to the caller
-                    // a failed query looks the same as an empty one.
+                    // Each source has its own try/catch. A failure in either is written to Debug
+                    // output and rethrown, so the caller gets the wrapped exception rather than
+                    // a partial list.
                     string rq1 = BuildBillPaymentCheckQueryRq(fromDate, toDate);
                     string resp1 = qbManager.ProcessRequest(rq1);
                     var items1 = ParseBillPaymentCheckResponse(resp1);
@@ -58,6 +58,7 @@ namespace FENTAZO_Desktop.QBSDK
                 catch (Exception ex1)
                 {
                     System.Diagnostics.Debug.WriteLine($"Error consultando BillPaymentCheck: {ex1.Message}");
+                    throw;
                 }
 
                 // ========================================================================
@@ -76,6 +77,7 @@ namespace FENTAZO_Desktop.QBSDK
                 catch (Exception ex2)
                 {
                     System.Diagnostics.Debug.WriteLine($"Error consultando Check (Write Check): {ex2.Message}");
+                    throw;
                 }
 
                 // Ordenar por fecha y TxnID
