@@ -34,10 +34,9 @@ namespace FENTAZO_Desktop.QBSDK
                 allCustomers.AddRange(customers);
                 
                 var iteratorInfo = xmlHelper.ExtractIteratorInfo(response);
-                iteratorId = iteratorInfo.IteratorID;
+                iteratorId = iteratorInfo.HasMoreData ? iteratorInfo.IteratorID : null;
                 
-                // The pause depends on HasMoreData, while the loop continues on the iterator ID
-                // alone.
+                // The pause and the loop both depend on HasMoreData.
                 if (iteratorInfo.HasMoreData)
                 {
                     System.Threading.Thread.Sleep(delayMs);
@@ -62,7 +61,7 @@ namespace FENTAZO_Desktop.QBSDK
                 allInvoices.AddRange(invoices);
                 
                 var iteratorInfo = xmlHelper.ExtractIteratorInfo(response);
-                iteratorId = iteratorInfo.IteratorID;
+                iteratorId = iteratorInfo.HasMoreData ? iteratorInfo.IteratorID : null;
                 
                 if (iteratorInfo.HasMoreData)
                 {
