@@ -93,13 +93,14 @@ namespace FENTAZO_Desktop.QBSDK
             qbxml.AppendLine($"<?qbxml version=\"{qbXmlVersion}\"?>");
             qbxml.AppendLine("<QBXML>");
             qbxml.AppendLine("  <QBXMLMsgsRq onError=\"stopOnError\">");
-            qbxml.AppendLine("    <CustomerQueryRq requestID=\"1\" iterator=\"Continue\">");
+            qbxml.Append($"    <CustomerQueryRq requestID=\"1\" iterator=\"{(string.IsNullOrEmpty(iteratorId) ? "Start" : "Continue")}\"");
             
             // Add IteratorID for subsequent requests
             if (!string.IsNullOrEmpty(iteratorId))
             {
-                qbxml.AppendLine($"      <IteratorID>{iteratorId}</IteratorID>");
+                qbxml.Append($" iteratorID=\"{iteratorId}\"");
             }
+            qbxml.AppendLine(">");
             
             // With 100 per page, 250 customers take three requests, returning 100, 100 and 50
             // records.
@@ -124,13 +125,14 @@ namespace FENTAZO_Desktop.QBSDK
             qbxml.AppendLine($"<?qbxml version=\"{qbXmlVersion}\"?>");
             qbxml.AppendLine("<QBXML>");
             qbxml.AppendLine("  <QBXMLMsgsRq onError=\"stopOnError\">");
-            qbxml.AppendLine("    <InvoiceQueryRq requestID=\"1\" iterator=\"Continue\">");
+            qbxml.Append($"    <InvoiceQueryRq requestID=\"1\" iterator=\"{(string.IsNullOrEmpty(iteratorId) ? "Start" : "Continue")}\"");
             
             // Add IteratorID for subsequent requests
             if (!string.IsNullOrEmpty(iteratorId))
             {
-                qbxml.AppendLine($"      <IteratorID>{iteratorId}</IteratorID>");
+                qbxml.Append($" iteratorID=\"{iteratorId}\"");
             }
+            qbxml.AppendLine(">");
             
             // With 50 per page, 120 invoices take three requests, returning 50, 50 and 20 records.
             qbxml.AppendLine("      <MaxReturned>50</MaxReturned>"); // Smaller batches for invoices
@@ -223,14 +225,14 @@ namespace FENTAZO_Desktop.QBSDK
                 doc.LoadXml(responseXml);
                 
                 // Extract IteratorID
-                XmlNode iteratorIdNode = doc.SelectSingleNode("//IteratorID");
+                XmlNode iteratorIdNode = doc.SelectSingleNode("//@iteratorID");
                 if (iteratorIdNode != null)
                 {
                     iteratorInfo.IteratorID = iteratorIdNode.InnerText;
                 }
                 
                 // Extract IteratorRemainingCount
-                XmlNode remainingCountNode = doc.SelectSingleNode("//IteratorRemainingCount");
+                XmlNode remainingCountNode = doc.SelectSingleNode("//@iteratorRemainingCount");
                 // A count that is not an integer throws here. The catch then leaves HasMoreData
                 // false, even if IteratorID was already filled.
                 if (remainingCountNode != null)
