@@ -50,7 +50,7 @@ namespace QBXMLRP2Stub
         public string GetHostVersion() => typeof(RequestProcessor).Assembly.GetName().Version.ToString();
 
         /// <summary>The versions the project's requests declare; this processor reads them all alike.</summary>
-        public string[] GetQBXMLVersionsForSession() => new[] { "13.0", "16.0" };
+        public string[] GetQBXMLVersionsForSession(string ticket) => new[] { "13.0", "16.0" };
 
         public string ProcessRequest(string ticket, string requestXml)
         {

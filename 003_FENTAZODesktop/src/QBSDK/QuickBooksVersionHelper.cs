@@ -207,13 +207,13 @@ namespace FENTAZO_Desktop.QBSDK
                 try
                 {
                     dynamic rp = requestProcessor;
-                    rp.OpenConnection2("", "TorvilorConnector", 2); // LaunchUI
-                    Debug.WriteLine("Conexión exitosa con tipo 2 (LaunchUI)");
+                    rp.OpenConnection2("", "TorvilorConnector", 3); // LaunchUI
+                    Debug.WriteLine("Conexión exitosa con tipo 3 (LaunchUI)");
                     return true;
                 }
                 catch (Exception ex3)
                 {
-                    Debug.WriteLine($"Error con tipo 2: {ex3.Message}");
+                    Debug.WriteLine($"Error con tipo 3: {ex3.Message}");
                 }
 
                 // Como último recurso, probar con tipo 1 (LocalQBD)
@@ -267,7 +267,7 @@ namespace FENTAZO_Desktop.QBSDK
                     try
                     {
                         dynamic rp = requestProcessor;
-                        string ticket = rp.BeginSession(qbCompanyFile, 0); // 0 = qbFileOpenDoNotCare
+                        string ticket = rp.BeginSession(qbCompanyFile, 2); // 2 = qbFileOpenDoNotCare
                         Debug.WriteLine($"Sesión iniciada con archivo: {qbCompanyFile}");
                         return ticket;
                     }
@@ -281,7 +281,7 @@ namespace FENTAZO_Desktop.QBSDK
                 try
                 {
                     dynamic rp = requestProcessor;
-                    string ticket = rp.BeginSession("", 0); // 0 = qbFileOpenDoNotCare
+                    string ticket = rp.BeginSession("", 2); // 2 = qbFileOpenDoNotCare
                     Debug.WriteLine("Sesión iniciada sin archivo específico");
                     return ticket;
                 }
@@ -329,7 +329,7 @@ namespace FENTAZO_Desktop.QBSDK
                 try
                 {
                     dynamic rp = requestProcessor;
-                    var versions = rp.GetQBXMLVersionsForSession();
+                    var versions = rp.GetQBXMLVersionsForSession(ticket);
                     if (versions != null)
                     {
                         // The result is read through dynamic indexing and Length, and each element
