@@ -578,8 +578,8 @@ namespace FENTAZO_Desktop
         /// <summary>
         /// Maps a QuickBooks account type to a 607 category. The returned text must match an entry
         /// of CategoryOptions exactly, or the combo shows no selection. Matching uses lowercase
-        /// text. Examples: "Income" gives 01 and "other income" gives 02. "OtherIncome" misses
-        /// every listed case, but it contains "income", so it falls to 01. Categories 03 and 06 are
+        /// text. Examples: "Income" gives 01, and "other income" and "OtherIncome" give 02. Other
+        /// unlisted types that contain "income" fall to 01. Categories 03 and 06 are
         /// never chosen here. A null or blank type gives an empty category.
         /// </summary>
         private string DetermineDefaultCategory(string accountType)
@@ -596,6 +596,7 @@ namespace FENTAZO_Desktop
                     return "01 - Ingresos por Operaciones (No Financieros)";
                 case "interest income":
                 case "other income":
+                case "otherincome":
                     return "02 - Ingresos Financieros";
                 case "rental income":
                     return "04 - Ingresos por Arrendamientos";
@@ -628,7 +629,7 @@ namespace FENTAZO_Desktop
 
                 foreach (var account in accountsList)
                 {
-                    csvBuilder.AppendLine($"{account.ListID},{account.Name},{account.AccountType},{account.Description},{account.IsActive},{account.Balance},{account.Currency},{account.Category}");
+                    csvBuilder.AppendLine($"{CsvField(account.ListID)},{CsvField(account.Name)},{CsvField(account.AccountType)},{CsvField(account.Description)},{CsvField(account.IsActive)},{CsvField(account.Balance)},{CsvField(account.Currency)},{CsvField(account.Category)}");
                 }
 
                 var saveFileDialog = new Microsoft.Win32.SaveFileDialog
@@ -650,6 +651,15 @@ namespace FENTAZO_Desktop
                 MessageBox.Show($"Error exportando cuentas: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 txtStatus.Text = $"Error: {ex.Message}";
             }
+        }
+
+        // Encierra el valor entre comillas cuando contiene comas, comillas o saltos de línea
+        private static string CsvField(object value)
+        {
+            var text = value?.ToString() ?? string.Empty;
+            if (text.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0)
+                return text;
+            return "\"" + text.Replace("\"", "\"\"") + "\"";
         }
 
         /// <summary>
@@ -1655,7 +1665,7 @@ namespace FENTAZO_Desktop
                             account.Category = selectedValue;
 
                             // FORZAR ACTUALIZACIÓN VISUAL DE LA GRIDDATA
-                            dgAccounts.Items.Refresh();
+                            Dispatcher.BeginInvoke(new Action(() => dgAccounts.Items.Refresh()));
 
                             // Guardar automáticamente en BD si está inicializada
                             if (databaseManager != null && databaseManager.IsInitialized)
@@ -1691,7 +1701,7 @@ namespace FENTAZO_Desktop
                                 account.Retention = newRetention;
 
                                 // FORZAR ACTUALIZACIÓN VISUAL DE LA GRIDDATA
-                                dgAccounts.Items.Refresh();
+                                Dispatcher.BeginInvoke(new Action(() => dgAccounts.Items.Refresh()));
 
                                 // Guardar automáticamente en BD si está inicializada
                                 if (databaseManager != null && databaseManager.IsInitialized)
@@ -1727,14 +1737,18 @@ namespace FENTAZO_Desktop
             }
         }
 
-        // Cerrar la base de datos cuando se cierra la ventana
+        // Liberar la referencia a la base de datos cuando se cierra la ventana
         protected override void OnClosed(EventArgs e)
         {
             try
             {
                 if (databaseManager != null)
                 {
-                    databaseManager.Dispose();
+                    if (!ReferenceEquals(databaseManager, MultiTenantDatabaseService.Instance.DatabaseManager) &&
+                        !ReferenceEquals(databaseManager, DatabaseService.Instance.DatabaseManager))
+                    {
+                        databaseManager.Dispose();
+                    }
                     databaseManager = null;
                 }
             }
