@@ -652,6 +652,10 @@ namespace FENTAZO_Desktop
 
                 int totalInvoicesWithDiscounts = 0;
                 decimal totalDiscountApplied = 0;
+                var paymentLinksById = invoices.SelectMany(i => i.PaymentLinks)
+                    .Where(l => l.PaymentTxnID != null)
+                    .GroupBy(l => l.PaymentTxnID)
+                    .ToDictionary(g => g.Key, g => g.ToList());
 
                 foreach (var invoice in invoices)
                 {
@@ -680,14 +684,17 @@ namespace FENTAZO_Desktop
                             if (discountMap.ContainsKey(paymentLink.PaymentTxnID))
                             {
                                 var paymentDiscount = discountMap[paymentLink.PaymentTxnID];
-                                // The whole discount of the payment is added, not a share of it. A
-                                // payment with a 50.00 discount applied to two invoices adds 50.00
-                                // to each invoice and 100.00 to totalDiscountApplied. A link whose
-                                // AppliedAmount is zero or negative still adds to the invoice
-                                // total but to no category.
-                                invoiceDiscountTotal += paymentDiscount.TotalDiscount;
+                                // Each invoice gets a share of the payment's discount in
+                                // proportion to its applied amount. A link whose AppliedAmount is
+                                // zero or negative adds to no category.
+                                var sameLinks = paymentLinksById[paymentLink.PaymentTxnID];
+                                decimal appliedTotal = sameLinks.Sum(l => Math.Max(l.AppliedAmount, 0));
+                                decimal discountShare = appliedTotal > 0
+                                    ? paymentDiscount.TotalDiscount * Math.Max(paymentLink.AppliedAmount, 0) / appliedTotal
+                                    : paymentDiscount.TotalDiscount / sameLinks.Count;
+                                invoiceDiscountTotal += discountShare;
 
-                                Debug.WriteLine($"  Factura {invoice.RefNumber}: Descuento REAL del pago {paymentLink.PaymentTxnID} = {paymentDiscount.TotalDiscount:C}");
+                                Debug.WriteLine($"  Factura {invoice.RefNumber}: Descuento REAL del pago {paymentLink.PaymentTxnID} = {discountShare:C}");
 
                                 // Distribuir el descuento real por método de pago
                                 if (paymentLink.AppliedAmount > 0)
@@ -704,10 +711,10 @@ namespace FENTAZO_Desktop
 
                                     if (discountsByPaymentMethod.ContainsKey(mappedMethod))
                                     {
-                                        discountsByPaymentMethod[mappedMethod] += paymentDiscount.TotalDiscount;
+                                        discountsByPaymentMethod[mappedMethod] += discountShare;
                                     }
 
-                                    Debug.WriteLine($"    Descuento REAL distribuido por método '{mappedMethod}': {paymentDiscount.TotalDiscount:C}");
+                                    Debug.WriteLine($"    Descuento REAL distribuido por método '{mappedMethod}': {discountShare:C}");
                                 }
                             }
                         }
