@@ -30,6 +30,8 @@ namespace FENTAZO_Desktop.Tests
             var payee = System.Text.RegularExpressions.Regex.Match(content, @"40 ([\d.]+) Td\s+\(Papeleria Central\) Tj\s+[\d.]+ 0 Td\s+\(RD\$1,500\.00\) Tj\s+ET");
             Assert.True(payee.Success, content);
             Assert.InRange(double.Parse(payee.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture), 100, 120);
+            // A half cent rounds up in the words as it does in the figure.
+            Assert.Equal(("RD$1,500.13", "MIL QUINIENTOS PESOS CON 13/100"), (CheckFormatHelper.FormatCurrency(1500.125m), CheckFormatHelper.AmountToWordsSpanish(1500.125m)));
         }
 
         [Fact]

@@ -33,6 +33,15 @@ namespace FENTAZO_Desktop.Tests
             Assert.Equal((2, 6000m, 3000m, 9000m, 1620m), (julio.TotalDocumentos, julio.TotalBienes, julio.TotalServicios, julio.TotalFacturado, julio.TotalITBIS));
             Assert.Equal((1080m, 540m, 400m), (julio.TotalITBISBienes, julio.TotalITBISServicios, julio.TotalRetenciones));
             Assert.Equal(500m, periodos[1].TotalFacturado);
+            // The goods share of the ITBIS is rounded to the cent: 100 x 1,000 / 1,500 gives 66.67.
+            var mayo = new DateTime(2025, 5, 5);
+            db.SaveFormato606Data(5, 2025, new List<QBBillQuery.BillInfo>
+            {
+                new QBBillQuery.BillInfo { TxnID = "C-4", TxnDate = mayo, DocumentDate = mayo, PaymentDate = mayo, NCF = "B0100000004", TipoBienesServicios = "09",
+                    GoodsAmount = 1000m, ServicesAmount = 500m, TotalInvoicedAmount = 1500m, ITBISInvoiced = 100m, ExchangeRate = 1m },
+            });
+            var may = db.GetFormato606Periodos().Single(p => p.Mes == 5);
+            Assert.Equal((66.67m, 33.33m), (may.TotalITBISBienes, may.TotalITBISServicios));
 
             var resumenes = db.GetFormato606Resumenes(7, 2025);
             Assert.Equal(new[] { ("B01", 1, 10000m), ("B04", 1, -1000m) },
