@@ -1,217 +1,276 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
+using System.IO;
 using System.Text;
 
 namespace FENTAZO_Desktop.Fiscal
 {
     /// <summary>
-    /// Representa una cuenta contable dentro de una agrupación de cuentas con el mismo nombre en el mismo nivel.
+    /// Lectura del TXT de DGII Formato 606: 23 campos, cabecera
+    /// 606|RNC|AAAAMM|Cantidad. Lleva el TXT de vuelta a sus filas.
     /// </summary>
-    public sealed class SameLevelAccount
+    public sealed class Formato606TxtImportResult
     {
-        public string ListId { get; set; }
-        public string Name { get; set; }
-        public string FullName { get; set; }
-        public string ParentFullName { get; set; }
-        public string AccountNumber { get; set; }
-        public bool IsActive { get; set; } = true;
+        public List<Formato606TxtRow> Rows { get; } = new List<Formato606TxtRow>();
+        public List<string> Errors { get; } = new List<string>();
+        public List<string> Warnings { get; } = new List<string>();
+        public string CompanyRnc { get; set; }
+        public int Year { get; set; }
+        public int Month { get; set; }
+        public int DeclaredCount { get; set; }
+
+        /// <summary>
+        /// Year is set only after the header parses, so a file with a bad header is never valid,
+        /// even before any rows are read.
+        /// </summary>
+        public bool IsValid => Errors.Count == 0 && Year > 0 && Rows.Count > 0;
+
+        public decimal TotalInvoiced { get { decimal total = 0m; foreach (var r in Rows) total += r.TotalInvoicedAmount; return total; } }
+        public decimal TotalItbis { get { decimal total = 0m; foreach (var r in Rows) total += r.ItbisInvoiced; return total; } }
     }
 
-    /// <summary>
-    /// Una agrupación de cuentas compartiendo el mismo nombre exacto y ubicadas en el mismo nivel jerárquico del catálogo.
-    /// </summary>
-    public sealed class SameLevelNameGroup
+    public static class Formato606TxtImport
     {
-        public string Level { get; set; }
-        public string Name { get; set; }
-        public List<SameLevelAccount> Accounts { get; set; }
-    }
+        public const int FieldCount = 23;
 
-    /// <summary>
-    /// Emparejamiento de cuentas para el 606 por ListID y detección de cuentas con el mismo nombre en el mismo nivel.
-    /// </summary>
-    public static class AccountConfig606Match
-    {
-        /// <summary>
-        /// Returns the single ID when every non-blank entry agrees, ignoring case. It returns ""
-        /// when there is none or two differ. ["A1", " a1 ", ""] gives "A1", the first spelling
-        /// seen. ["A1", "B2"] gives "".
-        /// </summary>
-        public static string PickUniqueListId(IEnumerable<string> listIds)
+        public static Formato606TxtImportResult ParseFile(string path)
         {
-            string single = null;
-            if (listIds == null) return "";
-            foreach (var raw in listIds)
+            var bytes = File.ReadAllBytes(path);
+            string content;
+            // Strict UTF-8 throws on invalid bytes. The file is then read again as code page 1252.
+            try { content = new UTF8Encoding(false, true).GetString(bytes); }
+            catch (DecoderFallbackException) { content = Encoding.GetEncoding(1252).GetString(bytes); }
+            // GetString keeps a leading BOM, so it is removed here before the header check.
+            if (content.Length > 0 && content[0] == '\uFEFF') content = content.Substring(1);
+            // Line endings are normalised so CRLF, CR and LF files split the same way. Blank lines
+            // stay in the list, so reported line numbers match the file.
+            return Parse(content.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n'));
+        }
+
+        public static Formato606TxtImportResult Parse(IEnumerable<string> lines)
+        {
+            var result = new Formato606TxtImportResult();
+            int lineNumber = 0;
+            bool headerSeen = false;
+
+            foreach (var raw in lines ?? new string[0])
             {
-                var id = (raw ?? "").Trim();
-                if (id.Length == 0) continue;
-                if (single == null) { single = id; continue; }
-                if (!string.Equals(single, id, StringComparison.OrdinalIgnoreCase)) return "";
-            }
-            return single ?? "";
-        }
+                lineNumber++;
+                var line = (raw ?? string.Empty).Trim();
+                if (line.Length == 0) continue;
 
-        /// <summary>
-        /// An edited value is trimmed. The existing value is returned as it is, and null becomes
-        /// "".
-        /// </summary>
-        public static string KeepExistingIfBlank(string edited, string existing)
-        {
-            if (!string.IsNullOrWhiteSpace(edited)) return edited.Trim();
-            return existing ?? "";
-        }
-
-        /// <summary>
-        /// The parent name wins. Otherwise the level is the full name up to its last colon:
-        /// "Gastos:Oficina:Luz" gives "Gastos:Oficina". With no colon, or only a leading one, the
-        /// result is "", the root.
-        /// </summary>
-        public static string LevelOf(string parentFullName, string fullName)
-        {
-            var parent = (parentFullName ?? "").Trim();
-            if (parent.Length > 0) return parent;
-            var full = (fullName ?? "").Trim();
-            var colon = full.LastIndexOf(':');
-            return colon > 0 ? full.Substring(0, colon).Trim() : "";
-        }
-
-        /// <summary>
-        /// "Gastos:Oficina:Luz" gives "Luz". A full name ending in a colon is returned whole.
-        /// </summary>
-        public static string ExactName(string name, string fullName)
-        {
-            var n = (name ?? "").Trim();
-            if (n.Length > 0) return n;
-            var full = (fullName ?? "").Trim();
-            var colon = full.LastIndexOf(':');
-            return colon >= 0 && colon < full.Length - 1 ? full.Substring(colon + 1).Trim() : full;
-        }
-
-        public static List<SameLevelNameGroup> FindSameLevelExactNames(IEnumerable<SameLevelAccount> accounts)
-        {
-            var groups = new Dictionary<string, SameLevelNameGroup>(StringComparer.Ordinal);
-            var seenIds = new Dictionary<string, HashSet<string>>(StringComparer.Ordinal);
-            int index = 0;
-
-            if (accounts != null)
-            {
-                foreach (var account in accounts)
+                // The first non-blank line is the header. If it is rejected, parsing stops and no
+                // detail line is read.
+                if (!headerSeen)
                 {
-                    // The index counts null entries too, so each positional key matches the
-                    // account's place in the input.
-                    index++;
-                    if (account == null) continue;
-
-                    var name = ExactName(account.Name, account.FullName);
-                    if (name.Length == 0) continue;
-
-                    var level = LevelOf(account.ParentFullName, account.FullName);
-                    // The unit separator keeps level "A" with name "B:C" apart from level "A:B"
-                    // with name "C".
-                    var key = level + "\u001F" + name;
-                    var id = (account.ListId ?? "").Trim();
-                    // Accounts without a ListID get a key from their position, so they are never
-                    // merged with each other.
-                    var dedupe = id.Length > 0 ? id : "#" + index.ToString(CultureInfo.InvariantCulture);
-
-                    SameLevelNameGroup bucket;
-                    if (!groups.TryGetValue(key, out bucket))
-                    {
-                        bucket = new SameLevelNameGroup { Level = level, Name = name, Accounts = new List<SameLevelAccount>() };
-                        groups[key] = bucket;
-                        // Grouping is case-sensitive, so "Luz" and "luz" form separate groups.
-                        // Duplicate IDs within a group are found ignoring case.
-                        seenIds[key] = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                    }
-                    if (!seenIds[key].Add(dedupe)) continue;
-
-                    bucket.Accounts.Add(new SameLevelAccount
-                    {
-                        ListId = id,
-                        Name = name,
-                        FullName = account.FullName ?? "",
-                        ParentFullName = account.ParentFullName ?? "",
-                        AccountNumber = account.AccountNumber ?? "",
-                        IsActive = account.IsActive
-                    });
-                }
-            }
-
-            var result = new List<SameLevelNameGroup>();
-            foreach (var bucket in groups.Values)
-            {
-                // Only names held by at least two distinct accounts at the same level are
-                // reported.
-                if (bucket.Accounts.Count < 2) continue;
-                bucket.Accounts.Sort(CompareAccounts);
-                result.Add(bucket);
-            }
-            result.Sort(CompareGroups);
-            return result;
-        }
-
-        public static string DescribeSameLevelExactNames(IList<SameLevelNameGroup> groups)
-        {
-            if (groups == null || groups.Count == 0) return "";
-            // The limit counts group headings and account lines together. One group with 15
-            // accounts prints its heading and 11 accounts, then "y 4 más".
-            const int max = 12;
-
-            var shown = new StringBuilder();
-            shown.AppendLine("Hay cuentas con el mismo nombre en el mismo nivel del catálogo.");
-            shown.AppendLine("Configurar una no cambia las otras. Distínguelas por el número.");
-            shown.AppendLine();
-
-            int rows = 0;
-            int hidden = 0;
-            foreach (var g in groups)
-            {
-                if (g == null) continue;
-                if (rows >= max)
-                {
-                    // Keep counting the rows we decline to print so the
-                    // "y N más" line stays truthful.
-                    hidden += g.Accounts == null ? 0 : g.Accounts.Count;
+                    headerSeen = true;
+                    if (!ParseHeader(line, result)) return result;
                     continue;
                 }
 
-                var level = string.IsNullOrEmpty(g.Level) ? "raíz" : g.Level;
-                shown.AppendLine(g.Name + " — nivel " + level);
-                rows++;
+                ParseRow(line, lineNumber, result);
+            }
 
-                if (g.Accounts == null) continue;
-                foreach (var a in g.Accounts)
+            if (!headerSeen)
+                result.Errors.Add("El archivo está vacío.");
+            else if (result.Rows.Count == 0 && result.Errors.Count == 0)
+                result.Errors.Add("El archivo no tiene líneas de detalle.");
+            else if (result.Errors.Count == 0 && result.DeclaredCount != result.Rows.Count)
+                result.Warnings.Add("La cabecera declara " + result.DeclaredCount + " registro(s) y el archivo trae " + result.Rows.Count + ".");
+
+            return result;
+        }
+
+        private static bool ParseHeader(string line, Formato606TxtImportResult result)
+        {
+            var parts = line.Split('|');
+            // Header fields past the fourth are ignored.
+            if (parts.Length < 4 || !string.Equals(parts[0].Trim(), "606", StringComparison.Ordinal))
+            {
+                result.Errors.Add("Línea 1: la cabecera debe ser 606|RNC|AAAAMM|cantidad. Este archivo no parece un TXT del Formato 606.");
+                return false;
+            }
+
+            var rnc = parts[1].Trim();
+            if (!IsDigits(rnc) || (rnc.Length != 9 && rnc.Length != 11))
+            {
+                result.Errors.Add("Línea 1: RNC de la cabecera inválido (" + rnc + "). Debe tener 9 u 11 dígitos.");
+                return false;
+            }
+
+            var period = parts[2].Trim();
+            if (period.Length != 6
+                || !IsDigits(period)
+                || !int.TryParse(period.Substring(0, 4), NumberStyles.None, CultureInfo.InvariantCulture, out var year)
+                || !int.TryParse(period.Substring(4, 2), NumberStyles.None, CultureInfo.InvariantCulture, out var month)
+                || month < 1 || month > 12
+                || year < 2000)
+            {
+                result.Errors.Add("Línea 1: período de la cabecera inválido (" + period + "). Debe ser AAAAMM.");
+                return false;
+            }
+
+            // A negative or signed count is rejected by NumberStyles.None.
+            if (!int.TryParse(parts[3].Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out var declared))
+            {
+                result.Errors.Add("Línea 1: la cantidad de registros de la cabecera no es un número.");
+                return false;
+            }
+
+            result.CompanyRnc = rnc;
+            result.Year = year;
+            result.Month = month;
+            result.DeclaredCount = declared;
+            return true;
+        }
+
+        private static void ParseRow(string line, int lineNumber, Formato606TxtImportResult result)
+        {
+            var parts = line.Split('|');
+            // A detail line needs exactly 23 fields. A trailing pipe gives 24, so the line is
+            // rejected.
+            if (parts.Length != FieldCount)
+            {
+                result.Errors.Add("Línea " + lineNumber + ": tiene " + parts.Length + " campos y deben ser " + FieldCount + ".");
+                return;
+            }
+
+            // The row is kept only if it added no new errors. Warnings such as the NCF length do
+            // not block it.
+            int errorsBefore = result.Errors.Count;
+            var row = new Formato606TxtRow
+            {
+                LineNumber = lineNumber,
+                VendorTaxId = parts[0].Trim(),
+                VendorTaxIdType = parts[1].Trim(),
+                TipoBienesServicios = parts[2].Trim(),
+                Ncf = parts[3].Trim(),
+                ModifiedNcf = parts[4].Trim(),
+                IsrRetentionType = parts[16].Trim(),
+                PaymentMethod = parts[22].Trim()
+            };
+
+            if (!IsDigits(row.VendorTaxId) || (row.VendorTaxId.Length != 9 && row.VendorTaxId.Length != 11))
+                result.Errors.Add("Línea " + lineNumber + ": RNC/cédula del proveedor inválido (" + row.VendorTaxId + ").");
+            if (row.Ncf.Length == 0)
+                result.Errors.Add("Línea " + lineNumber + ": falta el NCF.");
+            else if (row.Ncf.Length != 11 && row.Ncf.Length != 13)
+                result.Warnings.Add("Línea " + lineNumber + ": el NCF " + row.Ncf + " no tiene 11 ni 13 caracteres.");
+
+            if (!TryParseDate(parts[5], out var documentDate))
+                result.Errors.Add("Línea " + lineNumber + ": fecha del comprobante inválida (" + parts[5].Trim() + ").");
+            // When the date fails to parse it is DateTime.MinValue, but the row is then dropped by
+            // the error check.
+            row.DocumentDate = documentDate;
+
+            // A blank payment date is allowed and leaves PaymentDate unset.
+            if (parts[6].Trim().Length > 0)
+            {
+                if (TryParseDate(parts[6], out var paymentDate)) row.PaymentDate = paymentDate;
+                else result.Errors.Add("Línea " + lineNumber + ": fecha de pago inválida (" + parts[6].Trim() + ").");
+            }
+
+            // Fields 16 and 22 are text read above, so the amounts skip index 16.
+            row.ServicesAmount = Amount(parts[7], lineNumber, "servicios", result);
+            row.GoodsAmount = Amount(parts[8], lineNumber, "bienes", result);
+            row.TotalInvoicedAmount = Amount(parts[9], lineNumber, "total facturado", result);
+            row.ItbisInvoiced = Amount(parts[10], lineNumber, "ITBIS facturado", result);
+            row.ItbisRetained = Amount(parts[11], lineNumber, "ITBIS retenido", result);
+            row.ItbisProportional = Amount(parts[12], lineNumber, "ITBIS proporcionalidad", result);
+            row.ItbisCost = Amount(parts[13], lineNumber, "ITBIS al costo", result);
+            row.ItbisAdvance = Amount(parts[14], lineNumber, "ITBIS por adelantar", result);
+            row.ItbisReceived = Amount(parts[15], lineNumber, "ITBIS percibido", result);
+            row.IsrRetentionAmount = Amount(parts[17], lineNumber, "retención ISR", result);
+            row.IsrRetentionAdditionalAmount = Amount(parts[18], lineNumber, "ISR adicional/percibido", result);
+            row.IscAmount = Amount(parts[19], lineNumber, "ISC", result);
+            row.OtherTaxesAmount = Amount(parts[20], lineNumber, "otros impuestos", result);
+            row.LegalTipAmount = Amount(parts[21], lineNumber, "propina legal", result);
+
+            if (result.Errors.Count == errorsBefore)
+                result.Rows.Add(row);
+        }
+
+        /// <summary>
+        /// A blank field reads as 0. Only a leading sign and a decimal point are accepted, in
+        /// invariant culture. "-15.50" parses, but "1,000.00" and "1e3" are errors.
+        /// </summary>
+        private static decimal Amount(string value, int lineNumber, string field, Formato606TxtImportResult result)
+        {
+            var text = (value ?? string.Empty).Trim();
+            if (text.Length == 0) return 0m;
+            if (!decimal.TryParse(text, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var amount))
+            {
+                result.Errors.Add("Línea " + lineNumber + ": monto inválido en " + field + " (" + text + ").");
+                return 0m;
+            }
+            return amount;
+        }
+
+        private static bool TryParseDate(string value, out DateTime date) =>
+            DateTime.TryParseExact((value ?? string.Empty).Trim(), "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out date);
+
+        private static bool IsDigits(string value)
+        {
+            if (string.IsNullOrEmpty(value)) return false;
+            foreach (var ch in value)
+                if (ch < '0' || ch > '9') return false;
+            return true;
+        }
+
+        /// <summary>
+        /// Resuelve el valor persistido de Tipo de Bienes y Servicios a su
+        /// etiqueta visible. Acepta la etiqueta exacta o un valor que empiece
+        /// por el código de dos dígitos.
+        /// </summary>
+        public static string ResolveTipoBienesServiciosLabel(string codeOrLabel, IEnumerable<string> displayLabels)
+        {
+            // An exact label match, ignoring case, is tried first, then the first label starting
+            // with the two-digit code and " -". "02" resolves to a label beginning "02 -". With no
+            // match, the trimmed input is returned.
+            if (string.IsNullOrWhiteSpace(codeOrLabel)) return string.Empty;
+            var cleanValue = codeOrLabel.Trim();
+
+            if (displayLabels != null)
+            {
+                foreach (var displayLabel in displayLabels)
+                    if (string.Equals(displayLabel, cleanValue, StringComparison.OrdinalIgnoreCase))
+                        return displayLabel;
+
+                var code = ExtractTipoCode(cleanValue);
+                if (code.Length == 2)
                 {
-                    if (rows >= max) { hidden++; continue; }
-                    var num = (a != null && !string.IsNullOrWhiteSpace(a.AccountNumber))
-                              ? a.AccountNumber.Trim() : "sin número";
-                    var state = (a == null || a.IsActive) ? "" : " (inactiva)";
-                    shown.AppendLine("  · " + num + state);
-                    rows++;
+                    var codePrefix = code + " -";
+                    foreach (var displayLabel in displayLabels)
+                        if (!string.IsNullOrEmpty(displayLabel)
+                            && displayLabel.StartsWith(codePrefix, StringComparison.OrdinalIgnoreCase))
+                            return displayLabel;
                 }
             }
-            if (hidden > 0)
-                shown.AppendLine("… y " + hidden.ToString(CultureInfo.InvariantCulture) + " más.");
-
-            return shown.ToString().TrimEnd();
+            return cleanValue;
         }
 
-        // Deterministic order: groups by name, then level; accounts by their
-        // own number, then id.
-        private static int CompareGroups(SameLevelNameGroup left, SameLevelNameGroup right)
+        /// <summary>
+        /// Inferencia del campo Bienes Servicios a partir de los montos.
+        /// Devuelve vacío si ambos o ninguno tienen monto.
+        /// </summary>
+        public static string InferBienServicio(decimal servicesAmount, decimal goodsAmount)
         {
-            int c = string.Compare(left?.Name, right?.Name, StringComparison.Ordinal);
-            if (c != 0) return c;
-            return string.Compare(left?.Level, right?.Level, StringComparison.Ordinal);
+            bool hasServices = servicesAmount != 0m;
+            bool hasGoods = goodsAmount != 0m;
+            if (hasServices && !hasGoods) return "Servicio";
+            if (hasGoods && !hasServices) return "Bien";
+            return string.Empty;
         }
 
-        private static int CompareAccounts(SameLevelAccount left, SameLevelAccount right)
+        /// <summary>"01 - ..." → "01"; sin dos dígitos iniciales → vacío.</summary>
+        public static string ExtractTipoCode(string tipoBienesServicios)
         {
-            int c = string.Compare(left?.AccountNumber, right?.AccountNumber, StringComparison.OrdinalIgnoreCase);
-            if (c != 0) return c;
-            return string.Compare(left?.ListId, right?.ListId, StringComparison.OrdinalIgnoreCase);
+            if (string.IsNullOrWhiteSpace(tipoBienesServicios)) return string.Empty;
+            var value = tipoBienesServicios.Trim();
+            if (value.Length >= 2 && char.IsDigit(value[0]) && char.IsDigit(value[1]))
+                return value.Substring(0, 2);
+            return string.Empty;
         }
     }
 }
