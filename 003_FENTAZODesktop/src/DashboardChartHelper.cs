@@ -142,11 +142,11 @@ namespace FENTAZO_Desktop
             }
             else if (pct > 0)
             {
-                color = (Brush)new SolidColorBrush((Color)ColorConverter.ConvertFromString("#1E8E3E")); // Verde éxito
+                color = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#1E8E3E")); // Verde éxito
             }
             else
             {
-                color = (Brush)new SolidColorBrush((Color)ColorConverter.ConvertFromString("#D93025")); // Rojo error
+                color = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#D93025")); // Rojo error
             }
             target.Foreground = color;
         }
