@@ -525,9 +525,8 @@ namespace FENTAZO_Desktop
         /// </summary>
         private static int GetMonthOrder(string nombre)
         {
-            var meses = new[] { "Ene", "Feb", "Mar", "Abr", "May", "Jun", "Jul", "Ago", "Sep", "Oct", "Nov", "Dic" };
-            int idx = Array.IndexOf(meses, nombre);
-            return idx >= 0 ? idx : meses.Length;
+            int mes = Enumerable.Range(1, 12).FirstOrDefault(m => GetMonthName(m) == nombre);
+            return mes > 0 ? mes : 13;
         }
     }
 }
