@@ -24,6 +24,11 @@ builder.Services.AddSingleton<IReadOnlyDbQueryService, ReadOnlyDbQueryService>()
 
 var app = builder.Build();
 
+// Tenant databases are opened only inside this folder, the desktop's tenants folder; unset, none is.
+var tenantsRoot = app.Configuration["TenantsRoot"];
+bool InTenantsRoot(string path) => !string.IsNullOrEmpty(tenantsRoot)
+    && Path.GetFullPath(path).StartsWith(Path.TrimEndingDirectorySeparator(Path.GetFullPath(tenantsRoot)) + Path.DirectorySeparatorChar, StringComparison.Ordinal);
+
 app.MapGet("/health", () => Results.Ok(new { status = "ok" }));
 
 app.MapPost("/ai/projection", async (
@@ -41,7 +46,7 @@ app.MapPost("/ai/projection", async (
 
     try
     {
-        if (!File.Exists(request.TenantDbPath))
+        if (!File.Exists(request.TenantDbPath) || !InTenantsRoot(request.TenantDbPath))
         {
             return Results.BadRequest(new { error = "Tenant DB not found." });
         }
@@ -160,7 +165,7 @@ app.MapPost("/ai/chat", async (
             return Results.BadRequest(new { error = "tenantDbPath is required" });
         }
 
-        if (!File.Exists(request.TenantDbPath))
+        if (!File.Exists(request.TenantDbPath) || !InTenantsRoot(request.TenantDbPath))
         {
             return Results.BadRequest(new { error = "Tenant DB not found." });
         }

@@ -24,6 +24,7 @@ public sealed class AiServiceFixture : IDisposable
         {
             ["GROQ_API_KEY"] = "test-key",
             ["Groq__ApiBaseUrl"] = llmUrl,
+            ["TenantsRoot"] = Dir,
         }, "--contentRoot", AppContext.BaseDirectory);
         Http = new HttpClient { BaseAddress = new Uri(serviceUrl) };
     }

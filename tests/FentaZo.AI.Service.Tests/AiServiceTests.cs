@@ -65,6 +65,21 @@ public sealed class AiServiceTests(AiServiceFixture fx) : IClassFixture<AiServic
     }
 
     [Fact]
+    public async Task A_company_database_outside_the_tenants_folder_is_not_opened()
+    {
+        var outside = Directory.CreateTempSubdirectory("fentazo-outside-").FullName;
+        var tenantDbPath = Path.Combine(outside, "tenant.db");
+        File.Copy(fx.TenantDb, tenantDbPath);
+        foreach (var path in new[] { "ai/projection", "ai/chat" })
+        {
+            var (status, body) = await Post(path, new { companyId = "c", tenantDbPath, period = "2025-03", promptVersion = "v1", prompt = "Hola" });
+            Assert.Equal((HttpStatusCode.BadRequest, "Tenant DB not found."), (status, body.GetProperty("error").GetString()));
+        }
+        Assert.False(File.Exists(Path.Combine(outside, "ai.db")));
+        Directory.Delete(outside, recursive: true);
+    }
+
+    [Fact]
     public async Task Chat_continues_the_latest_session_and_stores_its_messages()
     {
         var first = await Chat("chat-session", "Hola");

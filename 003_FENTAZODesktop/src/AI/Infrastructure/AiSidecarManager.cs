@@ -90,6 +90,8 @@ namespace FENTAZO_Desktop.AI.Infrastructure
                 : new ProcessStartInfo(Resolve(executable), urls) { WorkingDirectory = Path.GetDirectoryName(Resolve(executable)) };
             info.UseShellExecute = false;
             info.CreateNoWindow = true;
+            // The service opens only the company databases under the tenants folder.
+            info.EnvironmentVariables["TenantsRoot"] = Path.Combine(CompanyKeyUtil.GetSharedDataPath(), "tenants");
             if (!string.IsNullOrEmpty(_gate.GroqApiKey))
                 info.EnvironmentVariables["GROQ_API_KEY"] = _gate.GroqApiKey;
             return info;
