@@ -100,14 +100,16 @@ namespace FENTAZO_Desktop
                     }
 
                     // Verificar si la empresa ya existe
+                    string registeredDbPath;
                     using (var existsCmd = ctrl.CreateCommand())
                     {
-                        existsCmd.CommandText = "SELECT 1 FROM Companies WHERE CompanyKey = $k LIMIT 1";
+                        existsCmd.CommandText = "SELECT DbPath FROM Companies WHERE CompanyKey = $k LIMIT 1";
                         existsCmd.Parameters.AddWithValue("$k", companyKey);
 
                         // The existence check ignores Active, so any key already in the table,
                         // even an inactive one, passes the limit check.
-                        bool exists = existsCmd.ExecuteScalar() != null;
+                        registeredDbPath = existsCmd.ExecuteScalar() as string;
+                        bool exists = registeredDbPath != null;
 
                         // Si no existe y ya alcanzamos el límite, no permitir agregar
                         if (!exists && currentCount >= maxCompanies)
@@ -120,8 +122,10 @@ namespace FENTAZO_Desktop
                     }
 
                     // 3) Calcular segura dbPath dentro del directorio del tenant y CREAR el directorio
-                    var tenantDir = CompanyKeyUtil.GetTenantDirectory(companyKey, qbdPath);
-                    var dbPath = CompanyKeyUtil.GetTenantDbPath(companyKey, qbdPath);
+                    // A registered company keeps its database: resolved again, its own folder
+                    // would look taken and get a suffix.
+                    var dbPath = registeredDbPath ?? CompanyKeyUtil.GetTenantDbPath(companyKey, qbdPath);
+                    var tenantDir = Path.GetDirectoryName(dbPath);
 
                     // The tenant directory is made before the row is written, so a failure here
                     // leaves the registry unchanged.

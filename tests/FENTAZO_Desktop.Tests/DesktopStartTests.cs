@@ -53,6 +53,9 @@ public sealed class DesktopStartTests : IDisposable
             Assert.Equal(1L, cmd.ExecuteScalar());
         }
 
+        // The next start finds the same company in its database, not a new empty one.
+        Assert.Equal(dbPath, context.SetDefaultCompany().dbPath);
+
         // The licence allows one company: the one registered above.
         var error = Assert.Throws<InvalidOperationException>(
             () => controlPlane.EnsureCompanyRegistered("otra-empresa", "Otra Empresa SRL", Path.Combine(sharedData, "otra.QBW")));
