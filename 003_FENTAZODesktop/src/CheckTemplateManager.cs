@@ -464,10 +464,11 @@ namespace FENTAZO_Desktop
         }
 
         /// <summary>
-        /// A missing, blank or unreadable file yields an empty list, never null. Null Fields are
-        /// replaced so callers can enumerate them.
+        /// A missing, blank or unreadable file yields an empty list, never null, unless
+        /// throwOnError: a save or delete must not rewrite a file it could not read. Null Fields
+        /// are replaced so callers can enumerate them.
         /// </summary>
-        private static List<CheckTemplate> LoadTemplatesFromSharedStore()
+        private static List<CheckTemplate> LoadTemplatesFromSharedStore(bool throwOnError = false)
         {
             var filePath = GetSharedTemplatesFilePath();
             if (!File.Exists(filePath)) return new List<CheckTemplate>();
@@ -486,7 +487,7 @@ namespace FENTAZO_Desktop
                 }
                 return package.Templates;
             }
-            catch
+            catch when (!throwOnError)
             {
                 return new List<CheckTemplate>();
             }
@@ -522,13 +523,13 @@ namespace FENTAZO_Desktop
 
         /// <summary>
         /// A read-modify-write of the whole file. A case-insensitive match replaces the first entry
-        /// with that ID; otherwise the clone is appended. Whatever LoadTemplatesFromSharedStore
-        /// returned, including an empty list after a read failure, becomes the new file content.
+        /// with that ID; otherwise the clone is appended. A file that cannot be read throws and is
+        /// left as it is.
         /// </summary>
         private static void UpsertTemplateInSharedStore(CheckTemplate template)
         {
             if (template == null || string.IsNullOrWhiteSpace(template.TemplateId)) return;
-            var templates = LoadTemplatesFromSharedStore();
+            var templates = LoadTemplatesFromSharedStore(throwOnError: true);
             var idx = templates.FindIndex(t => t != null && string.Equals(t.TemplateId, template.TemplateId, StringComparison.OrdinalIgnoreCase));
             var cloned = CloneTemplate(template);
             if (idx >= 0)
@@ -545,7 +546,7 @@ namespace FENTAZO_Desktop
         private static void RemoveTemplateFromSharedStore(string templateId)
         {
             if (string.IsNullOrWhiteSpace(templateId)) return;
-            var templates = LoadTemplatesFromSharedStore();
+            var templates = LoadTemplatesFromSharedStore(throwOnError: true);
             templates.RemoveAll(t => t != null && string.Equals(t.TemplateId, templateId, StringComparison.OrdinalIgnoreCase));
             SaveTemplatesToSharedStore(templates);
         }

@@ -55,6 +55,12 @@ namespace FENTAZO_Desktop.Tests
             manager.ImportTemplates(package, ImportConflictResolution.Overwrite, out imported, out skipped);
             Assert.Equal((1, 0, "Banco Popular"), (imported, skipped, manager.GetTemplateById("bpd").BankName));
             Assert.Equal(new[] { "bpd", "bpd_import_1" }, manager.GetAvailableTemplates().Select(t => t.TemplateId).OrderBy(id => id));
+
+            // A shared templates file that cannot be read is not replaced by one holding only the saved template.
+            string shared = Path.Combine(Environment.GetEnvironmentVariable("PUBLIC")!, "FENTAZO_Desktop", "Templates", "CheckTemplates.shared.json");
+            File.WriteAllText(shared, "{ dañado");
+            Assert.ThrowsAny<Exception>(() => manager.SaveTemplate(new CheckTemplate { TemplateId = "otra", BankName = "Otra" }));
+            Assert.Equal("{ dañado", File.ReadAllText(shared));
         }
 
         /// <summary>PDFsharp finds no fonts on Linux by itself: every family is this machine's DejaVu Sans.</summary>
