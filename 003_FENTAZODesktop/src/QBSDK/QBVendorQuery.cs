@@ -19,9 +19,8 @@ namespace FENTAZO_Desktop.QBSDK
         /// </summary>
         public System.Collections.Generic.List<VendorInfo> QueryVendors(DateTime fromModifiedDate)
         {
-            // Any failure, whether building, sending or reading, returns an empty list. A caller
-            // therefore gets the same result for an error as for no changed vendors; the message
-            // goes only to debug output.
+            // A failure building or sending the request reaches the caller, so it is not taken for
+            // "no changed vendors". A response that cannot be read gives what was read of it.
             try
             {
                 string requestXml = BuildVendorQueryXml(fromModifiedDate);
@@ -31,7 +30,7 @@ namespace FENTAZO_Desktop.QBSDK
             catch (Exception ex)
             {
                 Debug.WriteLine($"Error consultando vendors: {ex.Message}");
-                return new System.Collections.Generic.List<VendorInfo>();
+                throw;
             }
         }
 
