@@ -102,16 +102,20 @@ namespace QBXMLRP2Stub
         }
 
         /// <summary>
-        /// MaxReturned caps the answer. iterator="Start" (or a Continue with no known ID) opens an
-        /// iterator over the matches; Continue with its iteratorID, as attribute or element, hands
-        /// out the next page.
+        /// MaxReturned caps the answer. iterator="Start" opens an iterator over the matches;
+        /// Continue with its iteratorID attribute hands out the next page, and with no open ID
+        /// finds nothing.
         /// </summary>
         private List<XElement> Page(XElement rq, XElement rs, string kind)
         {
             var iterator = (string)rq.Attribute("iterator");
-            var id = (string)rq.Attribute("iteratorID") ?? Value(rq, "IteratorID");
-            List<XElement> rest;
-            if (iterator != "Continue" || id == null || !iterators.TryGetValue(id, out rest))
+            var id = (string)rq.Attribute("iteratorID");
+            List<XElement> rest = null;
+            if (iterator == "Continue" && (id == null || !iterators.TryGetValue(id, out rest)))
+            {
+                return new List<XElement>();
+            }
+            if (iterator != "Continue")
             {
                 rest = Records(kind).Where(r => Matches(rq, r)).Select(r => Shape(rq, r)).ToList();
                 id = Guid.NewGuid().ToString("B");

@@ -286,10 +286,10 @@ namespace FENTAZO_Desktop.QBSDK
             // Start opens the iterator. Continue is paired with the IteratorID taken from the
             // previous response.
             string iteratorAttr = isFirstBlock ? " iterator=\"Start\"" : " iterator=\"Continue\"";
-            // The ID is escaped because it is inserted into XML text as is. On the first block the
-            // element is left out entirely.
-            string iteratorIdXml = (!isFirstBlock && !string.IsNullOrEmpty(iteratorId))
-                ? $"            <IteratorID>{SecurityElement.Escape(iteratorId)}</IteratorID>\n"
+            // The ID goes in the iteratorID attribute, escaped because it is inserted as is. On the
+            // first block the attribute is left out entirely.
+            string iteratorIdAttr = (!isFirstBlock && !string.IsNullOrEmpty(iteratorId))
+                ? $" iteratorID=\"{SecurityElement.Escape(iteratorId)}\""
                 : string.Empty;
 
             // The filter carries only the day, so any time component of fromDate or toDate is
@@ -298,13 +298,12 @@ namespace FENTAZO_Desktop.QBSDK
 <?qbxml version=""13.0""?>
 <QBXML>
     <QBXMLMsgsRq onError=""stopOnError"">
-        <BillQueryRq{iteratorAttr}>
+        <BillQueryRq{iteratorAttr}{iteratorIdAttr}>
             <MaxReturned>{_iteratorMaxReturned}</MaxReturned>
             <TxnDateRangeFilter>
                 <FromTxnDate>{fromDate:yyyy-MM-dd}</FromTxnDate>
                 <ToTxnDate>{toDate:yyyy-MM-dd}</ToTxnDate>
             </TxnDateRangeFilter>
-{iteratorIdXml}
             <IncludeLineItems>true</IncludeLineItems>
         </BillQueryRq>
     </QBXMLMsgsRq>
