@@ -28,6 +28,8 @@ public sealed class QuickBooksStubTests : QuickBooksCompanyTest
             <ItemLineRet><ItemRef><ListID>I-ASE</ListID><FullName>Asesoria</FullName></ItemRef><Amount>1180.00</Amount></ItemLineRet></BillRet>
           <BillRet><TxnID>B-EXT</TxnID><TxnDate>2024-03-10</TxnDate><VendorRef><ListID>V-EXT</ListID><FullName>Cloud Services Inc</FullName></VendorRef><RefNumber>INV-77</RefNumber><DueDate>2024-03-10</DueDate><AmountDue>2000.00</AmountDue><ExchangeRate>1</ExchangeRate><IsPaid>true</IsPaid>
             <ExpenseLineRet><AccountRef><ListID>A-HON</ListID><FullName>Honorarios profesionales</FullName></AccountRef><Amount>2000.00</Amount></ExpenseLineRet></BillRet>
+          <BillRet><TxnID>B-MAY-1</TxnID><TxnDate>2024-05-02</TxnDate><VendorRef><ListID>V-LOC</ListID><FullName>Papeleria Central</FullName></VendorRef><DueDate>2024-05-20</DueDate><AmountDue>100.00</AmountDue><IsPaid>false</IsPaid></BillRet>
+          <BillRet><TxnID>B-MAY-2</TxnID><TxnDate>2024-05-03</TxnDate><VendorRef><ListID>V-LOC</ListID><FullName>Papeleria Central</FullName></VendorRef><DueDate>2024-05-20</DueDate><AmountDue>200.00</AmountDue><IsPaid>false</IsPaid></BillRet>
           <BillRet><TxnID>B-APR</TxnID><TxnDate>2024-04-02</TxnDate><VendorRef><ListID>V-LOC</ListID><FullName>Papeleria Central</FullName></VendorRef><RefNumber>B0100000009</RefNumber><AmountDue>300.00</AmountDue><ExchangeRate>1</ExchangeRate><IsPaid>false</IsPaid></BillRet>
           <VendorCreditRet><TxnID>VC-1</TxnID><TxnDate>2024-03-05</TxnDate><VendorRef><ListID>V-LOC</ListID><FullName>Papeleria Central</FullName></VendorRef><RefNumber>B0400000001</RefNumber><AmountDue>-100.00</AmountDue><Memo>B0100000001</Memo></VendorCreditRet>
           <BillPaymentCheckRet><TxnID>P-1</TxnID><TxnDate>2024-03-20</TxnDate><PayeeEntityRef><ListID>V-LOC</ListID><FullName>Papeleria Central</FullName></PayeeEntityRef><BankAccountRef><ListID>A-BPD</ListID><FullName>Banco Popular</FullName></BankAccountRef><TotalAmount>500.00</TotalAmount><RefNumber>2001</RefNumber>
@@ -71,7 +73,11 @@ public sealed class QuickBooksStubTests : QuickBooksCompanyTest
     [Fact]
     public void Formato606_ReadsTheMonthsBillsAndCreditsWithTheirPayments()
     {
-        var bills = new QBBillQuery(qb).QueryBillsByDateRange(new DateTime(2024, 3, 1), new DateTime(2024, 3, 31));
+        // One bill a block: the query pages through the month.
+        TestHost.SetSetting("IteratorMaxReturned", "1");
+        var billQuery = new QBBillQuery(qb);
+        TestHost.SetSetting("IteratorMaxReturned", null);
+        var bills = billQuery.QueryBillsByDateRange(new DateTime(2024, 3, 1), new DateTime(2024, 3, 31));
         var payments = new QBBillPaymentQuery(qb).QueryBillPaymentsByDateRange(new DateTime(2024, 3, 1), new DateTime(2024, 3, 31));
 
         Assert.Equal(new[] { "B-1", "VC-1", "B-EXT" }, bills.Select(b => b.TxnID));
@@ -113,6 +119,8 @@ public sealed class QuickBooksStubTests : QuickBooksCompanyTest
         var receivable = Assert.Single(movements, m => m.Source == "QuickBooks Invoice");
         Assert.Equal(("CxC · Cliente Uno · F-100", 5000m, new DateTime(2024, 3, 31)), (receivable.Description, receivable.Amount, receivable.Date));
         Assert.Contains(movements, m => m.Description == "CxP · Papeleria Central · B0100000001" && m.Amount == -1180m && m.Date == new DateTime(2024, 4, 4));
+        // Two bills of one vendor without numbers, due the same day, are two outflows.
+        Assert.Equal(new[] { -100m, -200m }, movements.Where(m => m.Description == "CxP · Papeleria Central · " && m.Date == new DateTime(2024, 5, 20)).Select(m => m.Amount));
     }
 
     [Fact]
@@ -148,6 +156,14 @@ public sealed class QuickBooksStubTests : QuickBooksCompanyTest
         var row = result.Content.Split("\r\n")[1];
         Assert.Contains("0000000118000", row);
         Assert.Contains("Papeleria Central", row);
+    }
+
+    [Fact]
+    public void VendorSync_ReadsTheVendors_AndAFailedRequestIsAnErrorNotNoChanges()
+    {
+        Assert.Equal(new[] { "V-LOC", "V-EXT" }, new QBVendorQuery(qb).QueryVendors(DateTime.MinValue).Select(v => v.ListID));
+        qb.Disconnect();
+        Assert.Throws<QBConnectionException>(() => new QBVendorQuery(qb).QueryVendors(DateTime.MinValue));
     }
 
     [Fact]

@@ -46,6 +46,7 @@ namespace FENTAZO_Desktop.Services.Projection
 
     public sealed class CashMovement
     {
+        public string TxnID { get; set; }
         public DateTime Date { get; set; }
         public string Description { get; set; }
         public decimal Amount { get; set; }
